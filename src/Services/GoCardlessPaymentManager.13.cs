@@ -1,0 +1,178 @@
+using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
+using MelveVo.Plugin.Payments.GoCardlessPayment.Domain.Api;
+using MelveVo.Plugin.Payments.GoCardlessPayment.Helpers;
+using Microsoft.Extensions.Configuration;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Shipping.Pickup;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Helpers;
+using Nop.Services.Orders;
+using Nop.Services.Shipping.Pickup;
+using Nop.Services.Stores;
+using System.Security.Cryptography;
+
+namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services;
+
+/// <summary>
+/// GoCardless Payment manager
+/// </summary>
+public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
+{
+    #region Process events
+
+    /// <summary>
+    /// Processes a received webhook event
+    /// </summary>
+    /// <param name="newest">Latest event for the resource being reconciled</param>
+    /// <param name="storeIds">Store IDs to include when resolving credentials</param>
+    /// <param name="timeoutSeconds">Timeout in seconds</param>
+    /// <param name="lockWaitMs">Time in milliseconds to wait for the reconciliation lock</param>
+    /// <returns>Result, diagnostic text and whether the retry is rate limit related</returns>
+    public async Task<(GoCardlessEventResult result, string details, bool rateLimited)> ProcessEventAsync(GoCardlessEvent newest, IList<int> storeIds, int timeoutSeconds, int lockWaitMs)
+    {
+        var resourceId = newest.ResourceId?.Trim();
+        var action = (newest.Action ?? string.Empty).Trim().ToLowerInvariant();
+        var prefix = $"{newest.ResourceType}:{action}:{resourceId}";
+
+        if (string.IsNullOrWhiteSpace(resourceId))
+            return (GoCardlessEventResult.Ignored, $"{prefix}: no resource identifier", false);
+
+        var apiEvent = ParseApiEvent(newest.Body);
+
+        switch (newest.ResourceType)
+        {
+            case GoCardlessConstants.ResourceTypePaymentsApi:
+                {
+                    var transaction = await _gocardlessPaymentService.GetTransactionByPaymentIdAsync(resourceId);
+                    GoCardlessApiPayment payment = null;
+
+                    if (transaction is null)
+                    {
+                        GoCardlessCredentials credentials = null;
+                        var credentialsResult = await GetCredentials(newest.IsTest, storeIds);
+                        if (credentialsResult == null)
+                        {
+                            return (GoCardlessEventResult.Ignored, $"{prefix}: no " + (newest.IsTest ? "test" : "live") + " credentials configured", false);
+                        }
+                        credentials = credentialsResult;
+
+                        try
+                        {
+                            payment = await gocardlessApiServiceClient.GetPaymentAsync(credentials, resourceId, timeoutSeconds);
+                        }
+                        catch (GoCardlessException apiException) when (apiException.IsNotFound || apiException.IsForbidden)
+                        {
+                            return (GoCardlessEventResult.Ignored, $"{prefix}: {apiException.Describe()} retrieving the payment", false);
+                        }
+                        catch (GoCardlessException apiException)
+                        {
+                            return (GoCardlessEventResult.Deferred, $"{prefix}: " + apiException.Describe(), apiException.IsRateLimited);
+                        }
+
+                        //fall back to the transaction carrying the metadata reference
+                        string referenceId = null;
+                        payment?.Metadata?.TryGetValue(GoCardlessConstants.NopCommerceOrderReference, out referenceId);
+                        if (!string.IsNullOrWhiteSpace(referenceId))
+                            transaction = await _gocardlessPaymentService.GetTransactionByReferenceAsync(referenceId.Trim());
+
+                        //fall back to a pending transaction on the same mandate awaiting its payment
+                        if (transaction is null && !string.IsNullOrWhiteSpace(payment?.Links?.Mandate))
+                        {
+                            var mandateTransactions = await _gocardlessPaymentService.GetTransactionsByMandateIdAsync(payment.Links.Mandate);
+                            transaction = mandateTransactions.FirstOrDefault(t => string.IsNullOrWhiteSpace(t.PaymentId));
+                        }
+
+                        if (transaction is null)
+                            return (GoCardlessEventResult.Ignored, $"{prefix}: no matching nopCommerce transaction", false);
+                    }
+
+                    if (transaction.IsTest != newest.IsTest)
+                        return (GoCardlessEventResult.Ignored, $"{prefix}: transaction {transaction.Reference} does not match the environment", false);
+
+                    var outcome = await ProcessTransaction(transaction, GoCardlessConstants.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs);
+
+                    if (payment != null && !outcome.QueryFailed && !outcome.Busy)
+                    {
+                        var current = await _gocardlessPaymentService.GetTransactionByIdAsync(transaction.Id);
+                        if (current != null && string.IsNullOrWhiteSpace(current.PaymentId))
+                        {
+                            var state = GoCardlessStateMapper.FromPayment(payment);
+
+                            var settings = await LoadSettingsAsync(current.StoreId);
+                            await ApplyPaymentAsync(state, current, GetCredentials(settings, current.IsTest), apiEvent, timeoutSeconds);
+
+                            outcome = await RetryWithLoadedTransactionAsync(current, GoCardlessConstants.WebhookSource, lockWaitMs,
+                                () => ReconcileTransaction(current, state));
+                        }
+                    }
+
+                    return ToWebhookResult(outcome, prefix);
+                }
+
+            case GoCardlessConstants.ResourceTypeBillingRequestsApi:
+                {
+                    var transaction = await _gocardlessPaymentService.GetTransactionByBillingRequestIdAsync(resourceId);
+                    if (transaction is null)
+                        return (GoCardlessEventResult.Ignored, $"{prefix}: no matching nopCommerce transaction", false);
+
+                    if (transaction.IsTest != newest.IsTest)
+                        return (GoCardlessEventResult.Ignored, $"{prefix}: transaction {transaction.Reference} does not match the environment", false);
+
+                    if (action != GoCardlessConstants.ActionUpdated && action != GoCardlessConstants.ActionRevoked && action != GoCardlessConstants.ActionFailed)
+                        return (GoCardlessEventResult.Ignored, $"{prefix}: ignoring action on {GoCardlessConstants.ResourceTypeBillingRequestsApi}", false);
+
+                    return ToWebhookResult(await ProcessTransaction(transaction, GoCardlessConstants.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
+                }
+
+            case GoCardlessConstants.ResourceTypeMandatesApi:
+                {
+                    var transactions = await _gocardlessPaymentService.GetTransactionsByMandateIdAsync(resourceId);
+
+                    var matching = transactions.Where(t => t.IsTest == newest.IsTest && !string.IsNullOrWhiteSpace(t.PaymentId)).ToList();
+                    if (!matching.Any())
+                        return (GoCardlessEventResult.Ignored, $"{prefix}: no reconcilable nopCommerce transaction present", false);
+
+                    var applied = action == GoCardlessConstants.ActionRevoked || action == GoCardlessConstants.ActionFailed || action == GoCardlessConstants.ActionCancelled || action == GoCardlessConstants.ActionExpired;
+
+                    var result = (GoCardlessEventResult.Processed, $"{prefix}: transaction(s) for the mandate", false);
+
+                    foreach (var transaction in matching)
+                    {
+                        var outcome = await RetryWithLoadedTransactionAsync(transaction, GoCardlessConstants.WebhookSource, lockWaitMs,
+                            () => ReconcileMandateTransaction(transaction, action));
+
+                        if (outcome.Busy)
+                            return (GoCardlessEventResult.Deferred, $"{prefix}: transaction {transaction.OrderId} is still being reconciled elsewhere", false);
+
+                        if (applied && !transaction.IsFinal)
+                        {
+                            var outcome2 = ToWebhookResult(await ProcessTransaction(transaction, GoCardlessConstants.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
+                            if (outcome2.Item1 == GoCardlessEventResult.Deferred)
+                                return outcome2;
+
+                            result = outcome2;
+                        }
+                    }
+                    return result;
+                }
+
+            case GoCardlessConstants.ResourceTypePayouts:
+                return await ProcessPayoutEventAsync(newest, resourceId, prefix, storeIds, timeoutSeconds, lockWaitMs);
+
+            default:
+                return (GoCardlessEventResult.Ignored, $"{prefix}: resource type ignored", false);
+        }
+    }
+    #endregion
+}

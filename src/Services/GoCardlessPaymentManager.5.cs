@@ -1,0 +1,84 @@
+using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Localization;
+
+namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services;
+
+public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
+{
+    public virtual async Task<(bool Success, IList<string> Messages)> RefreshOrderAsync(Order order)
+    {
+        ArgumentNullException.ThrowIfNull(order);
+
+        List<string> messages = [];
+
+        IList<GoCardlessTransaction> transactions = await zn.GetTransactionsByOrderIdAsync(order.Id);
+        if (!transactions.Any())
+        {
+            messages.Add(await GetTextAsync("Plugins.MelveVo.GoCardless.Manual.NoTransactions"));
+            return (true, messages);
+        }
+
+        bool success = true;
+        IList<GoCardlessRefund> refunds = await zn.GetRefundsByOrderIdAsync(order.Id);
+
+        foreach (GoCardlessTransaction row in transactions.Take(10))
+        {
+            if (!row.IsFinal)
+            {
+                GoCardlessProcessOutcome outcome = await RefreshTransactionAsync(row, "RefreshOrder", 15, null);
+
+                if (outcome.Busy)
+                {
+                    success = false;
+                    messages.Add(row.Reference + ": busy");
+                    continue;
+                }
+
+                if (outcome.QueryFailed)
+                {
+                    success = false;
+                    messages.Add(row.Reference + ": " + string.Join(" ", outcome.Messages));
+                    continue;
+                }
+            }
+
+            GoCardlessTransaction? transaction = await zn.GetTransactionByIdAsync(row.Id);
+            if (transaction is null)
+                continue;
+
+            if (!string.IsNullOrWhiteSpace(transaction.PaymentId)
+                && (transaction.Status == GoCardlessTransactionStatus.Confirmed
+                    || transaction.Status == GoCardlessTransactionStatus.PaidOut
+                    || refunds.Any(refund => refund.TransactionId == transaction.Id)))
+            {
+                var settings = await LoadSettingsAsync(transaction.StoreId);
+                GoCardlessCredentials credentials = GetCredentials(settings, transaction.IsTest);
+
+                if (credentials.IsComplete)
+                {
+                    GoCardlessProcessOutcome extra = await RefreshRefundsAndIntervalAsync(transaction, credentials, "RefreshOrder", GoCardlessDefaults.QueryTimeoutSeconds, 30000);
+                    if (extra.Busy || extra.QueryFailed)
+                    {
+                        success = false;
+                        messages.Add(
+                            (transaction.Reference
+                             + " "
+                             + string.Join(" ", extra.Messages)).Trim());
+                    }
+
+                    transaction = await zn.GetTransactionByIdAsync(row.Id) ?? transaction;
+                }
+            }
+
+            string statusText = await zx.GetLocalizedEnumAsync(transaction.Status);
+            string nativeStatus = string.IsNullOrWhiteSpace(transaction.PaymentStatus)
+                ? transaction.BillingRequestStatus
+                : transaction.PaymentStatus;
+
+            messages.Add($"{transaction.Reference}: {statusText}{(string.IsNullOrWhiteSpace(nativeStatus) ? "" : $" ({nativeStatus})")}.");
+        }
+
+        return (success, messages);
+    }
+}
