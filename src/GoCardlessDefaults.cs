@@ -25,7 +25,7 @@ public static class GoCardlessDefaults
     public static string RefundPath => "/refunds/{0}";
     public static string RefundsByPaymentPath => "/refunds?payment={0}";
     public static string EventsByPaymentPath => "/events?parent_resource_type=payments&parent_resource_id={0}";
-    public static string CreditorsPath => "/creditors?id={0}&limit=1";
+    public static string CreditorsPath => "/creditors?limit=1";
 
     public static int CreateTimeoutSeconds => 30;
     public static int QueryTimeoutSeconds => 15;
@@ -51,11 +51,11 @@ public static class GoCardlessDefaults
 
     public static string DefaultCurrencies => "GBP";
     public static string DefaultInstantCurrencies => "GBP,EUR";
-    public static string DefaultDescription => "Online order {0}";
+    public static string DefaultDescription => "Online order {order}";
     public static string RedirectHandlerRoute => "GoCardlessPayment/Redirect/{orderGuid}";
-    public static string RedirectHandlerUrl => "GoCardlessPayment/Redirect/{0}";
+    public static string RedirectHandlerUrl => "GoCardlessPayment/Redirect/{orderGuid}";
     public static string ReturnHandlerRoute => "GoCardlessPayment/Return/{orderGuid}";
-    public static string ReturnHandlerUrl => "GoCardlessPayment/Return/{0}";
+    public static string ReturnHandlerUrl => "GoCardlessPayment/Return/{orderGuid}";
     public static string WebhookRoute => "GoCardlessPayment/Webhook";
     public static string WebhookUrl => "GoCardlessPayment/Webhook";
     public static string ResultSuccess => "success";
@@ -86,7 +86,7 @@ public static class GoCardlessDefaults
     public static int RefundAcceptedMaxDays => 21;
     public static int RefundAcceptedCheckHours => 24;
     public static int RefundUnknownHours => 1;
-    public static string ProcessLockKey => "github_com/MelveVo/nopCommerce/GoCardless/Process";
+    public static string ProcessLockKey => "github_com/MelveVo/nopCommerce/GoCardless/Process/{0}";
     public static int ProcessLockSeconds => 60;
     public static string RefundInProgressCacheKey => "github_com/MelveVo/nopCommerce/GoCardless/RefundInProgress";
     public static IReadOnlyList<string> Currencies { get; } = new List<string> { "GBP", "EUR", "AUD", "CAD", "DKK", "NZD", "SEK", "USD" };
@@ -114,10 +114,70 @@ public static class GoCardlessDefaults
     };
     public static IReadOnlySet<string> WebhookResourceTypes { get; } = new HashSet<string>(StringComparer.Ordinal)
     {
-        ResourceType.BillingRequests,
-        ResourceType.Payments,
-        ResourceType.Refunds,
-        ResourceType.Mandates
+        ResourceTypeBillingRequests,
+        ResourceTypePayments,
+        ResourceTypeRefunds,
+        ResourceTypeMandates
     };
     public static IReadOnlyList<int> EventRetryMinutes { get; } = new List<int> { 1, 2, 5, 15, 60 };
+
+    public static string SystemName => "Payments.GoCardless";
+    public static string ResourcePrefix => "";
+    public static string PaymentMethodDescription => "Plugins.Payments.GoCardless.PaymentMethodDescription";
+    public static string MerchantReferenceTokenResource => "Plugins.Payments.GoCardless.PaymentType";
+    public static string MerchantReferenceTokenFallback => "GoCardless payment type";
+    public static string DisplayNamePaymentPrefix => "Plugins.Payments.GoCardless.PaymentMethod";
+
+    /// <summary>
+    /// Prefixes of every resource key the plug-in installs, deleted on uninstall
+    /// </summary>
+    public static string[] resources =>
+    [
+        "Plugins.Payments.GoCardless.",
+        "Plugins.Payments.GoCardlessPayment.",
+        "Plugins.MelveVo.GoCardless.",
+        "MelveVo.Plugin.Payments.GoCardlessPayment.",
+        "Admin.MelveVo.Plugin.Payments.GoCardlessPayment.",
+        "Enums.MelveVo.Plugin.Payments.GoCardlessPayment."
+    ];
+
+    public static string OrderDetailsRoute => "OrderDetails";
+    public static string OrderDetailsGuestRoute => "Homepage";
+    public static string OrderHistoryRoute => "CustomerOrders";
+    public static string PendingRoute => "CheckoutCompleted";
+    public static string PublicArea => "/";
+    public static string RefreshControllerName => "RefreshOrder";
+    public static string OrderDetailsViewComponentName => "GoCardlessPaymentSettings";
+
+    public const string ResourceTypeBillingRequests = "billing_requests";
+    public const string ResourceTypePayments = "payments";
+    public const string ResourceTypeRefunds = "refunds";
+    public const string ResourceTypeMandates = "mandates";
+    public static string WebhookEventsKey => "events";
+    public static string WebhookSource => "webhook";
+    public static string ActionUpdated => "updated";
+    public static string ActionRevoked => "revoked";
+    public static string ActionFailed => "failed";
+    public static string ActionCancelled => "cancelled";
+    public static string ActionExpired => "expired";
+    public static string MetadataReferenceKey => "kind";
+
+    public static string ErrorTypeInvalidState => "invalid_state";
+    public static string BillingRequestPendingCustomerApproval => "pending_customer_approval";
+    public static string CreditorVerificationSuccessful => "successful";
+    public static string SchemeIdentifierActive => "active";
+
+    //error reasons of POST /refunds, and the error field names the plug-in looks for
+    public static string ReasonRefundPaymentInvalidState => "refund_payment_invalid_state";
+    public static string ReasonTotalAmountConfirmationInvalid => "total_amount_confirmation_invalid";
+    public static string ReasonAvailableRefundAmountInsufficient => "available_refund_amount_insufficient";
+    public static string ReasonNumberOfRefundsExceeded => "number_of_refunds_exceeded";
+    public static string FieldAmount => "amount";
+    public static string MetadataAvailableRefundAmount => "available_refund_amount";
+
+    public static string InvariantDateFormat => "yyyy-MM-dd";
+    public static string LocalizedDateFormat => "D";
+    public static string EuroCurrency => "EUR";
+    public static string SepaInstantScheme => "sepa_credit_transfer";
+    public static string FasterPaymentsScheme => "faster_payments";
 }

@@ -185,7 +185,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment
         public Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form) => Task.FromResult(new ProcessPaymentRequest());
 
         public override string GetConfigurationPageUrl()
-            => $"{_webHelper.GetStoreLocation()}Admin/GoCardlessSettings/Configure";
+            => $"{_webHelper.GetStoreLocation()}Admin/GoCardlessPaymentSettings/Configure";
 
         public Type GetPublicViewComponent() => typeof(GoCardlessPaymentViewComponent);
 

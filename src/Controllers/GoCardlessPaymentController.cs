@@ -286,7 +286,7 @@ public class GoCardlessPaymentController : BasePaymentController
                 var stored = await _transactions.GetTransactionsByOrderIdAsync(order.Id);
                 foreach (var open in stored.Where(IsInFlight).Take(3))
                 {
-                    var refreshed = await _manager.RefreshTransactionAsync(open);
+                    var refreshed = await _manager.RefreshTransactionAsync(open, "Redirect");
                     if (_showDeveloperInfo)
                     {
                         await LogActionAsync(
@@ -345,9 +345,9 @@ public class GoCardlessPaymentController : BasePaymentController
                 var completed = false;
                 foreach (var abandon in stored.Where(x => x.Status == GoCardlessTransactionStatus.Created).ToList())
                 {
-                    if (await _manager.AbandonAttemptAsync(abandon) == GoCardlessCancelResult.Completed)
+                    if (await _manager.AbandonAttemptAsync(abandon, "Redirect", false) == GoCardlessCancelResult.Completed)
                     {
-                        await _manager.RefreshTransactionAsync(abandon);
+                        await _manager.RefreshTransactionAsync(abandon, "Redirect");
                         completed = true;
                     }
                 }
@@ -470,7 +470,7 @@ public class GoCardlessPaymentController : BasePaymentController
                 };
                 if (!transaction.IsFinal)
                 {
-                    outcome = await _manager.RefreshTransactionAsync(transaction);
+                    outcome = await _manager.RefreshTransactionAsync(transaction, "Return");
                 }
 
                 transaction = await _transactions.GetTransactionByIdAsync(transaction.Id) ?? transaction;
@@ -521,7 +521,7 @@ public class GoCardlessPaymentController : BasePaymentController
                     case GoCardlessTransactionStatus.Created:
                         if (result == GoCardlessDefaults.ResultExit)
                         {
-                            var cancelled = await _manager.AbandonAttemptAsync(transaction, waitForCompletion: true);
+                            var cancelled = await _manager.AbandonAttemptAsync(transaction, "Return", true);
                             if (cancelled == GoCardlessCancelResult.Completed && pass == 0)
                             {
                                 continue;
@@ -756,7 +756,7 @@ public class GoCardlessPaymentController : BasePaymentController
 
             try
             {
-                await _manager.ProcessEventGroupAsync(group.ToList(), matched.StoreIds);
+                await _manager.ProcessEventGroupAsync(group.ToList(), matched.StoreIds, true);
             }
             catch (Exception exc)
             {

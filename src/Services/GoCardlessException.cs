@@ -20,6 +20,15 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
             IsTransport = true;
         }
 
+        public GoCardlessException(int statusCode, string? type, string message, IList<GoCardlessApiErrorItem>? errors = null, string? requestId = null)
+            : base(message)
+        {
+            StatusCode = statusCode;
+            Type = type;
+            Errors = errors ?? new List<GoCardlessApiErrorItem>();
+            RequestId = requestId;
+        }
+
         public int StatusCode { get; }
         public string Type { get; }
         public IList<GoCardlessApiErrorItem> Errors { get; }

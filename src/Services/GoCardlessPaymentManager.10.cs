@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
     {
         public async Task<GoCardlessProcessOutcome> ProcessTransactionAsync(int transactionId)
         {
-            var transaction = await _goCardlessTransactionService.GetTransactionByIdAsync(transactionId);
+            var transaction = await _transactionService.GetTransactionByIdAsync(transactionId);
             var outcome = new GoCardlessProcessOutcome { Transaction = transaction };
 
             if (transaction == null || transaction.IsFinal)
@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
             if (!credentials.IsComplete)
             {
-                await AddOrderNoteAsync(order, $"{NoteTitle(transaction)} {initialCode}: the GoCardless credentials are incomplete, so no checkout status was checked.");
+                await AddOrderNoteAsync(order, $"GoCardless checkout {initialCode}: the GoCardless credentials are incomplete, so no checkout status was checked.");
                 return outcome;
             }
 
@@ -35,8 +35,8 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                 {
                     case GoCardlessTransactionStatus.Created:
                         {
-                            var request = await _goCardlessApiClient.CancelBillingRequestAsync(credentials, transaction.BillingRequestId, GoCardlessDefaults.ActionTimeoutSeconds);
-                            transaction.BillingRequestStatus = Limit(request?.Status ?? "cancel_requested", 30);
+                            var request = await _apiClient.CancelBillingRequestAsync(credentials, transaction.BillingRequestId, GoCardlessDefaults.ActionTimeoutSeconds);
+                            transaction.BillingRequestStatus = Cut(request?.Status ?? "cancel_requested", 30);
                             transaction.Status = GoCardlessTransactionStatus.Abandoned;
                             transaction.NextCheckOnUtc = null;
                             await SaveOrderNoteAsync(order, $"GoCardless checkout {initialCode}: an expired checkout session was cancelled remotely. {transaction.BillingRequestId}", false, false);
@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                         {
                             if (!transaction.IsInstant && string.IsNullOrWhiteSpace(transaction.PaymentId) && !string.IsNullOrWhiteSpace(transaction.MandateId))
                             {
-                                await _goCardlessApiClient.CancelMandateAsync(credentials, transaction.MandateId, GoCardlessDefaults.ActionTimeoutSeconds);
+                                await _apiClient.CancelMandateAsync(credentials, transaction.MandateId, GoCardlessDefaults.ActionTimeoutSeconds);
                                 transaction.Status = GoCardlessTransactionStatus.Cancelled;
                                 transaction.NextCheckOnUtc = null;
                                 await SaveOrderNoteAsync(order, $"GoCardless remaining mandate {transaction.MandateId} of checkout {initialCode} was cancelled after the full purchase was recorded.", false, false);
@@ -64,20 +64,20 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                         {
                             switch ((transaction.PaymentStatus ?? "").Trim().ToLowerInvariant())
                             {
-                                case "pending_confirmation":
+                                case "pending_submission":
                                 case "pending_customer_approval":
                                     {
-                                        var payment = await _goCardlessApiClient.CancelPaymentAsync(credentials, transaction.PaymentId, GoCardlessDefaults.ActionTimeoutSeconds);
-                                        transaction.PaymentStatus = Limit(payment?.Status ?? "cancel_requested", 40);
+                                        var payment = await _apiClient.CancelPaymentAsync(credentials, transaction.PaymentId, GoCardlessDefaults.ActionTimeoutSeconds);
+                                        transaction.PaymentStatus = Cut(payment?.Status ?? "cancel_requested", 40);
                                         transaction.Status = GoCardlessTransactionStatus.Cancelled;
                                         transaction.NextCheckOnUtc = null;
-                                        await SaveOrderNoteAsync(order, $"GoCardless authorised payment {transaction.PaymentId} of checkout {initialCode} for {FormatMoney(transaction.AmountMinor, transaction.CurrencyCode)} was cancelled remotely after the order was rejected.", false, false);
+                                        await SaveOrderNoteAsync(order, $"GoCardless authorised payment {transaction.PaymentId} of checkout {initialCode} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} was cancelled remotely after the order was rejected.", false, false);
                                         break;
                                     }
 
                                 default:
                                     {
-                                        await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {initialCode} for {FormatMoney(transaction.AmountMinor, transaction.CurrencyCode)} entered status {transaction.PaymentStatus}, so no automatic remote action was applied because settings changes in flight could affect settlement or reporting.");
+                                        await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {initialCode} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} entered status {transaction.PaymentStatus}, so no automatic remote action was applied because settings changes in flight could affect settlement or reporting.");
                                         break;
                                     }
                             }
@@ -87,7 +87,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
                     default:
                         {
-                            await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {initialCode} for {FormatMoney(transaction.AmountMinor, transaction.CurrencyCode)} with payment status {transaction.PaymentStatus} is no longer actionable.");
+                            await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {initialCode} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} with payment status {transaction.PaymentStatus} is no longer actionable.");
                             break;
                         }
                 }
@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                 await AddOrderNoteAsync(order, $"GoCardless checkout {initialCode} could not be checked remotely: {exception.Describe()}. It will be checked again.");
             }
 
-            await SaveCheckedTransactionAsync(transaction, startedAtUtc);
+            await UpdateTransactionAsync(transaction, startedAtUtc);
             return outcome;
         }
     }

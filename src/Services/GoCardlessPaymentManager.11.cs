@@ -25,7 +25,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         try
         {
             Language language = order.CustomerLanguageId > 0
-                ? await languageService.GetLanguageByIdAsync(order.CustomerLanguageId)
+                ? await _languageService.GetLanguageByIdAsync(order.CustomerLanguageId)
                 : null;
 
             if (!string.IsNullOrWhiteSpace(language?.LanguageCulture))
@@ -37,8 +37,8 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         }
 
         return ReferenceEquals(culture, CultureInfo.InvariantCulture)
-            ? date.ToString(GoCardlessPaymentDefaults.InvariantDateFormat, culture)
-            : date.ToString(GoCardlessPaymentDefaults.LocalizedDateFormat, culture);
+            ? date.ToString(GoCardlessDefaults.InvariantDateFormat, culture)
+            : date.ToString(GoCardlessDefaults.LocalizedDateFormat, culture);
     }
 
     /// <summary>
@@ -85,9 +85,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         Language language = null;
 
         if (order.CustomerLanguageId > 0)
-            language = await languageService.GetLanguageByIdAsync(order.CustomerLanguageId);
+            language = await _languageService.GetLanguageByIdAsync(order.CustomerLanguageId);
 
-        language ??= await workContext.GetWorkingLanguageAsync();
+        language ??= await _workContext.GetWorkingLanguageAsync();
 
         return GoCardlessLanguageHelper.Map(language?.LanguageCulture);
     }
@@ -110,7 +110,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 order.CurrencyRate <= 0)
                 return null;
 
-            currency = await currencyService.GetCurrencyByCodeAsync(currencyCode);
+            currency = await _currencyService.GetCurrencyByCodeAsync(currencyCode);
 
             if (currency is null)
                 return null;
@@ -121,8 +121,8 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (currency is null)
             return null;
 
-        if (shoppingCartSettings.RoundPricesDuringCalculation)
-            amount = await priceHelper.RoundPriceAsync(amount, currency);
+        if (_shoppingCartSettings.RoundPricesDuringCalculation)
+            amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
 
         return GoCardlessCurrencyHelper.ToMinor(amount);
     }
@@ -138,12 +138,12 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         string authorization = order.AuthorizationTransactionId?.Trim();
 
         if (!string.IsNullOrWhiteSpace(authorization))
-            transaction = await transactionService.GetTransactionByReferenceAsync(authorization);
+            transaction = await _transactionService.GetTransactionByReferenceAsync(authorization);
 
         if (transaction?.OrderId == order.Id || string.IsNullOrWhiteSpace(order.CaptureTransactionId))
             return transaction?.OrderId == order.Id ? transaction : null;
 
-        transaction = await transactionService.GetTransactionByPaymentIdAsync(order.CaptureTransactionId.Trim());
+        transaction = await _transactionService.GetTransactionByPaymentIdAsync(order.CaptureTransactionId.Trim());
 
         return transaction?.OrderId == order.Id ? transaction : null;
     }
@@ -167,9 +167,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         {
             pisp = !transaction.IsDirectDebit;
             scheme = pisp
-                ? string.Equals(transaction.CurrencyCode, GoCardlessPaymentDefaults.DefaultCurrency, StringComparison.OrdinalIgnoreCase)
-                    ? GoCardlessPaymentDefaults.SepaCoreScheme
-                    : GoCardlessPaymentDefaults.AutomatedBacsScheme
+                ? string.Equals(transaction.CurrencyCode, GoCardlessDefaults.EuroCurrency, StringComparison.OrdinalIgnoreCase)
+                    ? GoCardlessDefaults.SepaInstantScheme
+                    : GoCardlessDefaults.FasterPaymentsScheme
                 : GoCardlessCurrencyHelper.GetDirectDebitScheme(transaction.CurrencyCode);
         }
 
@@ -178,8 +178,8 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (string.IsNullOrWhiteSpace(schemeName))
             return null;
 
-        string text = await localizationService.GetResourceAsync(
-            GoCardlessPaymentDefaults.DisplayNamePaymentPrefix + (pisp ? ".Pisp" : ".DirectDebit"),
+        string text = await _localizationService.GetResourceAsync(
+            GoCardlessDefaults.DisplayNamePaymentPrefix + (pisp ? ".Pisp" : ".DirectDebit"),
             languageId);
 
         try
@@ -198,6 +198,6 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <returns>The store's primary currency.</returns>
     private async Task<Currency> GetPrimaryStoreCurrencyAsync()
     {
-        return await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
+        return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
     }
 }

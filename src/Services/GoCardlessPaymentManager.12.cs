@@ -18,31 +18,31 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     {
         var description = exc.Describe();
 
-        if (exc.HasReason(GoCardlessCodes.PaymentCreationFailed))
-            return $"{string.Format(await LocalizeAsync("Plugins.Payments.GoCardless.PaymentCreationFailed"), paymentStatus)} {description}";
+        if (exc.HasReason(GoCardlessDefaults.ReasonRefundPaymentInvalidState))
+            return $"{string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.PaymentCreationFailed"), paymentStatus)} {description}";
 
-        if (exc.Mentions(GoCardlessFields.Amount))
-            return string.Format(await LocalizeAsync("Plugins.Payments.GoCardless.AmountValidation"), description);
+        if (exc.Mentions(GoCardlessDefaults.FieldAmount))
+            return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.AmountValidation"), description);
 
         if (exc.IsForbidden)
-            return string.Format(await LocalizeAsync("Plugins.Payments.GoCardless.Forbidden"), description);
+            return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.Forbidden"), description);
 
-        if (exc.HasReason(GoCardlessCodes.Conflict))
-            return string.Format(await LocalizeAsync("Plugins.Payments.GoCardless.ConflictCode"), description);
+        if (exc.HasReason(GoCardlessDefaults.ReasonTotalAmountConfirmationInvalid))
+            return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.ConflictCode"), description);
 
-        if (exc.HasReason(GoCardlessCodes.LowValue))
+        if (exc.HasReason(GoCardlessDefaults.ReasonAvailableRefundAmountInsufficient))
         {
-            var minimumAmount = exc.GetMetadata(GoCardlessCodes.LowValue, GoCardlessFields.MinimumAmount);
+            var minimumAmount = exc.GetMetadata(GoCardlessDefaults.ReasonAvailableRefundAmountInsufficient, GoCardlessDefaults.MetadataAvailableRefundAmount);
             var lowValueMessage = long.TryParse(minimumAmount, NumberStyles.Integer, CultureInfo.InvariantCulture, out var minimumAmountValue)
-                ? FormatAmount(minimumAmountValue, currencyCode)
+                ? FormatMinor(minimumAmountValue, currencyCode)
                 : minimumAmount ?? "n/a";
 
-            return string.Format(await LocalizeAsync("Plugins.Payments.GoCardless.LowValue"), lowValueMessage, description);
+            return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.LowValue"), lowValueMessage, description);
         }
 
-        if (exc.HasReason(GoCardlessCodes.Unavailable))
-            return string.Format(await LocalizeAsync("Plugins.Payments.GoCardless.AmountUnavailable"), description);
+        if (exc.HasReason(GoCardlessDefaults.ReasonNumberOfRefundsExceeded))
+            return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.AmountUnavailable"), description);
 
-        return string.Format(await LocalizeAsync("Plugins.Payments.GoCardless.DefaultError"), description);
+        return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.DefaultError"), description);
     }
 }

@@ -48,19 +48,19 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (string.IsNullOrWhiteSpace(resourceId))
             return (GoCardlessEventResult.Ignored, $"{prefix}: no resource identifier", false);
 
-        var apiEvent = ParseApiEvent(newest.Body);
+        var apiEvent = GetEventData(newest.Body);
 
         switch (newest.ResourceType)
         {
-            case GoCardlessConstants.ResourceTypePaymentsApi:
+            case GoCardlessDefaults.ResourceTypePayments:
                 {
-                    var transaction = await _gocardlessPaymentService.GetTransactionByPaymentIdAsync(resourceId);
+                    var transaction = await _transactionService.GetTransactionByPaymentIdAsync(resourceId);
                     GoCardlessApiPayment payment = null;
 
                     if (transaction is null)
                     {
                         GoCardlessCredentials credentials = null;
-                        var credentialsResult = await GetCredentials(newest.IsTest, storeIds);
+                        var credentialsResult = await GetCredentialsAsync(newest.IsTest, storeIds);
                         if (credentialsResult == null)
                         {
                             return (GoCardlessEventResult.Ignored, $"{prefix}: no " + (newest.IsTest ? "test" : "live") + " credentials configured", false);
@@ -69,7 +69,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                         try
                         {
-                            payment = await gocardlessApiServiceClient.GetPaymentAsync(credentials, resourceId, timeoutSeconds);
+                            payment = await _apiClient.GetPaymentAsync(credentials, resourceId, timeoutSeconds);
                         }
                         catch (GoCardlessException apiException) when (apiException.IsNotFound || apiException.IsForbidden)
                         {
@@ -82,14 +82,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                         //fall back to the transaction carrying the metadata reference
                         string referenceId = null;
-                        payment?.Metadata?.TryGetValue(GoCardlessConstants.NopCommerceOrderReference, out referenceId);
+                        payment?.Metadata?.TryGetValue(GoCardlessDefaults.MetadataReferenceKey, out referenceId);
                         if (!string.IsNullOrWhiteSpace(referenceId))
-                            transaction = await _gocardlessPaymentService.GetTransactionByReferenceAsync(referenceId.Trim());
+                            transaction = await _transactionService.GetTransactionByReferenceAsync(referenceId.Trim());
 
                         //fall back to a pending transaction on the same mandate awaiting its payment
                         if (transaction is null && !string.IsNullOrWhiteSpace(payment?.Links?.Mandate))
                         {
-                            var mandateTransactions = await _gocardlessPaymentService.GetTransactionsByMandateIdAsync(payment.Links.Mandate);
+                            var mandateTransactions = await _transactionService.GetTransactionsByMandateIdAsync(payment.Links.Mandate);
                             transaction = mandateTransactions.FirstOrDefault(t => string.IsNullOrWhiteSpace(t.PaymentId));
                         }
 
@@ -100,56 +100,56 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     if (transaction.IsTest != newest.IsTest)
                         return (GoCardlessEventResult.Ignored, $"{prefix}: transaction {transaction.Reference} does not match the environment", false);
 
-                    var outcome = await ProcessTransaction(transaction, GoCardlessConstants.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs);
+                    var outcome = await ProcessTransactionAsync(transaction, GoCardlessDefaults.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs);
 
                     if (payment != null && !outcome.QueryFailed && !outcome.Busy)
                     {
-                        var current = await _gocardlessPaymentService.GetTransactionByIdAsync(transaction.Id);
+                        var current = await _transactionService.GetTransactionByIdAsync(transaction.Id);
                         if (current != null && string.IsNullOrWhiteSpace(current.PaymentId))
                         {
                             var state = GoCardlessStateMapper.FromPayment(payment);
 
                             var settings = await LoadSettingsAsync(current.StoreId);
-                            await ApplyPaymentAsync(state, current, GetCredentials(settings, current.IsTest), apiEvent, timeoutSeconds);
+                            await EnsureEventDetailsAsync(GetCredentials(settings, current.IsTest), state, apiEvent, current, timeoutSeconds);
 
-                            outcome = await RetryWithLoadedTransactionAsync(current, GoCardlessConstants.WebhookSource, lockWaitMs,
-                                () => ReconcileTransaction(current, state));
+                            outcome = await ProcessTransactionAsync(current, GoCardlessDefaults.WebhookSource, lockWaitMs,
+                                () => ProcessPaymentAsync(current.Id, state, GoCardlessDefaults.WebhookSource));
                         }
                     }
 
-                    return ToWebhookResult(outcome, prefix);
+                    return GetEventGroupResult(outcome, prefix);
                 }
 
-            case GoCardlessConstants.ResourceTypeBillingRequestsApi:
+            case GoCardlessDefaults.ResourceTypeBillingRequests:
                 {
-                    var transaction = await _gocardlessPaymentService.GetTransactionByBillingRequestIdAsync(resourceId);
+                    var transaction = await _transactionService.GetTransactionByBillingRequestIdAsync(resourceId);
                     if (transaction is null)
                         return (GoCardlessEventResult.Ignored, $"{prefix}: no matching nopCommerce transaction", false);
 
                     if (transaction.IsTest != newest.IsTest)
                         return (GoCardlessEventResult.Ignored, $"{prefix}: transaction {transaction.Reference} does not match the environment", false);
 
-                    if (action != GoCardlessConstants.ActionUpdated && action != GoCardlessConstants.ActionRevoked && action != GoCardlessConstants.ActionFailed)
-                        return (GoCardlessEventResult.Ignored, $"{prefix}: ignoring action on {GoCardlessConstants.ResourceTypeBillingRequestsApi}", false);
+                    if (action != GoCardlessDefaults.ActionUpdated && action != GoCardlessDefaults.ActionRevoked && action != GoCardlessDefaults.ActionFailed)
+                        return (GoCardlessEventResult.Ignored, $"{prefix}: ignoring action on {GoCardlessDefaults.ResourceTypeBillingRequests}", false);
 
-                    return ToWebhookResult(await ProcessTransaction(transaction, GoCardlessConstants.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
+                    return GetEventGroupResult(await ProcessTransactionAsync(transaction, GoCardlessDefaults.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
                 }
 
-            case GoCardlessConstants.ResourceTypeMandatesApi:
+            case GoCardlessDefaults.ResourceTypeMandates:
                 {
-                    var transactions = await _gocardlessPaymentService.GetTransactionsByMandateIdAsync(resourceId);
+                    var transactions = await _transactionService.GetTransactionsByMandateIdAsync(resourceId);
 
                     var matching = transactions.Where(t => t.IsTest == newest.IsTest && !string.IsNullOrWhiteSpace(t.PaymentId)).ToList();
                     if (!matching.Any())
                         return (GoCardlessEventResult.Ignored, $"{prefix}: no reconcilable nopCommerce transaction present", false);
 
-                    var applied = action == GoCardlessConstants.ActionRevoked || action == GoCardlessConstants.ActionFailed || action == GoCardlessConstants.ActionCancelled || action == GoCardlessConstants.ActionExpired;
+                    var applied = action == GoCardlessDefaults.ActionRevoked || action == GoCardlessDefaults.ActionFailed || action == GoCardlessDefaults.ActionCancelled || action == GoCardlessDefaults.ActionExpired;
 
                     var result = (GoCardlessEventResult.Processed, $"{prefix}: transaction(s) for the mandate", false);
 
                     foreach (var transaction in matching)
                     {
-                        var outcome = await RetryWithLoadedTransactionAsync(transaction, GoCardlessConstants.WebhookSource, lockWaitMs,
+                        var outcome = await ProcessTransactionAsync(transaction, GoCardlessDefaults.WebhookSource, lockWaitMs,
                             () => ReconcileMandateTransaction(transaction, action));
 
                         if (outcome.Busy)
@@ -157,7 +157,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                         if (applied && !transaction.IsFinal)
                         {
-                            var outcome2 = ToWebhookResult(await ProcessTransaction(transaction, GoCardlessConstants.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
+                            var outcome2 = GetEventGroupResult(await ProcessTransactionAsync(transaction, GoCardlessDefaults.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
                             if (outcome2.Item1 == GoCardlessEventResult.Deferred)
                                 return outcome2;
 
@@ -167,12 +167,33 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     return result;
                 }
 
-            case GoCardlessConstants.ResourceTypePayouts:
-                return await ProcessPayoutEventAsync(newest, resourceId, prefix, storeIds, timeoutSeconds, lockWaitMs);
+            case GoCardlessDefaults.ResourceTypeRefunds:
+                return await ProcessEvent(newest, prefix, storeIds, resourceId, timeoutSeconds, lockWaitMs);
 
             default:
                 return (GoCardlessEventResult.Ignored, $"{prefix}: resource type ignored", false);
         }
+    }
+
+    /// <summary>
+    /// Records a mandate event on a transaction of the mandate, called under the transaction lock
+    /// </summary>
+    private async Task<GoCardlessProcessOutcome> ReconcileMandateTransaction(GoCardlessTransaction transaction, string action)
+    {
+        var current = await _transactionService.GetTransactionByIdAsync(transaction.Id);
+        var outcome = new GoCardlessProcessOutcome { Transaction = current };
+        if (current is null || string.Equals(current.MandateStatus, action, StringComparison.Ordinal))
+            return outcome;
+
+        var order = await _orderService.GetOrderByIdAsync(current.OrderId);
+        outcome.Order = order;
+
+        current.MandateStatus = Cut(action, 40);
+        if (action == GoCardlessDefaults.ActionRevoked || action == GoCardlessDefaults.ActionFailed || action == GoCardlessDefaults.ActionCancelled || action == GoCardlessDefaults.ActionExpired)
+            await SetTransactionNoteAsync(current, order, $"GoCardless mandate {current.MandateId} of transaction {current.Reference} (payment {current.PaymentId}) is {action}.");
+
+        await UpdateTransactionAsync(current, DateTime.UtcNow);
+        return outcome;
     }
     #endregion
 }

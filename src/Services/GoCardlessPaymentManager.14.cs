@@ -20,8 +20,8 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 	async Task<(GoCardlessEventResult Result, string Message, bool Retry)> ProcessEvent(GoCardlessEvent newest, string what, IList<int> storeIds, string refundId, int timeoutSeconds, int lockWaitMs)
 	{
 		//re-find the refund so its own store's credentials can be used
-		var refund = await _gocardlessServices.GetRefundByRefundIdAsync(refundId);
-		var transaction = refund != null ? await _gocardlessServices.GetTransactionByIdAsync(refund.TransactionId) : null;
+		var refund = await _transactionService.GetRefundByRefundIdAsync(refundId);
+		var transaction = refund != null ? await _transactionService.GetTransactionByIdAsync(refund.TransactionId) : null;
 
 		//the credentials for the store that created the refund, test/live matches the event
 		GoCardlessCredentials credentials;
@@ -48,7 +48,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
 		try
 		{
-			details = await _gocardlessApiService.GetRefundAsync(credentials, refundId, timeoutSeconds);
+			details = await _apiClient.GetRefundAsync(credentials, refundId, timeoutSeconds);
 		}
 		catch (GoCardlessException gex) when (gex.IsNotFound || gex.IsForbidden)
 		{
@@ -68,7 +68,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
 			transaction = string.IsNullOrWhiteSpace(paymentId)
 				? null
-				: await _gocardlessServices.GetTransactionByPaymentIdAsync(paymentId);
+				: await _transactionService.GetTransactionByPaymentIdAsync(paymentId);
 
 			if (transaction == null)
 				return (GoCardlessEventResult.Ignored, $"{what} (cannot be located)", false);
@@ -79,9 +79,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 		}
 
 		//process the refund while holding the transaction lock
-		var outcome = await ProcessOrderAsync(transaction, "event processing", lockWaitMs, () => ProcessRefundEventCore(transaction, details));
+		var outcome = await ProcessTransactionAsync(transaction, "event processing", lockWaitMs, () => ProcessWebhookRefundsAsync(transaction.Id, new[] { details }, false, "event processing"));
 
-		return MapOutcome(outcome, what);
+		return GetEventGroupResult(outcome, what);
 	}
 
 	/// <summary>
@@ -89,10 +89,10 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 	/// </summary>
 	async Task LogDebugAsync(string message)
 	{
-		if (!_debugMode || _debugLogger == null)
+		if (!_showDebugInfo || _zendatraLogger == null)
 			return;
 
-		await _debugLogger.LogMessageAsync(message);
+		await _zendatraLogger.LogMessageAsync(message);
 	}
 
 	/// <summary>
@@ -100,7 +100,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 	/// </summary>
 	async Task WarnCurrencyOnceAsync(string currencyCode)
 	{
-		if (string.IsNullOrWhiteSpace(currencyCode) || !_warnedCurrencies.TryAdd(currencyCode.Trim(), true))
+		if (string.IsNullOrWhiteSpace(currencyCode) || !_ensureRefundSequence.TryAdd(currencyCode.Trim(), true))
 			return;
 
 		await _logger.WarningAsync("" + currencyCode + "");
@@ -112,14 +112,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 	async Task<string> GenerateReferenceAsync(GoCardlessPaymentSettings settings, Order order)
 	{
 		var prefix = GoCardlessTextHelper.GetPrefix(settings.TransactionPrefix);
-		var orderToken = GetOrderToken(order);
+		var orderToken = GetOrderNumber(order);
 		string reference = null;
 
 		for (var attempt = 0; attempt < 5; attempt++)
 		{
 			reference = GoCardlessReference.New(prefix, orderToken);
 
-			if (!await _gocardlessServices.ReferenceExistsAsync(reference))
+			if (!await _transactionService.ReferenceExistsAsync(reference))
 				return reference;
 		}
 
@@ -131,7 +131,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 	/// </summary>
 	async Task SetTransactionNoteAsync(GoCardlessTransaction transaction, Order order, string note)
 	{
-		var trimmed = Truncate(note, 1000);
+		var trimmed = Cut(note, 1000);
 
 		if (string.Equals(transaction.Note, trimmed, StringComparison.Ordinal))
 			return;

@@ -1,6 +1,6 @@
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain.Api;
-using MelveVo.Plugin.Payments.GoCardlessPayment.Domain.Exceptions;
+using MelveVo.Plugin.Payments.GoCardlessPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -36,7 +36,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         GoCardlessCredentials credentials,
         int timeoutSeconds)
     {
-        var transaction = await _transactionRepository.GetTransactionByIdAsync(transactionId);
+        var transaction = await _transactionService.GetTransactionByIdAsync(transactionId);
 
         var outcome = new GoCardlessProcessOutcome
         {
@@ -48,7 +48,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             return (outcome, null);
 
         //get the nop order for notes
-        var order = await OrderService.GetOrderByIdAsync(transaction.OrderId);
+        var order = await _orderService.GetOrderByIdAsync(transaction.OrderId);
         outcome.Order = order;
 
         if (!string.IsNullOrWhiteSpace(transaction.PaymentId))
@@ -61,17 +61,17 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         //update local state
 
-        transaction.BillingRequestStatus = Clip(billingRequest.Status, 30);
+        transaction.BillingRequestStatus = Cut(billingRequest.Status, 30);
 
         if (!string.IsNullOrWhiteSpace(billingRequest.Links?.Customer))
-            transaction.GcCustomerId = Clip(billingRequest.Links!.Customer!, 40);
+            transaction.GcCustomerId = Cut(billingRequest.Links!.Customer!, 40);
 
         var mandateIdFromBillingRequest =
             billingRequest.MandateRequest?.Links?.Mandate ??
             billingRequest.Links?.MandateRequestMandate;
 
         if (!string.IsNullOrWhiteSpace(mandateIdFromBillingRequest))
-            transaction.MandateId = Clip(mandateIdFromBillingRequest!, 40);
+            transaction.MandateId = Cut(mandateIdFromBillingRequest!, 40);
 
         if (billingRequest.FallbackOccurred == true && !transaction.FallbackOccurred)
         {
@@ -95,7 +95,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             //cancel
             case "cancelled":
             {
-                if (transaction.Status is GoCardlessTransactionStatus.Unknown or GoCardlessTransactionStatus.Fulfilled or GoCardlessTransactionStatus.Expired)
+                if (transaction.Status is GoCardlessTransactionStatus.Created or GoCardlessTransactionStatus.Fulfilled or GoCardlessTransactionStatus.Expired)
                 {
                     transaction.Status = GoCardlessTransactionStatus.Cancelled;
                     transaction.NextCheckOnUtc = null;
@@ -107,7 +107,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                         false,
                         false);
 
-                    if (order != null && HasFailedPaymentNote(order, transaction) == null && order.PaymentStatus == PaymentStatus.Pending && oldStatus != GoCardlessTransactionStatus.Expired)
+                    if (order != null && GetOrderSkipReason(order, transaction) == null && order.PaymentStatus == PaymentStatus.Pending && oldStatus != GoCardlessTransactionStatus.Expired)
                         await AddPaymentFailedNoteAsync(order);
                 }
                 break;
@@ -115,15 +115,15 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
             //expire — capture window ran out before payment
             //BillingRequest.capture_url_expires_at elapsed while the BR was still
-            //"pending_customer_approval". Mark it Expired (terminal) and stop rechecking
-            case "pending_customer_approval" when transaction.Status == GoCardlessTransactionStatus.Unknown && DidCaptureExpire(transaction, checkedOnUtc):
+            //"pending". Mark it Expired (terminal) and stop rechecking
+            case "pending" when transaction.Status == GoCardlessTransactionStatus.Created && IsFlowExpired(transaction, checkedOnUtc):
             {
                 transaction.Status = GoCardlessTransactionStatus.Expired;
                 transaction.NextCheckOnUtc = null;
 
-                if (AddDebugNotes)
+                if (_showDebugInfo)
                 {
-                    await SaveDebugNoteAsync(
+                    await LogDebugAsync(
                         $"GoCardless transaction update (source: {source}) - {oldReference}: capture window expired");
                 }
                 break;
@@ -163,12 +163,12 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                     if (!string.IsNullOrWhiteSpace(paymentFromBR))
                     {
-                        transaction.PaymentId = Clip(paymentFromBR!, 40);
+                        transaction.PaymentId = Cut(paymentFromBR!, 40);
                     }
                     //warn only after a timeout of no payment detected
                     else if (transaction.FulfilledOnUtc < checkedOnUtc.AddMinutes(-GoCardlessDefaults.MissingPaymentMinutes))
                     {
-                        await PostMissingPaymentWarningAsync(
+                        await SetTransactionNoteAsync(
                             transaction,
                             order,
                             $"GoCardless {oldReference}: BR {transaction.BillingRequestId} is fulfilled but payment ID not found after " +
@@ -195,15 +195,15 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         //compute next check time
         if (transaction.Status != oldStatus && !transaction.IsFinal)
-            transaction.NextCheckOnUtc = ComputeNextCheck(transaction, checkedOnUtc);
+            transaction.NextCheckOnUtc = GetNextCheck(transaction, checkedOnUtc);
 
         //save local changes
-        await SaveTransactionAsync(transaction, checkedOnUtc);
+        await UpdateTransactionAsync(transaction, checkedOnUtc);
 
         //debug note so we can trace status progression
-        if (AddDebugNotes)
+        if (_showDebugInfo)
         {
-            await SaveDebugNoteAsync(
+            await LogDebugAsync(
                 $"GoCardless transaction update (source: {source}) - {oldReference}, OrderId: {transaction.OrderId}, " +
                 $"BR ({transaction.BillingRequestId}): {billingRequest.Status}, fallback: {billingRequest.FallbackOccurred}, " +
                 $"Mandate: {transaction.MandateId}, Payment: {transaction.PaymentId}, Status from: {oldStatus} → to: {transaction.Status}");
@@ -212,6 +212,47 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         outcome.Transaction = transaction;
 
         return (outcome, apiPayment);
+    }
+
+    /// <summary>
+    /// Creates the Direct Debit payment against the mandate of a fulfilled billing request and links it to the transaction.
+    /// The idempotency key makes a repeated call return the payment created before.
+    /// </summary>
+    private async Task<(GoCardlessApiPayment? Payment, string Note)> DiscoverAndApplyPaymentId(GoCardlessTransaction transaction, Order order,
+        GoCardlessPaymentSettings settings, GoCardlessCredentials credentials, int timeoutSeconds)
+    {
+        //the mandate comes with the billing request, until then the next check tries again
+        if (string.IsNullOrWhiteSpace(transaction.MandateId) || order is null)
+            return (null, null);
+
+        var orderNumber = GetOrderNumber(order);
+        var store = await _storeService.GetStoreByIdAsync(order.StoreId);
+        var request = new GoCardlessApiPaymentCreate
+        {
+            Amount = transaction.AmountMinor,
+            Currency = transaction.CurrencyCode,
+            Description = GoCardlessTextHelper.BuildDescription(settings.Description, orderNumber, store?.Name),
+            Metadata = BuildMetadata(orderNumber, order.OrderGuid.ToString(), GoCardlessDefaults.MetadataReferenceKey, transaction.Reference),
+            Links = new GoCardlessApiPaymentLinks { Mandate = transaction.MandateId }
+        };
+
+        GoCardlessApiPayment payment;
+        try
+        {
+            payment = await _apiClient.CreatePaymentAsync(credentials, request, GoCardlessReference.PaymentKey(transaction.Reference), timeoutSeconds);
+        }
+        catch (GoCardlessException exception)
+        {
+            return (null, $"GoCardless {transaction.Reference}: the payment on mandate {transaction.MandateId} could not be created: {exception.Describe()}");
+        }
+
+        transaction.PaymentId = Cut(payment.Id, 40);
+        transaction.PaymentStatus = Cut(payment.Status, 40);
+        transaction.ChargeDate = GoCardlessStateMapper.ParseDate(payment.ChargeDate) ?? transaction.ChargeDate;
+
+        await SaveOrderNoteAsync(order, $"GoCardless {transaction.Reference}: payment {transaction.PaymentId} of {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} requested on mandate {transaction.MandateId}.", false, false);
+
+        return (payment, null);
     }
 
     #endregion

@@ -20,7 +20,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         GoCardlessPaymentState state,
         string source)
     {
-        var transaction = await goCardlessPaymentService.GetTransactionByIdAsync(transactionId);
+        var transaction = await _transactionService.GetTransactionByIdAsync(transactionId);
         var outcome = new GoCardlessProcessOutcome
         {
             Transaction = transaction,
@@ -30,7 +30,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (transaction == null)
             return outcome;
 
-        var order = await orderService.GetOrderByIdAsync(transaction.OrderId);
+        var order = await _orderService.GetOrderByIdAsync(transaction.OrderId);
         outcome.Order = order;
 
         var orderReference = transaction.Reference;
@@ -39,14 +39,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if ((!string.IsNullOrWhiteSpace(transaction.PaymentId) && !string.Equals(transaction.PaymentId, state.PaymentId, StringComparison.Ordinal))
             || (!string.IsNullOrWhiteSpace(state.Reference) && !string.Equals(state.Reference, orderReference, StringComparison.Ordinal)))
         {
-            await logger.WarningAsync($"GoCardless {source} event for unexpected payment {state.PaymentId} for order reference {state.Reference} with transaction reference {orderReference}. Existing linked payment is {transaction.PaymentId}.");
+            await _logger.WarningAsync($"GoCardless {source} event for unexpected payment {state.PaymentId} for order reference {state.Reference} with transaction reference {orderReference}. Existing linked payment is {transaction.PaymentId}.");
             outcome.Mismatch = true;
             return outcome;
         }
 
         if (state.State == GoCardlessState.Unknown)
         {
-            await logger.WarningAsync($"GoCardless event for payment {state.PaymentId} and order reference {orderReference} has unknown status {state.Status}.");
+            await _logger.WarningAsync($"GoCardless event for payment {state.PaymentId} and order reference {orderReference} has unknown status {state.Status}.");
             return outcome;
         }
 
@@ -56,14 +56,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             if (!string.Equals(state.CurrencyCode, transaction.CurrencyCode, StringComparison.OrdinalIgnoreCase))
                 mismatch = $"Currency {state.CurrencyCode} does not match transaction currency {transaction.CurrencyCode}.";
             else if (state.AmountMinor != transaction.AmountMinor)
-                mismatch = $"Amount {FormatMinorUnits(state.AmountMinor, state.CurrencyCode)} does not match transaction amount {FormatMinorUnits(transaction.AmountMinor, transaction.CurrencyCode)}.";
+                mismatch = $"Amount {FormatMinor(state.AmountMinor, state.CurrencyCode)} does not match transaction amount {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)}.";
 
             if (mismatch != null)
             {
                 outcome.Mismatch = true;
-                await ApplyErrorStateAsync(transaction, order,
+                await SetTransactionNoteAsync(transaction, order,
                     $"GoCardless payment {state.PaymentId} for order reference {orderReference} returned status {state.Status}, but {mismatch}");
-                await SaveTransactionAsync(transaction, now);
+                await UpdateTransactionAsync(transaction, now);
                 return outcome;
             }
         }
@@ -71,19 +71,19 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         var previousStatus = transaction.Status;
         var previousPaymentStatus = transaction.PaymentStatus;
         if (string.IsNullOrWhiteSpace(transaction.PaymentId))
-            transaction.PaymentId = TruncateForStorage(state.PaymentId, 40);
-        transaction.PaymentStatus = TruncateForStorage(state.Status, 40);
+            transaction.PaymentId = Cut(state.PaymentId, 40);
+        transaction.PaymentStatus = Cut(state.Status, 40);
         if (state.ChargeDate != null)
             transaction.ChargeDate = state.ChargeDate;
         if (!string.IsNullOrWhiteSpace(state.Scheme))
-            transaction.Scheme = TruncateForStorage(state.Scheme, 40);
+            transaction.Scheme = Cut(state.Scheme, 40);
 
         if (!string.IsNullOrWhiteSpace(state.MandateId) && string.IsNullOrWhiteSpace(transaction.MandateId))
-            transaction.MandateId = TruncateForStorage(state.MandateId, 40);
+            transaction.MandateId = Cut(state.MandateId, 40);
 
-        var linkedPaymentInfo = GetLinkedPaymentInfo(order, transaction);
-        var amountText = FormatMinorUnits(transaction.AmountMinor, transaction.CurrencyCode);
-        var transactionNotePrefix = $"GoCardless payment {transaction.PaymentId} for order reference {orderReference}, amount {amountText}, type {GetFlowTypeDescription(transaction)}";
+        var linkedPaymentInfo = GetOrderSkipReason(order, transaction);
+        var amountText = FormatMinor(transaction.AmountMinor, transaction.CurrencyCode);
+        var transactionNotePrefix = $"GoCardless payment {transaction.PaymentId} for order reference {orderReference}, amount {amountText}, type {DescribeFlow(transaction)}";
 
         switch (state.State)
         {
@@ -96,7 +96,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                 if (linkedPaymentInfo != null)
                 {
-                    await AddOrderStatusHistory(order, $"{transactionNotePrefix} has been updated with status: {linkedPaymentInfo}.");
+                    await AddOrderNoteAsync(order, $"{transactionNotePrefix} has been updated with status: {linkedPaymentInfo}.");
                     break;
                 }
 
@@ -108,7 +108,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     break;
                 }
 
-                if (IsOrderLinkedToAnotherPayment(order, orderReference))
+                if (IsProcessedByAnotherReference(order, orderReference))
                 {
                     await SaveOrderNoteAsync(order,
                         $"Warning: {transactionNotePrefix} is in progress, but the order has payment status {order.PaymentStatus} and is linked to {order.AuthorizationTransactionId}.",
@@ -127,14 +127,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 {
                     if (transaction.IsDirectDebit && transaction.ChargeDate != null)
                     {
-                        var dateText = await GetChargeDateTextAsync(order, transaction.ChargeDate.Value);
-                        await AddCustomerNoteAsync(order, "A GoCardless direct-debit/variable-price order was paid on {0} and is now available.", dateText);
+                        var dateText = await FormatOrderDateAsync(order, transaction.ChargeDate.Value);
+                        await AddCustomerNoteAsync(order, "PaidOnChargeDate", dateText);
                     }
                     else
-                        await AddCustomerNoteAsync(order, "A GoCardless-paid order has been paid and is now available.");
+                        await AddCustomerNoteAsync(order, "Paid");
                 }
 
-                await UpdateOrderPaymentInfoAsync(order, transaction);
+                await EnsureMerchantReferenceAsync(order, transaction);
                 break;
 
             case GoCardlessState.Confirmed:
@@ -147,11 +147,11 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 if (linkedPaymentInfo != null)
                 {
                     if (statusChanged && previousStatus != GoCardlessTransactionStatus.Confirmed)
-                        await AddOrderStatusHistory(order, $"{transactionNotePrefix} has been updated with {confirmationLabel} status: {linkedPaymentInfo}.");
+                        await AddOrderNoteAsync(order, $"{transactionNotePrefix} has been updated with {confirmationLabel} status: {linkedPaymentInfo}.");
                     break;
                 }
 
-                if (DoesOrderMatchReference(order, orderReference))
+                if (IsProcessedByReference(order, orderReference))
                 {
                     if (previousStatus == GoCardlessTransactionStatus.ChargedBack || previousStatus == GoCardlessTransactionStatus.Failed)
                         await SaveOrderNoteAsync(order,
@@ -162,7 +162,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     break;
                 }
 
-                if (IsOrderLinkedToAnotherPayment(order, orderReference))
+                if (IsProcessedByAnotherReference(order, orderReference))
                 {
                     if (statusChanged && previousStatus != GoCardlessTransactionStatus.Confirmed)
                         await SaveOrderNoteAsync(order,
@@ -184,8 +184,8 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 if (orderAmountMinor.HasValue && orderAmountMinor.Value != transaction.AmountMinor)
                 {
                     outcome.Mismatch = true;
-                    await ApplyErrorStateAsync(transaction, order,
-                        $"{transactionNotePrefix} {confirmationLabel}, but the amount {amountText} does not match the order total {FormatMinorUnits(orderAmountMinor.Value, transaction.CurrencyCode)}. The order was not marked as paid.");
+                    await SetTransactionNoteAsync(transaction, order,
+                        $"{transactionNotePrefix} {confirmationLabel}, but the amount {amountText} does not match the order total {FormatMinor(orderAmountMinor.Value, transaction.CurrencyCode)}. The order was not marked as paid.");
                     break;
                 }
 
@@ -197,19 +197,19 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                         await SaveOrderNoteAsync(order,
                             $"{transactionNotePrefix} has been confirmed. The order will be marked as paid once the payment is paid out.",
                             false, false);
-                        await UpdateOrderPaymentInfoAsync(order, transaction);
+                        await EnsureMerchantReferenceAsync(order, transaction);
                     }
                     break;
                 }
 
-                if (orderProcessingService.CanMarkOrderAsPaid(order))
+                if (_orderProcessingService.CanMarkOrderAsPaid(order))
                 {
                     ApplyTransactionToOrder(order, transaction);
-                    await orderService.UpdateOrderAsync(order);
-                    await UpdateOrderPaymentInfoAsync(order, transaction);
+                    await _orderService.UpdateOrderAsync(order);
+                    await EnsureMerchantReferenceAsync(order, transaction);
 
-                    order = await orderService.GetOrderByIdAsync(order.Id);
-                    await orderProcessingService.MarkOrderAsPaidAsync(order);
+                    order = await _orderService.GetOrderByIdAsync(order.Id);
+                    await _orderProcessingService.MarkOrderAsPaidAsync(order);
                     await SaveOrderNoteAsync(order, $"{transactionNotePrefix}, marked as {confirmationLabel}.", false, false);
                     break;
                 }
@@ -223,13 +223,13 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             case GoCardlessState.Failed:
             case GoCardlessState.Cancelled:
                 var isFailed = state.State == GoCardlessState.Failed;
-                var errorText = GetIssueText(state);
+                var errorText = DescribeProviderState(state);
                 var errorSuffix = errorText != null ? $". {errorText}" : "";
-                if (isFailed && state.WillAttemptRetry && !DoesOrderMatchReference(order, orderReference))
+                if (isFailed && state.WillAttemptRetry && !IsProcessedByReference(order, orderReference))
                 {
                     transaction.Status = GoCardlessTransactionStatus.PaymentPending;
-                    transaction.FailureCause = TruncateForStorage(state.Cause, 100);
-                    transaction.FailureDescription = TruncateForStorage(state.Description, 500);
+                    transaction.FailureCause = Cut(state.Cause, 100);
+                    transaction.FailureDescription = Cut(state.Description, 500);
 
                     if (!string.Equals(previousPaymentStatus, state.Status, StringComparison.OrdinalIgnoreCase))
                         await SaveOrderNoteAsync(order,
@@ -241,13 +241,13 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 var stoppedStatus = isFailed ? GoCardlessTransactionStatus.Failed : GoCardlessTransactionStatus.Cancelled;
                 var statusStopped = previousStatus != stoppedStatus;
                 transaction.Status = stoppedStatus;
-                transaction.FailureCause = TruncateForStorage(state.Cause, 100);
-                transaction.FailureDescription = TruncateForStorage(state.Description, 500);
+                transaction.FailureCause = Cut(state.Cause, 100);
+                transaction.FailureDescription = Cut(state.Description, 500);
 
                 if (!statusStopped)
                     break;
 
-                if (DoesOrderMatchReference(order, orderReference))
+                if (IsProcessedByReference(order, orderReference))
                 {
                     var paidOrderNote = $"{transactionNotePrefix} {(isFailed ? "failed" : "was cancelled")} and the order is awaiting re-validation{errorSuffix}.";
                     await SaveOrderNoteAsync(order, paidOrderNote, true, false);
@@ -258,7 +258,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 if (order != null && linkedPaymentInfo == null && order.PaymentStatus == PaymentStatus.Pending)
                     stoppedNote += " The customer has been informed that the payment failed.";
 
-                await AddOrderStatusHistory(order, stoppedNote);
+                await AddOrderNoteAsync(order, stoppedNote);
 
                 if (order != null && linkedPaymentInfo == null && order.PaymentStatus == PaymentStatus.Pending)
                     await AddPaymentFailedNoteAsync(order);
@@ -267,24 +267,24 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             case GoCardlessState.ChargedBack:
                 var chargedBackStatusChanged = previousStatus != GoCardlessTransactionStatus.ChargedBack;
                 transaction.Status = GoCardlessTransactionStatus.ChargedBack;
-                transaction.FailureCause = TruncateForStorage(state.Cause, 100);
-                transaction.FailureDescription = TruncateForStorage(state.Description, 500);
+                transaction.FailureCause = Cut(state.Cause, 100);
+                transaction.FailureDescription = Cut(state.Description, 500);
 
                 if (chargedBackStatusChanged)
                 {
-                    var backErrorText = GetIssueText(state);
-                    await AddOrderStatusHistory(order,
+                    var backErrorText = DescribeProviderState(state);
+                    await AddOrderNoteAsync(order,
                         $"{transactionNotePrefix} was charged back{(backErrorText != null ? $". Issue: {backErrorText}" : "")}. The order payment is under review.");
                 }
                 break;
         }
 
         if (transaction.Status != previousStatus)
-            transaction.NextCheckOnUtc = GetNextCheckUtc(transaction, now);
+            transaction.NextCheckOnUtc = GetNextCheck(transaction, now);
 
-        await SaveTransactionAsync(transaction, now);
+        await UpdateTransactionAsync(transaction, now);
 
-        if (debugLogging)
+        if (_showDebugInfo)
         {
             var logSource = source;
             var logReference = orderReference;
@@ -296,7 +296,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
             string orderPaymentStatus;
             if (order != null)
-                orderPaymentStatus = (await orderService.GetOrderByIdAsync(order.Id))?.PaymentStatus.ToString();
+                orderPaymentStatus = (await _orderService.GetOrderByIdAsync(order.Id))?.PaymentStatus.ToString();
             else
                 orderPaymentStatus = "no order";
 
@@ -314,7 +314,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         outcome.Transaction = transaction;
         outcome.Order = order != null
-            ? await orderService.GetOrderByIdAsync(order.Id)
+            ? await _orderService.GetOrderByIdAsync(order.Id)
             : null;
         return outcome;
     }

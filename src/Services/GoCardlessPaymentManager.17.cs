@@ -21,7 +21,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (!credentials.IsComplete)
         {
             outcome.QueryFailed = true;
-            outcome.Messages.Add($"GoCardless transaction {DescribeTransaction(transaction)} has no configured credentials.");
+            outcome.Messages.Add($"GoCardless transaction {transaction.Reference} ({DescribeEnvironment(transaction)}) has no configured credentials.");
             return outcome;
         }
 
@@ -34,21 +34,26 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             GoCardlessApiBillingRequest billingRequest;
             try
             {
-                billingRequest = await _api.GetBillingRequestAsync(credentials, transaction.BillingRequestId, timeoutSeconds);
+                billingRequest = await _apiClient.GetBillingRequestAsync(credentials, transaction.BillingRequestId, timeoutSeconds);
             }
             catch (GoCardlessException ex)
             {
-                if (_logEnabled)
+                if (_showDebugInfo)
                     await LogDebugAsync($"GoCardless {source} failed for transaction {transaction.Reference}, billing request {transaction.BillingRequestId}: {ex.Describe()}");
 
-                return Failure(outcome, ex);
+                return WithQueryFailure(outcome, ex);
             }
 
-            var result = await LockAndProcessAsync(
+            var result = await ProcessTransactionAsync(
                 transaction,
                 source,
                 lockWaitMs,
-                () => ReconcileBillingRequestAsync(transaction, credentials, settings, billingRequest, source, timeoutSeconds));
+                async () =>
+                {
+                    var reconciled = await ProcessTransaction(transaction.Id, billingRequest, source, settings, credentials, timeoutSeconds);
+                    payment = reconciled.ApiPayment;
+                    return reconciled.Outcome;
+                });
 
             if (result.Busy || result.QueryFailed || result.Transaction == null || string.IsNullOrWhiteSpace(result.Transaction.PaymentId))
                 return result;
@@ -62,39 +67,39 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         {
             try
             {
-                payment = await _api.GetPaymentAsync(credentials, transaction.PaymentId, timeoutSeconds);
+                payment = await _apiClient.GetPaymentAsync(credentials, transaction.PaymentId, timeoutSeconds);
             }
             catch (GoCardlessException ex)
             {
-                if (_logEnabled)
+                if (_showDebugInfo)
                     await LogDebugAsync($"GoCardless {source} failed for transaction {transaction.Reference}, payment {transaction.PaymentId}: {ex.Describe()}");
 
-                return Failure(outcome, ex);
+                return WithQueryFailure(outcome, ex);
             }
         }
 
         var state = GoCardlessStateMapper.FromPayment(payment);
 
-        await ApplyStateAsync(state, transaction, credentials, trigger, timeoutSeconds);
+        await EnsureEventDetailsAsync(credentials, state, trigger, transaction, timeoutSeconds);
 
-        if (_logEnabled)
+        if (_showDebugInfo)
         {
-            await LogDebugAsync($"GoCardless {source} processed for transaction {transaction.Reference}, payment {state.PaymentId}, status {state.Status}, state {state.State}, amount {FormatMoney(state.AmountMinor, state.CurrencyCode)}, refunded {state.AmountRefundedMinor}, charge date {state.ChargeDate:yyyy-MM-dd}, order fully paid {IsOrderFullyPaid(state)}.");
+            await LogDebugAsync($"GoCardless {source} processed for transaction {transaction.Reference}, payment {state.PaymentId}, status {state.Status}, state {state.State}, amount {FormatMinor(state.AmountMinor, state.CurrencyCode)}, refunded {state.AmountRefundedMinor}, charge date {state.ChargeDate:yyyy-MM-dd}.");
         }
 
-        var post = await LockAndProcessAsync(transaction, source, lockWaitMs, () => ApplyStateAsync(transaction, credentials, source, timeoutSeconds));
+        var post = await ProcessTransactionAsync(transaction, source, lockWaitMs, () => ProcessPaymentAsync(transaction.Id, state, source));
         if (post.Busy || post.Mismatch || post.Transaction == null)
             return post;
 
         //The gateway reports more refunded than the refunds recorded here,
         //so the missing refunds are recorded.
-        var knownRefundMinor = (await _service.GetRefundsByTransactionIdAsync(transaction.Id)).Where(r => r.IsCounted).Sum(r => r.AmountMinor);
+        var knownRefundMinor = (await _transactionService.GetRefundsByTransactionIdAsync(transaction.Id)).Where(r => r.IsCounted).Sum(r => r.AmountMinor);
         if (state.AmountRefundedMinor > knownRefundMinor)
         {
-            var reconcileResult = await ReconcileRefundsAsync(
+            var reconcileResult = await ProcessRefundsAsync(
                 post.Transaction,
-                credentials,
                 source,
+                credentials,
                 timeoutSeconds,
                 lockWaitMs);
 

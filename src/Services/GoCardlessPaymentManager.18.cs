@@ -18,7 +18,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     public async Task UpdateTransactionAsync(GoCardlessTransaction transaction, DateTime nowUtc)
     {
         transaction.UpdatedOnUtc = nowUtc;
-        await _transactionRepository.UpdateTransactionAsync(transaction);
+        await _transactionService.UpdateTransactionAsync(transaction);
     }
 
     /// <inheritdoc />
@@ -31,7 +31,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (order is null)
             return;
 
-        var token = await BuildMerchantReferenceAsync(transaction, order.CustomerLanguageId);
+        var token = await GetPaymentMethodLabelAsync(transaction, order.CustomerLanguageId);
         if (string.IsNullOrWhiteSpace(token))
             return;
 
@@ -65,9 +65,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         using var orderLock = await GoCardlessOrderLock.LockAsync(transaction.OrderGuid, lockWaitMs);
 
-        //if we cannot acquire the order lock, use the regular processing flow
+        //if we cannot acquire the order lock, report the transaction as busy
         if (!orderLock.Entered)
-            return await ProcessActionAsync(transaction, source);
+            return await BusyReturnAsync(source, transaction);
 
         GoCardlessProcessOutcome outcome = null;
         Exception error = null;
@@ -85,7 +85,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             ExceptionDispatchInfo.Capture(error).Throw();
 
         if (!acquired)
-            return await ProcessActionAsync(transaction, source);
+            return await BusyReturnAsync(source, transaction);
 
         return outcome ?? new GoCardlessProcessOutcome
         {
@@ -111,15 +111,15 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         }
         catch (GoCardlessException exception)
         {
-            if (_internalLogging)
-                await LogAsync(string.Concat("Payment ", transaction.PaymentId,
+            if (_showDebugInfo)
+                await LogDebugAsync(string.Concat("Payment ", transaction.PaymentId,
                     " was not found in GoCardless. Mapped subscription skipped its state check. ", exception.Describe()));
 
-            return CreateFailedOutcome(outcome, exception);
+            return WithQueryFailure(outcome, exception);
         }
 
         return await ProcessTransactionAsync(transaction, source, lockWaitMs,
-            () => ApplyRefundsAsync(transaction, source, refunds));
+            () => ProcessWebhookRefundsAsync(transaction.Id, refunds, true, source));
     }
 
     #endregion

@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain.Api;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Helpers;
-using MelveVo.Plugin.Payments.GoCardlessPayment.Services.Api;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,7 +42,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                 var status = GoCardlessStateMapper.MapRefundStatus(refund.Status);
 
                 var currency = string.IsNullOrWhiteSpace(refund.Currency) ? transaction.CurrencyCode : GoCardlessCurrencyHelper.Normalize(refund.Currency);
-                var formatted = FormatAmount(refund.Amount, currency);
+                var formatted = FormatMinor(refund.Amount, currency);
 
                 if (row == null)
                 {
@@ -54,14 +53,14 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                     {
                         TransactionId = transaction.Id,
                         OrderId = transaction.OrderId,
-                        RefundId = TruncateSafe(refund.Id, 40),
+                        RefundId = Cut(refund.Id, 40),
                         AmountMinor = refund.Amount,
                         CurrencyCode = currency,
                         IsPartial = refund.Amount < transaction.AmountMinor,
                         IsExternal = true,
                         Booked = false,
                         Status = status.Value,
-                        GcStatus = TruncateSafe(refund.Status, 30),
+                        GcStatus = Cut(refund.Status, 30),
                         CreatedOnUtc = now,
                         UpdatedOnUtc = now
                     };
@@ -73,16 +72,16 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                 }
 
                 if (string.IsNullOrWhiteSpace(row.RefundId))
-                    row.RefundId = TruncateSafe(refund.Id, 40);
+                    row.RefundId = Cut(refund.Id, 40);
 
-                row.GcStatus = TruncateSafe(refund.Status, 30);
+                row.GcStatus = Cut(refund.Status, 30);
 
                 if (status == GoCardlessRefundStatus.Failed)
                 {
                     if (row.Status != GoCardlessRefundStatus.Failed)
                     {
                         row.Status = GoCardlessRefundStatus.Failed;
-                        row.Message = TruncateSafe($"GoCardless refund status: {refund.Status}.", 500);
+                        row.Message = Cut($"GoCardless refund status: {refund.Status}.", 500);
 
                         await AddOrderNoteAsync(order, $"GoCardless Webhook refund {refund.Id} of {formatted} detected! {refundDescription} is {refund.Status}.{(row.Booked ? "" : "")}");
                     }
@@ -97,7 +96,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                     if (!row.Booked && row.Status != GoCardlessRefundStatus.Failed && order != null)
                     {
                         var otherRefundsTotal = rows.Where(r => r.IsCounted && r.Id != row.Id).Sum(r => r.AmountMinor);
-                        await BookExternalAsync(order, transaction, row, row.AmountMinor + otherRefundsTotal >= transaction.AmountMinor);
+                        await BookRefundAsync(order, row, transaction, row.AmountMinor + otherRefundsTotal >= transaction.AmountMinor);
                         order = await _orderService.GetOrderByIdAsync(order.Id);
                     }
                 }
@@ -108,23 +107,23 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
             if (complete)
             {
-                foreach (var row in rows.Where(r => (r.ProcessStatus == GoCardlessProcessStatus.Idle || r.ProcessStatus == GoCardlessProcessStatus.CreateRequested)))
+                foreach (var row in rows.Where(r => (r.ProcessStatus == GoCardlessProcessStatus.Idle || r.ProcessStatus == GoCardlessProcessStatus.CreateRequested) && r.IsCounted && !refunds.Any(x => string.Equals(x?.Id, r.RefundId, StringComparison.Ordinal))))
                 {
                     row.Status = GoCardlessRefundStatus.Failed;
                     row.Message = "Missing";
                     row.UpdatedOnUtc = now;
                     await _transactionService.UpdateRefundAsync(row);
-                    await AddOrderNoteAsync(order, $"GoCardless Webhook refund {FormatAmount(row.AmountMinor, row.CurrencyCode)} of {refundDescription} Missing in the webhook.");
+                    await AddOrderNoteAsync(order, $"GoCardless Webhook refund {FormatMinor(row.AmountMinor, row.CurrencyCode)} of {refundDescription} Missing in the webhook.");
                 }
             }
 
             transaction.RefundedMinor = rows.Where(r => r.IsCounted).Sum(r => r.AmountMinor);
 
-            await UpdateRefundedMinorAsync(transaction, DateTime.UtcNow);
+            await UpdateTransactionAsync(transaction, DateTime.UtcNow);
 
-            if (_loggingEnabled)
+            if (_showDebugInfo)
             {
-                await WriteLogAsync($"GoCardlessPaymentProcessor.ProcessWebhookRefundsAsync: WebhookProcessor: source={source} reference={transaction.Reference} apiRefundCount={refunds?.Count ?? 0} existingRefundRows={rows.Count} refundedMinor={FormatAmount(transaction.RefundedMinor, transaction.CurrencyCode)}");
+                await LogDebugAsync($"GoCardlessPaymentProcessor.ProcessWebhookRefundsAsync: WebhookProcessor: source={source} reference={transaction.Reference} apiRefundCount={refunds?.Count ?? 0} existingRefundRows={rows.Count} refundedMinor={FormatMinor(transaction.RefundedMinor, transaction.CurrencyCode)}");
             }
 
             return outcome;

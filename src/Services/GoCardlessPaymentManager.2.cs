@@ -36,18 +36,18 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (charge.AmountMinor <= 0)
         {
             throw new GoCardlessException(0, "instant_minimum_amount",
-                $"Order total {FormatMoney(charge.AmountMinor, charge.CurrencyCode)} is below GoCardless' Instant Bank Pay minimum. Increase the plugin's Amount to charge for this currency.", null, null);
+                $"Order total {FormatMinor(charge.AmountMinor, charge.CurrencyCode)} is below GoCardless' Instant Bank Pay minimum. Increase the plugin's Amount to charge for this currency.", null, null);
         }
 
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
-        var orderNumber = GetCustomOrderNumber(order);
+        var orderNumber = GetOrderNumber(order);
         var reference = await GenerateReferenceAsync(settings, order);
         var description = GoCardlessTextHelper.BuildDescription(settings.Description, orderNumber, store?.Name);
 
         var notes = new List<string>();
         var fallback = charge.Instant && settings.EnableFallback;
-        var request = BuildCreateRequest(charge, fallback, description, reference, orderNumber);
-        var key = GoCardlessReference.BillingRequestKey(reference, "create");
+        var request = BuildBillingRequest(charge, fallback, description, orderNumber, order.OrderGuid.ToString());
+        var key = GoCardlessReference.BillingRequestKey(reference, GoCardlessReference.BillingRequestFirst);
         var triedWithoutFallback = false;
         var triedDirectDebit = false;
         GoCardlessApiBillingRequest billingRequest = null;
@@ -62,8 +62,8 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             {
                 triedWithoutFallback = true;
                 fallback = false;
-                request = BuildCreateRequest(charge, false, description, reference, orderNumber);
-                key = GoCardlessReference.BillingRequestKey(reference, "create-no-fallback");
+                request = BuildBillingRequest(charge, false, description, orderNumber, order.OrderGuid.ToString());
+                key = GoCardlessReference.BillingRequestKey(reference, GoCardlessReference.BillingRequestNoFallback);
                 notes.Add("Retrying GoCardless without fallback because: " + exception.Describe() + ".");
             }
             catch (GoCardlessException exception) when (charge.Instant && !triedDirectDebit && !exception.IsUnauthorized && (exception.IsValidation || exception.IsForbidden)
@@ -73,9 +73,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 fallback = false;
                 charge.Instant = false;
                 charge.Scheme = GoCardlessCurrencyHelper.GetDirectDebitScheme(charge.CurrencyCode);
-                request = BuildCreateRequest(charge, false, description, reference, orderNumber);
-                key = GoCardlessReference.BillingRequestKey(reference, "create-direct-debit");
-                notes.Add($"Instant Bank Pay for {FormatMoney(charge.AmountMinor, charge.CurrencyCode)} was refused because: {exception.Describe()}. Retrying GoCardless as a {GoCardlessCurrencyHelper.GetSchemeName(charge.Scheme)} Direct Debit.");
+                request = BuildBillingRequest(charge, false, description, orderNumber, order.OrderGuid.ToString());
+                key = GoCardlessReference.BillingRequestKey(reference, GoCardlessReference.BillingRequestDirectDebit);
+                notes.Add($"Instant Bank Pay for {FormatMinor(charge.AmountMinor, charge.CurrencyCode)} was refused because: {exception.Describe()}. Retrying GoCardless as a {GoCardlessCurrencyHelper.GetSchemeName(charge.Scheme)} Direct Debit.");
             }
         }
 
@@ -83,14 +83,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         {
             RedirectUri = buildReturnUrl(reference, GoCardlessDefaults.ResultSuccess),
             ExitUri = buildReturnUrl(reference, GoCardlessDefaults.ResultExit),
-            Language = await GetFlowLanguageAsync(order),
+            Language = await GetLanguageCodeAsync(order),
             LockCurrency = charge.Instant ? null : true,
             SkipSuccessScreen = settings.SkipSuccessScreen ? true : null,
-            PrefilledCustomer = settings.SendCustomerData ? await GetPrefilledCustomerAsync(order) : null,
+            PrefilledCustomer = settings.SendCustomerData ? await PreparePrefilledCustomerAsync(order) : null,
             Links = new GoCardlessApiBillingRequestFlowLinks { BillingRequest = billingRequest.Id }
         };
 
-        var flowKey = GoCardlessReference.FlowKey(reference, "create");
+        var flowKey = GoCardlessReference.FlowKey(reference, GoCardlessReference.FlowFirst);
         GoCardlessApiBillingRequestFlow flow = null;
 
         try
@@ -105,7 +105,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 {
                     // Never let prefilled customer data block the payment
                     flowRequest.PrefilledCustomer = null;
-                    flowKey = GoCardlessReference.FlowKey(reference, "create-no-prefill");
+                    flowKey = GoCardlessReference.FlowKey(reference, GoCardlessReference.FlowNoPrefill);
                     notes.Add("Retrying the GoCardless checkout without prefilled customer data because: " + exception.Describe() + ".");
                 }
             }
@@ -119,11 +119,11 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             }
             catch (System.Exception cancelException)
             {
-                if (_debugLoggingEnabled)
+                if (_showDebugInfo)
                     await LogDebugAsync($"GoCardless: failed to cancel orphan billing request for order #{order.Id}, billing request {billingRequest.Id}: {cancelException.Message}");
             }
 
-            if (_debugLoggingEnabled)
+            if (_showDebugInfo)
                 await LogDebugAsync($"GoCardless: failed to create the hosted flow for order #{order.Id}, reference {reference}: {(exception as GoCardlessException)?.Describe() ?? exception.Message}");
             throw;
         }
@@ -142,13 +142,13 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             FallbackOccurred = false,
             AmountMinor = charge.AmountMinor,
             CurrencyCode = charge.CurrencyCode,
-            Scheme = Truncate(charge.Instant ? billingRequest.PaymentRequest?.Scheme : charge.Scheme, 40),
-            BillingRequestId = Truncate(billingRequest.Id, 40),
-            BillingRequestFlowId = Truncate(flow.Id, 40),
-            BillingRequestStatus = Truncate(billingRequest.Status, 30),
-            AuthorisationUrl = Truncate(flow.AuthorisationUrl, 1000),
+            Scheme = Cut(charge.Instant ? billingRequest.PaymentRequest?.Scheme : charge.Scheme, 40),
+            BillingRequestId = Cut(billingRequest.Id, 40),
+            BillingRequestFlowId = Cut(flow.Id, 40),
+            BillingRequestStatus = Cut(billingRequest.Status, 30),
+            AuthorisationUrl = Cut(flow.AuthorisationUrl, 1000),
             FlowExpiresOnUtc = GoCardlessStateMapper.ParseDate(flow.ExpiresAt) ?? now.AddDays(GoCardlessDefaults.FlowLifetimeDays),
-            GcCustomerId = Truncate(billingRequest.Links?.Customer, 40),
+            GcCustomerId = Cut(billingRequest.Links?.Customer, 40),
             Status = GoCardlessTransactionStatus.Created,
             NextCheckOnUtc = now.AddMinutes(GoCardlessDefaults.FirstCheckMinutes),
             CreatedOnUtc = now,
@@ -159,10 +159,10 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         foreach (var note in notes)
             await SaveOrderNoteAsync(order, note);
 
-        await SaveOrderNoteAsync(order, $"GoCardless payment ready. Reference: {reference}, Amount: {FormatMoney(transaction.AmountMinor, transaction.CurrencyCode)}, Mode: {GetModeName(transaction)}{(transaction.FallbackEnabled ? ", fallback" : "")}, Flow: {GetFlowName(transaction)}, Billing request: {transaction.BillingRequestId}.");
+        await SaveOrderNoteAsync(order, $"GoCardless payment ready. Reference: {reference}, Amount: {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)}, Mode: {DescribeEnvironment(transaction)}{(transaction.FallbackEnabled ? ", fallback" : "")}, Flow: {DescribeFlow(transaction)}, Billing request: {transaction.BillingRequestId}.");
 
-        if (_debugLoggingEnabled)
-            await LogDebugAsync($"GoCardless: created payment for order #{order.Id}, reference {reference}, amount {FormatMoney(transaction.AmountMinor, transaction.CurrencyCode)}, mode {GetModeName(transaction)}, flow {GetFlowName(transaction)}, billing request {transaction.BillingRequestId}, billing request flow {transaction.BillingRequestFlowId}, authorisation URL {transaction.AuthorisationUrl}");
+        if (_showDebugInfo)
+            await LogDebugAsync($"GoCardless: created payment for order #{order.Id}, reference {reference}, amount {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)}, mode {DescribeEnvironment(transaction)}, flow {DescribeFlow(transaction)}, billing request {transaction.BillingRequestId}, billing request flow {transaction.BillingRequestFlowId}, authorisation URL {transaction.AuthorisationUrl}");
 
         return transaction;
     }

@@ -18,7 +18,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <returns>A task that represents the asynchronous operation</returns>
     public async Task<string> GetResourceAsync(string key)
     {
-        return await _localizationService.GetResourceAsync($"{PluginDefaults.ResourceName}{key}");
+        return await _localizationService.GetResourceAsync($"{ResourcePrefix}{key}");
     }
 
     /// <summary>
@@ -28,7 +28,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <returns>A task that represents the asynchronous operation</returns>
     public async Task<string> GetAdminResourceAsync(string key)
     {
-        return await _localizationService.GetResourceAsync($"{PluginDefaults.AdminResourceName}{key}");
+        return await _localizationService.GetResourceAsync($"{AdminResourcePrefix}{key}");
     }
 
     /// <summary>
@@ -40,7 +40,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <returns>A task that represents the asynchronous operation</returns>
     public async Task<long> ConvertTargetToMinorUnit(GoCardlessTransaction transaction, Order order, decimal amount)
     {
-        var currency = await GetCurrencyAsync();
+        var currency = await GetPrimaryStoreCurrencyAsync();
         if (!string.Equals(transaction.CurrencyCode, currency?.CurrencyCode, StringComparison.OrdinalIgnoreCase) &&
             order.CurrencyRate > decimal.Zero)
             amount *= order.CurrencyRate;
@@ -59,7 +59,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         long amountMinor)
     {
         var amount = GoCardlessCurrencyHelper.FromMinor(amountMinor);
-        var currency = await GetCurrencyAsync();
+        var currency = await GetPrimaryStoreCurrencyAsync();
         if (!string.Equals(transaction.CurrencyCode, currency?.CurrencyCode, StringComparison.OrdinalIgnoreCase) &&
             order.CurrencyRate > decimal.Zero)
             amount /= order.CurrencyRate;

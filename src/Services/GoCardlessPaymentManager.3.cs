@@ -3,7 +3,6 @@ using System.Net;
 using System.Security.Cryptography;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain.Api;
-using MelveVo.Plugin.Payments.GoCardlessPayment.Extensions;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
@@ -26,48 +25,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     #region Private methods
 
     /// <summary>
-    /// Asynchronously cancels a payment transaction and returns the updated transaction record.
+    /// Message types of the connection test, as the configuration page shows them
     /// </summary>
-    /// <returns>The <see cref="GoCardlessTransaction"/> whose payment was cancelled.</returns>
-    private async Task<GoCardlessTransaction> CancelTransactionAsync(Order order)
+    private static class TestMessageTypes
     {
-        var transaction = await _transactionService.GetTransactionByOrderIdAsync(order.Id);
-        if (transaction == null)
-            throw new NopException(Plugin.Resources.Get("Payment.Process.TransactionMissing"));
-
-        if (string.IsNullOrEmpty(transaction.PaymentId) &&
-            (string.Equals(transaction.Status, GoCardlessDefaults.Statuses.PendingCustomerNotice, StringComparison.OrdinalIgnoreCase) ||
-             ActivityCategory(transaction.PaymentStatus) == PaymentActivityCategory.NoPaymentTaken))
-            return transaction;
-
-        await CancelStartingPaymentAsync(transaction);
-
-        transaction.PaymentStatus = GoCardlessDefaults.EffectivePaymentStatuses.Cancelled;
-        await _transactionService.UpdateTransactionAsync(transaction);
-        order.PaymentStatus = PaymentStatus.Voided;
-        await _orderService.UpdateOrderAsync(order);
-
-        return transaction;
-    }
-
-    private async Task<string> BuildRefundNoteContentAsync(GoCardlessException exception, string paymentStatus, string currencyCode)
-    {
-        var messageKey = IsSchemeCapabilityError(exception)
-            ? "Payment.Refund.SchemeCapability"
-            : "Payment.Refund.Failed";
-        var note = string.Format(
-            await _localizationService.GetResourceAsync(messageKey),
-            NormalizePaymentDisplayStatus(paymentStatus),
-            exception.StatusCode,
-            exception.Describe()).TrimEnd('.');
-
-        if (BuildSuggestedDate(exception, currencyCode) is { } suggestedDate)
-        {
-            note += await _localizationService.GetResourceAsync("Payment.Refund.SuggestedDate");
-            note += suggestedDate;
-        }
-
-        return note + ".";
+        public const string Success = "Success";
+        public const string Info = "Info";
+        public const string Warning = "Warning";
+        public const string Error = "Error";
     }
 
     /// <summary>
@@ -161,7 +126,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (!string.IsNullOrWhiteSpace(transaction.PaymentId))
             order.CaptureTransactionId = transaction.PaymentId;
 
-        order.CaptureTransactionResult = Truncate(transaction.PaymentStatus, 400);
+        order.CaptureTransactionResult = Cut(transaction.PaymentStatus, 400);
     }
 
     #endregion
@@ -169,7 +134,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     #region Methods
 
     /// <summary>
-    /// Refunds the provider payment of an order, or cancels its mandate when no payment was taken.
+    /// Refunds the provider payment of an order.
     /// </summary>
     public virtual async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
     {
@@ -179,86 +144,63 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         #region Load original transaction & order
 
         var order = refundPaymentRequest.Order ?? throw new NopException(await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Refund.OrderNotSet"));
-        var original = await _transactionService.GetTransactionByOrderIdAsync(order.Id)
+        var original = await GetOrderTransactionAsync(order)
             ?? throw new NopException(await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Refund.OriginalTransactionNotFound"));
 
         #endregion
 
         #region Build the provider request from operation state
 
-        var settings = await LoadSettingsForProcessingAsync(order, redirectFlow: false);
-        var credentials = settings == null ? null : CheckoutService.GetCredentials(settings, settings.UseSandbox);
-        string PaymentRefundReason() => SanitizeReference(PluginUtilities.TryGetState(original, PluginLog.StateJson)?.Subject.Reason, 22);
+        var settings = await LoadSettingsAsync(original.StoreId);
+        var credentials = GetCredentials(settings, original.IsTest);
 
-        var isMandateRefund = ActivityCategory(original.PaymentStatus) == PaymentActivityCategory.NoPaymentTaken;
         var amount = System.Math.Abs(refundPaymentRequest.AmountToRefund);
-        var currencyIsoCode = order.CustomerCurrencyCode ?? original.CurrencyIsoCode;
-        var refundReference = PluginUtilities.BuildReference(GoCardlessDefaults.ReferencePrefixes.InstalmentSchemeRefund, original.Reference, original.Id);
-        var refundReason = PaymentRefundReason();
-        GoCardlessApiResponse response;
+        var amountMinor = await ConvertTargetToMinorUnit(original, order, amount);
+        var currencyIsoCode = original.CurrencyCode;
+
+        // nopCommerce books the refunded amount itself when this call succeeds, so the row is booked from the start
+        var row = new GoCardlessRefund
+        {
+            TransactionId = original.Id,
+            OrderId = order.Id,
+            AmountMinor = amountMinor,
+            CurrencyCode = currencyIsoCode,
+            IsPartial = refundPaymentRequest.IsPartialRefund,
+            IsExternal = false,
+            Booked = true,
+            AmountPrimary = amount,
+            Status = GoCardlessRefundStatus.Requested,
+            ProcessStatus = GoCardlessProcessStatus.CreateRequested
+        };
+        await _transactionService.InsertRefundAsync(row);
+        row.IdempotencyKey = GoCardlessReference.RefundKey(original.Reference, row.Id);
+        await _transactionService.UpdateRefundAsync(row);
+
+        var countedMinor = (await _transactionService.GetRefundsByTransactionIdAsync(original.Id)).Where(r => r.IsCounted).Sum(r => r.AmountMinor);
+        GoCardlessApiRefund apiRefund;
         try
         {
-            response = isMandateRefund
-                ? await _paymentApiClient.ForceCancelMandateAsync(credentials, mandateId: original.MandateId, reason: refundReason,
-                    requestTimeoutSeconds: GoCardlessDefaults.DefaultRequestTimeoutSeconds)
-                : await _paymentApiClient.CreateRefundAsync(credentials, new GoCardlessApiRefundRequest(
-                    paymentId: original.PaymentId,
-                    amount: amount,
-                    currency: currencyIsoCode,
-                    reference: refundReference,
-                    reason: refundReason,
-                    idempotencyKey: refundReference,
-                    metadata: PluginUtilities.BuildOrderMetadata(order)),
-                    GoCardlessDefaults.DefaultRequestTimeoutSeconds);
+            apiRefund = await _apiClient.CreateRefundAsync(credentials, new GoCardlessApiRefundCreate
+            {
+                Amount = amountMinor,
+                TotalAmountConfirmation = countedMinor,
+                Metadata = new Dictionary<string, string> { ["refund_row_id"] = row.Id.ToString(CultureInfo.InvariantCulture) },
+                Links = new GoCardlessApiRefundLinks { Payment = original.PaymentId }
+            }, row.IdempotencyKey, GoCardlessDefaults.CreateTimeoutSeconds);
         }
         catch (GoCardlessException exception)
         {
-            #region HTTP 202 — paid out, refund accepted pending confirmation
-
-            if (exception.IsPaidOutAccepted)
-            {
-                if (!isMandateRefund)
-                    await TryPersistProviderStateAsync(original.Id,
-                        transaction => new GoCardlessPaymentState
-                        {
-                            RefundStatus = GoCardlessDefaults.Statuses.PaidOut,
-                            Cause = exception.Cause,
-                            Description = exception.Description,
-                            HttpCode = exception.StatusCode,
-                            ByClient = false
-                        }.ApplyTo(transaction));
-
-                await SaveOrderNoteAsync(order, await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Refund.PaidOutPending"), addToHistory: true, sendToCustomer: false);
-
-                return new RefundPaymentResult
-                {
-                    NewPaymentStatus = isMandateRefund ? PaymentStatus.Refunded : PaymentStatus.PartiallyRefunded
-                };
-            }
-
-            #endregion
-
             #region HTTP 403 — scheme doesn't support refunds
-
-            if (exception.IsForbidden && isMandateRefund)
-                return new RefundPaymentResult { Errors = new List<string> { await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Refund.NotFulfilled") } };
 
             if (exception.IsForbidden)
             {
-                if (!isMandateRefund)
-                    await TryPersistProviderStateAsync(original.Id,
-                        transaction => new GoCardlessPaymentState
-                        {
-                            RefundStatus = GoCardlessDefaults.EffectivePaymentStatuses.Failed,
-                            Cause = exception.Cause,
-                            Description = exception.Description,
-                            HttpCode = exception.StatusCode,
-                            ByClient = false
-                        }.ApplyTo(transaction));
+                var capabilityNote = await HandleFailurePaymentAsync(exception, original.PaymentStatus, currencyIsoCode);
 
-                var capabilityNote = await BuildRefundNoteContentAsync(exception, original.PaymentStatus, currencyIsoCode);
+                row.Status = GoCardlessRefundStatus.Failed;
+                row.Message = Cut(capabilityNote, 500);
+                await _transactionService.UpdateRefundAsync(row);
 
-                await SaveOrderNoteAsync(order, capabilityNote, addToHistory: true, sendToCustomer: false);
+                await SaveOrderNoteAsync(order, capabilityNote, error: true, displayToCustomer: false);
 
                 return new RefundPaymentResult { Errors = new List<string> { capabilityNote } };
             }
@@ -267,16 +209,15 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
             #region Other GoCardless errors → rethrow with code
 
-            if (!isMandateRefund)
-                await TryPersistProviderStateAsync(original.Id,
-                    transaction => new GoCardlessPaymentState
-                    {
-                        RefundStatus = GoCardlessDefaults.EffectivePaymentStatuses.Failed,
-                        Cause = exception.Cause,
-                        Description = exception.Description,
-                        HttpCode = exception.StatusCode,
-                        ByClient = false
-                    }.ApplyTo(transaction));
+            // A refused request failed; after a transport, server or rate-limit error the refund may exist, so it stays requested and unbooked until the refund check finds it
+            if (exception.IsTransport || exception.IsServerError || exception.IsRateLimited || exception.StatusCode == 0)
+                row.Booked = false;
+            else
+            {
+                row.Status = GoCardlessRefundStatus.Failed;
+                row.Message = Cut(exception.Describe(), 500);
+            }
+            await _transactionService.UpdateRefundAsync(row);
 
             throw new NopException(string.Format(await _localizationService.GetResourceAsync("Payment.Refund.Failed"), (int)exception.StatusCode) + ": " + exception.Describe(), exception);
             #endregion
@@ -284,27 +225,22 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         #endregion
 
-        #region Create transaction for refund
+        #region Record the refund
 
-        var transactionForRefund = isMandateRefund
-            ? new GoCardlessTransaction
-            {
-                OrderId = original.OrderId, Type = TransactionType.Refund, PaymentMethodSystemName = PluginLog.SystemName,
-                CreatedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow, Amount = amount, CurrencyIsoCode = currencyIsoCode,
-                Reference = original.Reference, MandateId = original.MandateId, CustomerId = original.CustomerId, BankAccountId = original.BankAccountId
-            }
-            : await GetRefundTransactionAsync(original, refundPaymentRequest);
-        PluginUtilities.ApplyRefundResult(transactionForRefund, response);
+        row.RefundId = Cut(apiRefund.Id, 40);
+        row.GcStatus = Cut(apiRefund.Status, 30);
+        row.Status = GoCardlessStateMapper.MapRefundStatus(apiRefund.Status) ?? GoCardlessRefundStatus.Accepted;
+        row.ProcessStatus = GoCardlessProcessStatus.Idle;
+        await _transactionService.UpdateRefundAsync(row);
+
+        original.RefundedMinor = (await _transactionService.GetRefundsByTransactionIdAsync(original.Id)).Where(r => r.IsCounted).Sum(r => r.AmountMinor);
+        await UpdateTransactionAsync(original, DateTime.UtcNow);
+        await SaveOrderNoteAsync(order, $"GoCardless refund {row.RefundId} of {FormatMinor(amountMinor, currencyIsoCode)} requested for payment {original.PaymentId}, reference {original.Reference}.");
 
         // A full refund reaches Refunded; a partial refund stays PartiallyRefunded.
-        var paymentStatus = isMandateRefund ? PaymentStatus.Refunded
-            : refundPaymentRequest.AmountToRefund >= order.OrderTotal
+        var paymentStatus = refundPaymentRequest.AmountToRefund >= order.OrderTotal
                 ? PaymentStatus.Refunded
                 : PaymentStatus.PartiallyRefunded;
-
-        transactionForRefund.PaymentStatus = paymentStatus.ToString();
-
-        await _transactionService.CreateTransactionForRefundAsync(transactionForRefund, original.Id, response.RefundDescriptor);
 
         #endregion
 
@@ -326,28 +262,28 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         {
             try
             {
-                await PerformTransactionGetReferenceAsync(row, _reason, GoCardlessDefaults.QueryTimeoutSeconds, null, 2000);
+                await ProcessTransactionAsync(row, "CancelOrder", GoCardlessDefaults.QueryTimeoutSeconds, null, 2000);
 
                 // Cancellation targets the transaction state reconciled above, not the pre-refresh snapshot.
                 var transaction = await _transactionService.GetTransactionByIdAsync(row.Id);
                 if (transaction == null || transaction.IsFinal)
                     continue;
 
-                var outcome = await ExecuteInFlightOperationAsync(transaction,
-                    _reason, 2000,
-                    () => ProcessByIdAsync(transaction.Id));
+                var outcome = await ProcessTransactionAsync(transaction,
+                    "CancelOrder", 2000,
+                    () => ProcessTransactionAsync(transaction.Id));
                 if (outcome.Busy)
                     await SaveOrderNoteAsync(order,
                         await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Cancel.AlreadyInProgress")
                             + transaction.Reference + await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Void.SinceNoPayment"),
-                        addToHistory: true, sendToCustomer: false);
+                        error: true, displayToCustomer: false);
             }
             catch (Exception exception)
             {
                 await _logger.ErrorAsync(await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Cancel.ErrorLog") + row.Reference + await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Log.OrderId") + order.Id + await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Log.Exception") + exception.Message, exception);
                 await SaveOrderNoteAsync(order,
                     await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Cancel.AlreadyInProgress") + row.Reference + await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Cancel.ErrorPrefix") + exception.Message + await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Log.OrderStatusMismatch"),
-                    addToHistory: false, sendToCustomer: false);
+                    error: false, displayToCustomer: false);
             }
         }
     }
@@ -355,7 +291,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <summary>
     /// Tests whether the provider accepts a candidate configuration without saving or replacing it.
     /// </summary>
-    public virtual async Task<IList<(string Type, string Message)>> TestConnectionAsync(GoCardlessPaymentSettings settings)
+    public virtual async Task<IList<(string Name, string Detail)>> TestConnectionAsync(GoCardlessPaymentSettings settings)
     {
         var messages = new List<(string Type, string Message)>();
 
@@ -370,7 +306,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         try
         {
-            var creditors = await _paymentApiClient.ListCreditorsAsync(credentials, GoCardlessDefaults.QueryTimeoutSeconds);
+            var creditors = await _apiClient.ListCreditorsAsync(credentials, GoCardlessDefaults.QueryTimeoutSeconds);
             var creditor = creditors?.FirstOrDefault(c => c != null);
 
             if (creditor == null)
@@ -382,13 +318,13 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                         host, creditor.Name ?? await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Test.Unknown"), creditor.Id ?? await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Test.Unknown"))));
 
                 // Non-terminal verification states keep the card in pending mode but remain connected.
-                if (!string.Equals(creditor.VerificationStatus, GoCardlessDefaults.Statuses.Success, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(creditor.VerificationStatus, GoCardlessDefaults.CreditorVerificationSuccessful, StringComparison.OrdinalIgnoreCase))
                     messages.Add((TestMessageTypes.Warning,
                         string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Test.Verification"), string.IsNullOrWhiteSpace(creditor.VerificationStatus) ? await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Test.Unknown") : creditor.VerificationStatus)));
 
                 var schemes = (creditor.SchemeIdentifiers ?? new())
                     .Where(s => s != null && !string.IsNullOrWhiteSpace(s.Scheme)
-                        && string.Equals(s.Status, GoCardlessDefaults.Statuses.Enabled, StringComparison.OrdinalIgnoreCase))
+                        && string.Equals(s.Status, GoCardlessDefaults.SchemeIdentifierActive, StringComparison.OrdinalIgnoreCase))
                     .Select(s => string.IsNullOrWhiteSpace(s.Currency) ? s.Scheme : s.Scheme + "/" + s.Currency)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
@@ -419,10 +355,10 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (string.IsNullOrEmpty(GetWebhookSecret(settings, settings.UseSandbox)))
             messages.Add((TestMessageTypes.Warning, await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Test.NoSecret")));
 
-        if (_debug)
+        if (_showDebugInfo)
         {
             var allMessages = string.Join(" | ", messages.Select(m => $"{m.Type}: {m.Message}"));
-            await DebugLogAsync($"TestConnection host={host} token={GoCardlessTextHelper.Mask(credentials.AccessToken)} result={allMessages}");
+            await LogDebugAsync($"TestConnection host={host} token={GoCardlessTextHelper.Mask(credentials.AccessToken)} result={allMessages}");
         }
 
         return messages;

@@ -44,14 +44,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     {
         outcome.QueryFailed = true;
         outcome.RateLimited = exception.IsRateLimited;
-        outcome.Messages.Add(DescribeFailure(exception));
+        outcome.Messages.Add(DescribeException(exception));
         return outcome;
     }
 
     public virtual async Task<GoCardlessProcessOutcome> RefreshTransactionAsync(GoCardlessTransaction transaction,
         string source, int timeoutSeconds = 15, GoCardlessApiEvent? trigger = null)
     {
-        return await RefreshTransactionAsync(transaction, source, timeoutSeconds, trigger, 30000);
+        return await ProcessTransactionAsync(transaction, source, timeoutSeconds, trigger, 30000);
     }
 
     public virtual async Task<GoCardlessCancelResult> AbandonAttemptAsync(GoCardlessTransaction transaction, string source, bool byCustomer)
@@ -60,9 +60,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         var result = GoCardlessCancelResult.NotOpen;
 
-        var outcome = await WithTransactionLockAsync(transaction, source, 30000, async () =>
+        var outcome = await ProcessTransactionAsync(transaction, source, 30000, async () =>
         {
-            var current = await zn.GetTransactionByIdAsync(transaction.Id);
+            var current = await _transactionService.GetTransactionByIdAsync(transaction.Id);
             var rowOutcome = new GoCardlessProcessOutcome { Transaction = current };
 
             if (current is not null
@@ -78,13 +78,13 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     return rowOutcome;
                 }
 
-                var order = await zs.GetOrderByIdAsync(current.OrderId);
+                var order = await _orderService.GetOrderByIdAsync(current.OrderId);
                 rowOutcome.Order = order;
 
                 try
                 {
-                    var sent = await zm.CancelBillingRequestAsync(credentials, current.BillingRequestId, GoCardlessDefaults.ActionTimeoutSeconds);
-                    current.BillingRequestStatus = Truncate(sent?.Status ?? "cancelled", 30);
+                    var sent = await _apiClient.CancelBillingRequestAsync(credentials, current.BillingRequestId, GoCardlessDefaults.ActionTimeoutSeconds);
+                    current.BillingRequestStatus = Cut(sent?.Status ?? "cancelled", 30);
                     current.Status = GoCardlessTransactionStatus.Abandoned;
                     current.NextCheckOnUtc = null;
                     await UpdateTransactionAsync(current, DateTime.UtcNow);
@@ -96,7 +96,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                             $"GoCardless payment attempt {current.Reference} (billing request {current.BillingRequestId}) was abandoned by the customer." + (order != null && order.PaymentStatus == PaymentStatus.Pending ? " The order is still awaiting payment." : ""),
                             false, false);
 
-                        if (order != null && OtherAttempt(order, current) == null
+                        if (order != null && GetOrderSkipReason(order, current) == null
                             && order.PaymentStatus == PaymentStatus.Pending)
                         {
                             await AddPaymentFailedNoteAsync(order);
@@ -115,7 +115,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     // that state (confirmation, an earlier cancel) must win.
                     result = GoCardlessCancelResult.Completed;
 
-                    if (aah)
+                    if (_showDebugInfo)
                     {
                         await LogDebugAsync(
                             $"GoCardless {source}: transaction {current.Reference} (billing request {current.BillingRequestId}) changed before it could be abandoned: {ex.Describe()}");
@@ -124,7 +124,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 catch (GoCardlessException ex)
                 {
                     result = GoCardlessCancelResult.Failed;
-                    await aad.WarningAsync(
+                    await _logger.WarningAsync(
                         $"GoCardless abandon failed for flow {current.BillingRequestId} (transaction {current.Reference}, order {current.OrderId}): {ex.Describe()}");
                 }
             }
@@ -141,9 +141,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         ArgumentNullException.ThrowIfNull(transaction);
         ArgumentNullException.ThrowIfNull(state);
 
-        return await WithTransactionLockAsync(transaction, source, 30000, () =>
+        return await ProcessTransactionAsync(transaction, source, 30000, () =>
         {
-            return ProcessStateAsync(transaction.Id, state, source);
+            return ProcessPaymentAsync(transaction.Id, state, source);
         });
     }
 }

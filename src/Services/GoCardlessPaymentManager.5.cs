@@ -6,21 +6,21 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services;
 
 public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 {
-    public virtual async Task<(bool Success, IList<string> Messages)> RefreshOrderAsync(Order order)
+    public virtual async Task<(bool Success, IList<string> ReturnCodes)> RefreshOrderAsync(Order order)
     {
         ArgumentNullException.ThrowIfNull(order);
 
         List<string> messages = [];
 
-        IList<GoCardlessTransaction> transactions = await zn.GetTransactionsByOrderIdAsync(order.Id);
+        IList<GoCardlessTransaction> transactions = await _transactionService.GetTransactionsByOrderIdAsync(order.Id);
         if (!transactions.Any())
         {
-            messages.Add(await GetTextAsync("Plugins.MelveVo.GoCardless.Manual.NoTransactions"));
+            messages.Add(await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Manual.NoTransactions"));
             return (true, messages);
         }
 
         bool success = true;
-        IList<GoCardlessRefund> refunds = await zn.GetRefundsByOrderIdAsync(order.Id);
+        IList<GoCardlessRefund> refunds = await _transactionService.GetRefundsByOrderIdAsync(order.Id);
 
         foreach (GoCardlessTransaction row in transactions.Take(10))
         {
@@ -43,7 +43,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 }
             }
 
-            GoCardlessTransaction? transaction = await zn.GetTransactionByIdAsync(row.Id);
+            GoCardlessTransaction? transaction = await _transactionService.GetTransactionByIdAsync(row.Id);
             if (transaction is null)
                 continue;
 
@@ -57,7 +57,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                 if (credentials.IsComplete)
                 {
-                    GoCardlessProcessOutcome extra = await RefreshRefundsAndIntervalAsync(transaction, credentials, "RefreshOrder", GoCardlessDefaults.QueryTimeoutSeconds, 30000);
+                    GoCardlessProcessOutcome extra = await ProcessRefundsAsync(transaction, "RefreshOrder", credentials, GoCardlessDefaults.QueryTimeoutSeconds, 30000);
                     if (extra.Busy || extra.QueryFailed)
                     {
                         success = false;
@@ -67,11 +67,11 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                              + string.Join(" ", extra.Messages)).Trim());
                     }
 
-                    transaction = await zn.GetTransactionByIdAsync(row.Id) ?? transaction;
+                    transaction = await _transactionService.GetTransactionByIdAsync(row.Id) ?? transaction;
                 }
             }
 
-            string statusText = await zx.GetLocalizedEnumAsync(transaction.Status);
+            string statusText = await _localizationService.GetLocalizedEnumAsync(transaction.Status);
             string nativeStatus = string.IsNullOrWhiteSpace(transaction.PaymentStatus)
                 ? transaction.BillingRequestStatus
                 : transaction.PaymentStatus;

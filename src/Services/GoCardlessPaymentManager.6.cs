@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
             // Events whose processing was deferred or failed.
             var events = 0;
-            foreach (var group in (await _goCardlessTransactionService
+            foreach (var group in (await _transactionService
                 .GetEventsToProcessAsync(utcNow, utcNow.AddSeconds(-GoCardlessDefaults.ReceivedEventDelaySeconds),
                     GoCardlessDefaults.TaskEventBatch))
                 // One processing attempt for each resource a run.
@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
                 try
                 {
-                    rateLimited = (await ProcessEventGroupAsync(group.ToList(), null, discardUnmatched: false)).rateLimited;
+                    rateLimited = (await ProcessEventGroupAsync(group.ToList(), null, false)).IsRateLimited;
                 }
                 catch (Exception exc)
                 {
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
             // Active payments and mandates.
             var payments = 0;
 
-            foreach (var row in await _goCardlessTransactionService
+            foreach (var row in await _transactionService
                 .GetTransactionsToCheckAsync(utcNow, GoCardlessDefaults.TaskTransactionBatch))
             {
                 payments++;
@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
                 try
                 {
-                    rateLimited = (await RefreshTransactionAsync(row, GoCardlessDefaults.PluginDefaultLanguage, 15, null)).RateLimited;
+                    rateLimited = (await RefreshTransactionAsync(row, GoCardlessDefaults.TaskName, 15, null)).RateLimited;
                 }
                 catch (Exception exc)
                 {
@@ -77,18 +77,18 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
                 try
                 {
-                    var transaction = await _goCardlessTransactionService.GetTransactionByIdAsync(row.Id);
+                    var transaction = await _transactionService.GetTransactionByIdAsync(row.Id);
 
                     if (transaction != null)
                     {
                         transaction.CheckCount++;
-                        transaction.NextCheckOnUtc = GetNextCheckOnUtc(transaction, DateTime.UtcNow);
+                        transaction.NextCheckOnUtc = GetNextCheck(transaction, DateTime.UtcNow);
 
                         if (!transaction.NextCheckOnUtc.HasValue && !transaction.IsFinal)
                         {
                             var order = await _orderService.GetOrderByIdAsync(transaction.OrderId);
 
-                            await AddTransactionToOrderNoteAsync(transaction, order,
+                            await SetTransactionNoteAsync(transaction, order,
                                 $"GoCardless transaction {transaction.Reference} status '{await _localizationService.GetLocalizedEnumAsync(transaction.Status)}', monitored for {GoCardlessDefaults.TransactionMaxAgeDays} days, will no longer be checked.");
                         }
 
@@ -111,13 +111,13 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
             // Pending refunds.
             var refundCount = 0;
 
-            foreach (var group in (await _goCardlessTransactionService
+            foreach (var group in (await _transactionService
                 .GetRefundsToCheckAsync(utcNow, GoCardlessDefaults.TaskRefundBatch))
                 .GroupBy(r => r.TransactionId))
             {
                 try
                 {
-                    var transaction = await _goCardlessTransactionService.GetTransactionByIdAsync(group.Key);
+                    var transaction = await _transactionService.GetTransactionByIdAsync(group.Key);
 
                     if (transaction == null || string.IsNullOrWhiteSpace(transaction.PaymentId))
                         continue;
@@ -134,8 +134,8 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                     if (group.Any(r => string.IsNullOrWhiteSpace(r.RefundId)))
                     {
                         // A synchronous FAILED refund may not have a Refund ID.
-                        outcome = await QueryAndProcessRefundsAsync(transaction, credentials,
-                            GoCardlessDefaults.PluginDefaultLanguage, GoCardlessDefaults.QueryTimeoutSeconds, 30000);
+                        outcome = await ProcessRefundsAsync(transaction, GoCardlessDefaults.TaskName,
+                            credentials, GoCardlessDefaults.QueryTimeoutSeconds, 30000);
                     }
                     else
                     {
@@ -147,7 +147,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                         {
                             try
                             {
-                                refunds.Add(await _goCardlessApiClient.GetRefundAsync(credentials, row.RefundId, GoCardlessDefaults.QueryTimeoutSeconds));
+                                refunds.Add(await _apiClient.GetRefundAsync(credentials, row.RefundId, GoCardlessDefaults.QueryTimeoutSeconds));
                             }
                             catch (GoCardlessException exc)
                             {
@@ -156,18 +156,18 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
                                 // Retried on a subsequent run.
                                 row.UpdatedOnUtc = DateTime.UtcNow;
-                                await _goCardlessTransactionService.UpdateRefundAsync(row);
+                                await _transactionService.UpdateRefundAsync(row);
 
-                                if (_debugLog)
-                                    await AddToLogQueueAsync($"GoCardless refund {row.RefundId} for payment {transaction.PaymentId}: {exc.Describe()}");
+                                if (_showDebugInfo)
+                                    await LogDebugAsync($"GoCardless refund {row.RefundId} for payment {transaction.PaymentId}: {exc.Describe()}");
                             }
                         }
 
                         if (refunds.Any())
                         {
                             var rateLimited = outcome.RateLimited;
-                            outcome = await TryTransactionAtomicWriteAsync(transaction, GoCardlessDefaults.PluginDefaultLanguage, 30000,
-                                () => HandleRefundsAsync(transaction.Id, refunds, false, RefundSource.ApiCreate));
+                            outcome = await ProcessTransactionAsync(transaction, GoCardlessDefaults.TaskName, 30000,
+                                () => ProcessWebhookRefundsAsync(transaction.Id, refunds, false, GoCardlessDefaults.TaskName));
                             outcome.RateLimited |= rateLimited;
                         }
                     }
@@ -190,19 +190,19 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
             try
             {
-                eventsDeleted = await _goCardlessTransactionService.DeleteEventsAsync(
+                eventsDeleted = await _transactionService.DeleteEventsAsync(
                     utcNow.AddDays(-GoCardlessDefaults.EventRetentionDays), GoCardlessDefaults.TaskEventDeleteBatch);
 
-                if (eventsDeleted > 0 && _debugLog)
-                    await AddToLogQueueAsync($"GoCardless reconciliation deleted {eventsDeleted} events older than {GoCardlessDefaults.EventRetentionDays} days.");
+                if (eventsDeleted > 0 && _showDebugInfo)
+                    await LogDebugAsync($"GoCardless reconciliation deleted {eventsDeleted} events older than {GoCardlessDefaults.EventRetentionDays} days.");
             }
             catch (Exception exc)
             {
                 await _logger.ErrorAsync($"{GoCardlessDefaults.SystemName}. Error deleting GoCardless events. {exc.Message}", exc);
             }
 
-            if (_debugLog && (events > 0 || payments > 0 || refundCount > 0))
-                await AddToLogQueueAsync($"GoCardless reconciliation processed {events} events, {payments} payments and {refundCount} refunds.");
+            if (_showDebugInfo && (events > 0 || payments > 0 || refundCount > 0))
+                await LogDebugAsync($"GoCardless reconciliation processed {events} events, {payments} payments and {refundCount} refunds.");
         }
 
         /// <summary>
@@ -224,36 +224,6 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
             }
 
             return null;
-        }
-
-        /// <summary>
-        /// Gets credentials from the first ordered store that supplies a complete set, falling back to the first store holding an incomplete set for diagnostics.
-        /// </summary>
-        /// <param name="isTest">A value indicating whether the sandbox environment is required.</param>
-        /// <param name="storeIds">Store identifiers in display order.</param>
-        /// <returns>Credentials.</returns>
-        private async Task<GoCardlessCredentials> GetMonitoringCredentialsAsync(bool isTest, IList<int> storeIds)
-        {
-            GoCardlessCredentials fallback = null;
-
-            if (storeIds != null && storeIds.Any())
-            {
-                foreach (var storeId in storeIds)
-                {
-                    var credentials = GetCredentials(await LoadSettingsAsync(storeId), isTest);
-
-                    if (credentials.IsComplete)
-                        return credentials;
-
-                    fallback ??= credentials;
-                }
-
-                return fallback;
-            }
-
-            var settings = await LoadSettingsAsync();
-
-            return settings != null ? GetCredentials(settings, isTest) : null;
         }
 
         /// <summary>

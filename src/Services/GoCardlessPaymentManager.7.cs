@@ -38,11 +38,11 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         try
         {
             (result, message, rateLimited) =
-                await ProcessRowAsync(newest, storeIds, timeoutSeconds, lockWaitMs);
+                await ProcessEventAsync(newest, storeIds, timeoutSeconds, lockWaitMs);
         }
         catch (Exception exc)
         {
-            await aad.ErrorAsync(
+            await _logger.ErrorAsync(
                 $"GoCardless error [{newest.EventId}]: {newest.ResourceType} {newest.Action} {newest.ResourceId} -> {exc.Message}",
                 exc);
             result = GoCardlessEventResult.Deferred;
@@ -53,7 +53,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         var utcNow = DateTime.UtcNow;
         foreach (var row in rows)
         {
-            row.Message = To(message, 1000);
+            row.Message = Cut(message, 1000);
 
             if (result == GoCardlessEventResult.Deferred)
             {
@@ -65,7 +65,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     row.Result = GoCardlessEventResult.Failed;
                     row.NextAttemptOnUtc = null;
                     row.ProcessedOnUtc = utcNow;
-                    await zn.UpdateEventAsync(row);
+                    await _transactionService.UpdateEventAsync(row);
                     continue;
                 }
 
@@ -83,11 +83,11 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 row.ProcessedOnUtc = utcNow;
             }
 
-            await zn.UpdateEventAsync(row);
+            await _transactionService.UpdateEventAsync(row);
         }
 
-        if (aah)
-            await DetailedAsync(
+        if (_showDebugInfo)
+            await LogDebugAsync(
                 $"GoCardless [{string.Join(", ", rows.Select(r => r.EventId))}]: {newest.ResourceType} {newest.ResourceId}, {(newest.IsTest ? "TEST" : "LIVE")} -> {result}; {message}");
 
         return (result, rateLimited);

@@ -24,9 +24,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     {
         order = await _orderService.GetOrderByIdAsync(order.Id);
 
-        var code = (await GetPrimaryCurrencyAsync())?.CurrencyCode ?? "";
+        var code = (await GetPrimaryStoreCurrencyAsync())?.CurrencyCode ?? "";
 
-        var amount = await ConvertMinorsToPrimaryAmountAsync(row.AmountMinor, order, transaction);
+        var amount = await ConvertTargetFromMinorUnit(transaction, order, row.AmountMinor);
         var remaining = order.OrderTotal - order.RefundedAmount;
 
         if (amount > remaining)
@@ -38,7 +38,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
             row.Message = "Booked with zero amount";
 
-            await SaveOrderNoteAsync(order, $"GoCardless {GetMinorsAsMajor(row.AmountMinor, row.CurrencyCode)} refund of payment «{transaction.PaymentId}» booked with zero amount");
+            await SaveOrderNoteAsync(order, $"GoCardless {FormatMinor(row.AmountMinor, row.CurrencyCode)} refund of payment «{transaction.PaymentId}» booked with zero amount");
         }
 
         else
@@ -79,16 +79,16 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                 row.Message = null;
 
-                await SaveOrderNoteAsync(order, $"GoCardless {GetMinorsAsMajor(row.AmountMinor, row.CurrencyCode)} refund of payment «{transaction.PaymentId}» booked with {amount.ToString("0.00", CultureInfo.InvariantCulture)} {code}.".Trim());
+                await SaveOrderNoteAsync(order, $"GoCardless {FormatMinor(row.AmountMinor, row.CurrencyCode)} refund of payment «{transaction.PaymentId}» booked with {amount.ToString("0.00", CultureInfo.InvariantCulture)} {code}.".Trim());
             }
 
             else
             {
-                var msg = $"GoCardless {GetMinorsAsMajor(row.AmountMinor, row.CurrencyCode)} refund of payment «{transaction.PaymentId}» requested, current order state: {order.PaymentStatus}.";
+                var msg = $"GoCardless {FormatMinor(row.AmountMinor, row.CurrencyCode)} refund of payment «{transaction.PaymentId}» requested, current order state: {order.PaymentStatus}.";
 
-                if (!string.Equals(row.Message, Shorten(msg, 500), StringComparison.Ordinal))
+                if (!string.Equals(row.Message, Cut(msg, 500), StringComparison.Ordinal))
                 {
-                    row.Message = Shorten(msg, 500);
+                    row.Message = Cut(msg, 500);
 
                     await SaveOrderNoteAsync(order, msg, true);
                 }
@@ -125,15 +125,15 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 {
                     try
                     {
-                        @event = (await _transactionFactory.ListPaymentEventsAsync(credentials, state.PaymentId,timeoutSeconds))?
+                        @event = (await _apiClient.ListPaymentEventsAsync(credentials, state.PaymentId,timeoutSeconds))?
                             .Where(e => string.Equals(e.ResourceType, "payments", StringComparison.Ordinal) && string.Equals(e.Links?.Payment, state.PaymentId, StringComparison.Ordinal) && string.Equals(e.Action, action, StringComparison.Ordinal))
                             .OrderByDescending(e => e.CreatedAt ?? "", StringComparer.Ordinal).FirstOrDefault();
                     }
 
                     catch (GoCardlessException x)
                     {
-                        if (_logSupport)
-                            await LogSupportAsync("Failed to get payment events of " + state.PaymentId + ": " + x.Describe());
+                        if (_showDebugInfo)
+                            await LogDebugAsync("Failed to get payment events of " + state.PaymentId + ": " + x.Describe());
                     }
                 }
             }

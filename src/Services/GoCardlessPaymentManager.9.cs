@@ -21,26 +21,26 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         Nop.Core.Domain.Directory.StateProvince stateProvince = await _stateProvinceService.GetStateProvinceByAddressAsync(address);
         GoCardlessApiPrefilledCustomer prefilledCustomer = new GoCardlessApiPrefilledCustomer
         {
-            GivenName = Truncate(address.FirstName, 100),
-            FamilyName = Truncate(address.LastName, 100),
-            Email = Truncate((!string.IsNullOrWhiteSpace(address.Email)) ? address.Email : customer?.Email, 254),
-            AddressLine1 = Truncate(address.Address1, 100),
-            AddressLine2 = Truncate(address.Address2, 100),
-            City = Truncate(address.City, 100),
-            Region = Truncate(stateProvince?.Name, 100),
-            PostalCode = Truncate(address.ZipPostalCode, 20),
+            GivenName = Cut(address.FirstName, 100),
+            FamilyName = Cut(address.LastName, 100),
+            Email = Cut((!string.IsNullOrWhiteSpace(address.Email)) ? address.Email : customer?.Email, 254),
+            AddressLine1 = Cut(address.Address1, 100),
+            AddressLine2 = Cut(address.Address2, 100),
+            City = Cut(address.City, 100),
+            Region = Cut(stateProvince?.Name, 100),
+            PostalCode = Cut(address.ZipPostalCode, 20),
             CountryCode = ((!string.IsNullOrWhiteSpace(country?.TwoLetterIsoCode)) ? country.TwoLetterIsoCode.Trim().ToUpperInvariant() : null)
         };
         if (prefilledCustomer.GivenName == null && prefilledCustomer.FamilyName == null)
         {
-            prefilledCustomer.CompanyName = Truncate(address.Company, 100);
+            prefilledCustomer.CompanyName = Cut(address.Company, 100);
         }
         return (!prefilledCustomer.IsEmpty) ? prefilledCustomer : null;
     }
 
     private async Task<GoCardlessProcessOutcome> BusyReturnAsync(string source, GoCardlessTransaction transaction)
     {
-        if (_debugMode)
+        if (_showDebugInfo)
         {
             await LogDebugAsync(string.Format("GoCardless: lazy attach in BusyReturn (source={0}, ref={1}, order={2})", source, transaction.Reference, transaction.OrderGuid));
         }

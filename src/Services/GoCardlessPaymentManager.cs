@@ -315,14 +315,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         if (currencyCode == null)
         {
-            var primaryCurrency = await GetPrimaryCurrencyAsync();
+            var primaryCurrency = await GetPrimaryStoreCurrencyAsync();
             if (primaryCurrency != null && IsPlanCurrency(primaryCurrency.CurrencyCode, settings))
             {
                 currencyCode = primaryCurrency.CurrencyCode;
             }
             else
             {
-                await UnsupportedCurrencyAsync(primaryCurrency?.CurrencyCode);
+                await WarnCurrencyOnceAsync(primaryCurrency?.CurrencyCode);
                 return false;
             }
         }
@@ -345,7 +345,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         //pick the currency to charge, the customer currency when it is supported and multiple currencies support is enabled, otherwise the primary store currency
         var amount = order.OrderTotal;
-        var primary = await GetPrimaryCurrencyAsync();
+        var primary = await GetPrimaryStoreCurrencyAsync();
         Currency currency = null;
         if (settings.SupportMultiCurrency && IsPlanCurrency(order.CustomerCurrencyCode, settings))
         {
@@ -369,7 +369,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         if (currency == null)
         {
-            var msg = await GetApiErrorMessageAsync("NoSupportedCharge");
+            var msg = await GetResourceAsync("NoSupportedCharge");
             throw new GoCardlessException(0, "invalid_charge", msg);
         }
 
@@ -384,7 +384,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         if (!instant && settings.PaymentFlow == GoCardlessPaymentFlow.InstantBankPayOnly)
         {
-            var msg = await GetApiErrorMessageAsync("NoSupportedCharge");
+            var msg = await GetResourceAsync("NoSupportedCharge");
             throw new GoCardlessException(0, "invalid_charge", msg);
         }
 
@@ -400,7 +400,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         };
 
         if (_showDebugInfo)
-            await DebugAsync($"GoCardless - The debit amounts are calculated. OrderId: {order.Id}, Order details: Total '{order.OrderTotal}', Customer currency '{order.CustomerCurrencyCode}'({order.CurrencyRate}), MultiCurrency support '{settings.SupportMultiCurrency}', Payment flow '{settings.PaymentFlow}'. Amount to be paid: {FormatMinor(charge.AmountMinor, code)}. Charge type: " +
+            await LogDebugAsync($"GoCardless - The debit amounts are calculated. OrderId: {order.Id}, Order details: Total '{order.OrderTotal}', Customer currency '{order.CustomerCurrencyCode}'({order.CurrencyRate}), MultiCurrency support '{settings.SupportMultiCurrency}', Payment flow '{settings.PaymentFlow}'. Amount to be paid: {FormatMinor(charge.AmountMinor, code)}. Charge type: " +
                                 $"{(instant ? "instant bank payment" : "direct debit " + charge.Scheme)}");
 
         return charge;

@@ -198,7 +198,7 @@ public class GoCardlessTransactionService : IGoCardlessTransactionService
     {
         var created = (int)GoCardlessTransactionStatus.Created;
         var fulfilled = (int)GoCardlessTransactionStatus.Fulfilled;
-        var pending = (int)GoCardlessTransactionStatus.PendingCustomerApproval;
+        var pending = (int)GoCardlessTransactionStatus.PaymentPending;
         var confirmed = (int)GoCardlessTransactionStatus.Confirmed;
 
         return await _transactionRepository.Table

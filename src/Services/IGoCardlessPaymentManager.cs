@@ -54,9 +54,9 @@ public interface IGoCardlessPaymentManager
 
     /// <summary>
     /// Takes a group of stored event rows with the store ids they may belong to. The result pairs a
-    /// status with a Deferred flag.
+    /// status with a rate-limited flag.
     /// </summary>
-    Task<(GoCardlessEventResult Status, bool Deferred)> ProcessEventGroupAsync(IList<GoCardlessEvent> rows, IList<int> storeIds, bool inline);
+    Task<(GoCardlessEventResult Result, bool IsRateLimited)> ProcessEventGroupAsync(IList<GoCardlessEvent> rows, IList<int> storeIds, bool inline);
 
     Task ReconcileAsync();
 

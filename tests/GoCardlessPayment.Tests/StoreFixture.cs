@@ -1,0 +1,71 @@
+extern alias api;
+extern alias licence;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace GoCardlessPayment.Tests;
+
+/// <summary>The example host with the GoCardless replacement and the licence stand-in, each on its own loopback port.</summary>
+public sealed class StoreFixture : IAsyncLifetime
+{
+    public const string Token = "sandbox_test_token", WebhookSecret = "test_webhook_secret";
+    public const int HostPort = 5180, ApiPort = 5170, LicencePort = 5190;
+    public static readonly string HostUrl = $"http://127.0.0.1:{HostPort}", ApiUrl = $"http://127.0.0.1:{ApiPort}";
+
+    private readonly Factory<api::Program> _api = new(ApiPort, new()
+    {
+        ["GoCardless:WebhookUrl"] = $"http://127.0.0.1:{HostPort}/GoCardlessPayment/Webhook",
+        ["GoCardless:WebhookSecret"] = WebhookSecret,
+        ["GoCardless:WebhookDelayMs"] = "100"
+    });
+    private readonly Factory<licence::Program> _licence = new(LicencePort, new());
+    public Factory<Program> Host { get; } = new(HostPort, new()
+    {
+        ["GoCardless:ApiUrl"] = ApiUrl,
+        ["Licence:ServerUrl"] = $"http://127.0.0.1:{LicencePort}",
+        ["Nop:StoreUrl"] = HostUrl + "/"
+    });
+
+    public IServiceScope Scope() => Host.Services.CreateScope();
+
+    public Task InitializeAsync()
+    {
+        _api.StartServer();
+        _licence.StartServer();
+        Host.StartServer();
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.DisposeAsync();
+        await _api.DisposeAsync();
+        await _licence.DisposeAsync();
+    }
+
+    public sealed class Factory<T> : WebApplicationFactory<T> where T : class
+    {
+        private readonly Dictionary<string, string> _settings;
+
+        public Factory(int port, Dictionary<string, string> settings)
+        {
+            _settings = settings;
+            UseKestrel(port);
+        }
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.UseSetting("urls", "");
+            foreach (var setting in _settings)
+                builder.UseSetting(setting.Key, setting.Value);
+        }
+    }
+}
+
+[CollectionDefinition(Name)]
+public class StoreCollection : ICollectionFixture<StoreFixture>
+{
+    public const string Name = "store";
+}
