@@ -87,8 +87,6 @@ public static class InstallLocaleResources
         // refunds, cancellation, connection test (manager)
         [Texts + "Refund.OrderNotSet"] = "The refund request has no order.",
         [Texts + "Refund.OriginalTransactionNotFound"] = "No GoCardless payment was found for this order.",
-        [Texts + "Refund.PaidOutPending"] = "GoCardless accepted the refund; it will be completed after the payment's payout.",
-        [Texts + "Refund.NotFulfilled"] = "No payment has been collected for this order yet, so there is nothing to refund.",
         [Texts + "Cancel.AlreadyInProgress"] = "GoCardless payment ",
         [Texts + "Void.SinceNoPayment"] = " is still being processed and was not cancelled; check it again later.",
         [Texts + "Cancel.ErrorPrefix"] = " could not be cancelled: ",
@@ -109,9 +107,7 @@ public static class InstallLocaleResources
         [Texts + "Test.ErrorEnvironment"] = "GoCardless returned an error (HTTP {0}): {1}",
         [Texts + "Test.NoSecret"] = "No webhook secret is set for the selected environment; payment updates will only arrive through the scheduled check.",
         [Texts + "Manual.NoTransactions"] = "This order has no GoCardless payments.",
-        ["Payment.Refund.SchemeCapability"] = "The payment scheme does not allow this refund now (payment status {0}, HTTP {1}): {2}",
         ["Payment.Refund.Failed"] = "GoCardless refused the refund (HTTP {0})",
-        ["Payment.Refund.SuggestedDate"] = " You can try again from ",
 
         // customer order notes
         [Notes + "PaymentFailed"] = "Your payment for this order was not completed. You can try again from your order details.",

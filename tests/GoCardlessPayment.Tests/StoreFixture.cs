@@ -2,7 +2,11 @@ extern alias api;
 extern alias licence;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using MelveVo.Plugin.Payments.GoCardlessPayment;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Configuration;
+using Nop.Services.Orders;
 using Xunit;
 
 namespace GoCardlessPayment.Tests;
@@ -11,7 +15,9 @@ namespace GoCardlessPayment.Tests;
 public sealed class StoreFixture : IAsyncLifetime
 {
     public const string Token = "sandbox_test_token", WebhookSecret = "test_webhook_secret";
-    public const int HostPort = 5180, ApiPort = 5170, LicencePort = 5190;
+    // GC_TEST_PORT_BASE lets two test runs on one machine keep apart.
+    public static readonly int ApiPort = int.Parse(Environment.GetEnvironmentVariable("GC_TEST_PORT_BASE") ?? "5170"),
+        HostPort = ApiPort + 10, LicencePort = ApiPort + 20;
     public static readonly string HostUrl = $"http://127.0.0.1:{HostPort}", ApiUrl = $"http://127.0.0.1:{ApiPort}";
 
     private readonly Factory<api::Program> _api = new(ApiPort, new()
@@ -30,12 +36,32 @@ public sealed class StoreFixture : IAsyncLifetime
 
     public IServiceScope Scope() => Host.Services.CreateScope();
 
-    public Task InitializeAsync()
+    public async Task InitializeAsync()
     {
         _api.StartServer();
         _licence.StartServer();
         Host.StartServer();
-        return Task.CompletedTask;
+        await ConfigureAsync(settings =>
+        {
+            settings.TestAccessToken = Token;
+            settings.TestWebhookSecret = WebhookSecret;
+        });
+    }
+
+    /// <summary>Changes the plug-in's settings for all stores, as the configure page would.</summary>
+    public async Task ConfigureAsync(Action<GoCardlessPaymentSettings> change)
+    {
+        using var scope = Scope();
+        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
+        var settings = await settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
+        change(settings);
+        await settingService.SaveSettingAsync(settings);
+    }
+
+    public async Task<Order> GetOrderAsync(Guid orderGuid)
+    {
+        using var scope = Scope();
+        return await scope.ServiceProvider.GetRequiredService<IOrderService>().GetOrderByGuidAsync(orderGuid);
     }
 
     public async Task DisposeAsync()
