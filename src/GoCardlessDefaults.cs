@@ -138,7 +138,8 @@ public static class GoCardlessDefaults
         "Plugins.MelveVo.GoCardless.",
         "MelveVo.Plugin.Payments.GoCardlessPayment.",
         "Admin.MelveVo.Plugin.Payments.GoCardlessPayment.",
-        "Enums.MelveVo.Plugin.Payments.GoCardlessPayment."
+        "Enums.MelveVo.Plugin.Payments.GoCardlessPayment.",
+        "Payment.Refund.Failed"
     ];
 
     public static string OrderDetailsRoute => "OrderDetails";
@@ -155,7 +156,7 @@ public static class GoCardlessDefaults
     public const string ResourceTypeMandates = "mandates";
     public static string WebhookEventsKey => "events";
     public static string WebhookSource => "webhook";
-    public static string ActionUpdated => "updated";
+    public static string ActionFulfilled => "fulfilled";
     public static string ActionRevoked => "revoked";
     public static string ActionFailed => "failed";
     public static string ActionCancelled => "cancelled";
@@ -163,7 +164,7 @@ public static class GoCardlessDefaults
     public static string MetadataReferenceKey => "kind";
 
     public static string ErrorTypeInvalidState => "invalid_state";
-    public static string BillingRequestPendingCustomerApproval => "pending_customer_approval";
+    public static string BillingRequestPendingCustomerApproval => "pending";
     public static string CreditorVerificationSuccessful => "successful";
     public static string SchemeIdentifierActive => "active";
 

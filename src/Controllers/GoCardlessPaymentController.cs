@@ -626,11 +626,6 @@ public class GoCardlessPaymentController : BasePaymentController
         }
 
         var signature = Request.Headers[GoCardlessDefaults.WebhookSignatureHeader].ToString();
-        if (string.IsNullOrWhiteSpace(signature))
-        {
-            return StatusCode(GoCardlessDefaults.InvalidSignatureStatusCode);
-        }
-
         var origin = Request.Headers["Origin"].ToString();
         IList<GoCardlessWebhookSecret> secrets = await _manager.GetWebhookSecretsAsync();
 

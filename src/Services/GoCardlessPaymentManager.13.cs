@@ -129,7 +129,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     if (transaction.IsTest != newest.IsTest)
                         return (GoCardlessEventResult.Ignored, $"{prefix}: transaction {transaction.Reference} does not match the environment", false);
 
-                    if (action != GoCardlessDefaults.ActionUpdated && action != GoCardlessDefaults.ActionRevoked && action != GoCardlessDefaults.ActionFailed)
+                    if (action != GoCardlessDefaults.ActionFulfilled && action != GoCardlessDefaults.ActionCancelled && action != GoCardlessDefaults.ActionFailed)
                         return (GoCardlessEventResult.Ignored, $"{prefix}: ignoring action on {GoCardlessDefaults.ResourceTypeBillingRequests}", false);
 
                     return GetEventGroupResult(await ProcessTransactionAsync(transaction, GoCardlessDefaults.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);

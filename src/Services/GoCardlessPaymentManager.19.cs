@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                     await _transactionService.InsertRefundAsync(row);
                     rows.Add(row);
 
-                    await SaveOrderNoteAsync(order, $"GoCardless Webhook refund {refund.Id} of {formatted} detected! {refundDescription}.", false, false);
+                    await SaveOrderNoteAsync(order, $"GoCardless Webhook refund {refund.Id} of {formatted} detected! {refundDescription}", false, false);
                 }
 
                 if (string.IsNullOrWhiteSpace(row.RefundId))

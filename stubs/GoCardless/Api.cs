@@ -19,6 +19,8 @@ public class Settings(IConfiguration configuration)
     public int WebhookDelayMs => int.TryParse(_section["WebhookDelayMs"], out var delay) ? delay : 500;
     public string CreditorName => _section["CreditorName"] ?? "Sandbox Merchant Ltd";
     public string[] Tokens => (_section["Tokens"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    /// <summary>API requests allowed per access token a minute, as GoCardless limits them (1000 unless set).</summary>
+    public int RateLimit => int.TryParse(_section["RateLimit"], out var limit) ? limit : 1000;
 
     /// <summary>A configured token list is exact; without one any sandbox token ("sandbox_…") is accepted.</summary>
     public bool Accepts(string token) => !string.IsNullOrEmpty(token) &&

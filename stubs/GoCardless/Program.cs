@@ -1,7 +1,7 @@
 // Stand-in for the GoCardless API: a sandbox on 127.0.0.1 (default port 5070) with the REST endpoints the plug-in calls,
 // a hosted billing request flow page, scenario simulators and signed webhooks.
 // Settings: --urls, --GoCardless:WebhookUrl, --GoCardless:WebhookSecret, --GoCardless:Tokens=tok1,tok2,
-// --GoCardless:WebhookDelayMs, --GoCardless:CreditorName (or the same names as environment variables, GoCardless__WebhookUrl …).
+// --GoCardless:WebhookDelayMs, --GoCardless:CreditorName, --GoCardless:RateLimit (or the same names as environment variables, GoCardless__WebhookUrl …).
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -20,6 +20,7 @@ builder.Services.AddSingleton<Bank>();
 var app = builder.Build();
 var settings = app.Services.GetRequiredService<Settings>();
 var bank = app.Services.GetRequiredService<Bank>();
+var rateWindows = new System.Collections.Concurrent.ConcurrentDictionary<string, (long Window, int Count)>();
 
 // Request id, Bearer token and GoCardless-Version checks, and GoCardless error bodies for every API failure.
 app.Use(async (context, next) =>
@@ -38,6 +39,14 @@ app.Use(async (context, next) =>
                 throw ApiException.Usage(400, "missing_version_header", "Please specify a GoCardless-Version header");
             if (version != "2015-07-06")
                 throw ApiException.Usage(400, "version_not_found", "The requested GoCardless-Version was not found");
+            // Rate limit per token and minute, with GoCardless's RateLimit-* headers.
+            var window = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMinute;
+            var used = rateWindows.AddOrUpdate(auth[7..].Trim(), _ => (window, 1), (_, w) => w.Window == window ? (window, w.Count + 1) : (window, 1)).Count;
+            context.Response.Headers["RateLimit-Limit"] = settings.RateLimit.ToString(CultureInfo.InvariantCulture);
+            context.Response.Headers["RateLimit-Remaining"] = Math.Max(settings.RateLimit - used, 0).ToString(CultureInfo.InvariantCulture);
+            context.Response.Headers["RateLimit-Reset"] = new DateTime((window + 1) * TimeSpan.TicksPerMinute, DateTimeKind.Utc).ToString("R");
+            if (used > settings.RateLimit)
+                throw ApiException.Usage(429, "rate_limit_exceeded", "You have exceeded the rate limit. See the RateLimit-Reset header for when you can retry.");
         }
         await next();
     }

@@ -77,16 +77,29 @@ public sealed class StoreFixture : IAsyncLifetime
 
         public Factory(int port, Dictionary<string, string> settings)
         {
-            _settings = settings;
+            _settings = new(settings) { ["urls"] = $"http://127.0.0.1:{port}" };
             UseKestrel(port);
         }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            builder.UseSetting("urls", "");
             foreach (var setting in _settings)
                 builder.UseSetting(setting.Key, setting.Value);
         }
+    }
+
+    /// <summary>The GoCardless replacement (its services hold the sandbox account, e.g. the creditor).</summary>
+    public Factory<api::Program> Api => _api;
+
+    /// <summary>Runs the work with the settings changed, then puts the settings back as they were.</summary>
+    public async Task WithSettingsAsync(Action<GoCardlessPaymentSettings> change, Func<Task> work)
+    {
+        using var scope = Scope();
+        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
+        var saved = await settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
+        await ConfigureAsync(change);
+        try { await work(); }
+        finally { await settingService.SaveSettingAsync(saved); }
     }
 }
 

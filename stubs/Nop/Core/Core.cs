@@ -225,6 +225,8 @@ namespace Nop.Core
             string value = request?.Query[StoreScopeName].FirstOrDefault();
             if (string.IsNullOrEmpty(value))
                 request?.Cookies.TryGetValue(StoreScopeName, out value);
+            else if (!request.HttpContext.Response.HasStarted)
+                request.HttpContext.Response.Cookies.Append(StoreScopeName, value); //the chosen scope stays for the next requests, as nopCommerce keeps it per admin
             if (int.TryParse(value, out var storeId) && _storeRepository.Table.Any(s => s.Id == storeId))
                 return Task.FromResult(storeId);
             return Task.FromResult(0);

@@ -75,6 +75,7 @@ namespace Nop.Core.Domain.Orders
         public int CustomerId { get; set; }
         public int ProductId { get; set; }
         public int Quantity { get; set; }
+        public decimal CustomerEnteredPrice { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
 

@@ -330,7 +330,9 @@ namespace Nop.Services.Orders
                 // the payment method may have changed the order meanwhile (notes, transaction fields): apply to the stored row
                 var stored = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
                 stored.RefundedAmount += amountToRefund;
-                stored.PaymentStatus = result.NewPaymentStatus;
+                // as nopCommerce: a partial refund that reaches the order total marks the order Refunded
+                stored.PaymentStatus = stored.RefundedAmount == stored.OrderTotal && result.NewPaymentStatus == PaymentStatus.PartiallyRefunded
+                    ? PaymentStatus.Refunded : result.NewPaymentStatus;
                 await _orderService.UpdateOrderAsync(stored);
                 order.RefundedAmount = stored.RefundedAmount;
                 order.PaymentStatus = stored.PaymentStatus;
@@ -385,7 +387,7 @@ namespace Nop.Services.Orders
             if (!CanPartiallyRefundOffline(order, amountToRefund))
                 throw new NopException("You can't partially refund (offline) this order");
             order.RefundedAmount += amountToRefund;
-            order.PaymentStatus = PaymentStatus.PartiallyRefunded;
+            order.PaymentStatus = order.RefundedAmount == order.OrderTotal ? PaymentStatus.Refunded : PaymentStatus.PartiallyRefunded;
             await _orderService.UpdateOrderAsync(order);
             await AddOrderNoteAsync(order, $"Order has been marked as partially refunded. Amount = {amountToRefund}");
             await CheckOrderStatusAsync(order);
@@ -398,14 +400,15 @@ namespace Nop.Services.Orders
         Task<decimal> CalculatePaymentAdditionalFeeAsync(IList<ShoppingCartItem> cart, decimal fee, bool usePercentage);
     }
 
-    /// The stand-in's cart carries no prices, so a percentage fee has no base and comes to zero (as for an empty cart).
+    /// The stand-in's cart prices its items by CustomerEnteredPrice; a percentage fee is taken of the cart total, as nopCommerce does.
     public class OrderTotalCalculationService : IOrderTotalCalculationService
     {
         public Task<decimal> CalculatePaymentAdditionalFeeAsync(IList<ShoppingCartItem> cart, decimal fee, bool usePercentage)
         {
             if (!usePercentage || fee <= decimal.Zero)
                 return Task.FromResult(fee);
-            return Task.FromResult(decimal.Zero);
+            var total = cart?.Sum(item => item.CustomerEnteredPrice * item.Quantity) ?? decimal.Zero;
+            return Task.FromResult((decimal)((float)total * (float)fee / 100f));
         }
     }
 

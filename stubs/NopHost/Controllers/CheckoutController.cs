@@ -22,7 +22,7 @@ public class CheckoutController(IWorkContext workContext, IStoreContext storeCon
     public const decimal ProductPrice = 25.00m;
 
     private static IList<ShoppingCartItem> GetCart(int customerId, int storeId)
-        => [new ShoppingCartItem { ProductId = 1, Quantity = 1, CustomerId = customerId, StoreId = storeId, CreatedOnUtc = DateTime.UtcNow }];
+        => [new ShoppingCartItem { ProductId = 1, Quantity = 1, CustomerEnteredPrice = ProductPrice, CustomerId = customerId, StoreId = storeId, CreatedOnUtc = DateTime.UtcNow }];
 
     private async Task<CheckoutModel> PrepareCheckoutModelAsync(CheckoutModel model, string paymentMethod)
     {

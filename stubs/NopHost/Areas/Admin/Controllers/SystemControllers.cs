@@ -1,9 +1,10 @@
-// The example host doing nopCommerce's part: admin plug-in list, schedule tasks and system warnings.
+// The example host doing nopCommerce's part: admin plug-in list, schedule tasks, system warnings and stores.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Events;
 using Nop.Services.Messages;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
+using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Areas.Admin.Models.Common;
 using NopHost.Models;
@@ -101,4 +102,16 @@ public class CommonController(IEventPublisher eventPublisher) : BaseAdminControl
 public class HomeController : BaseAdminController
 {
     public IActionResult Index() => RedirectToAction("List", "Order");
+}
+
+public class StoreController(IStoreService storeService) : BaseAdminController
+{
+    /// <summary>Adds a store (answers its id); the configure pages then take a store scope (?storeScope=id).</summary>
+    [HttpPost]
+    public async Task<IActionResult> Create(string name, string url)
+    {
+        var store = new Nop.Core.Domain.Stores.Store { Name = name, Url = url, Hosts = new Uri(url).Authority, DefaultLanguageId = 1, DisplayOrder = 2 };
+        await storeService.InsertStoreAsync(store);
+        return Content(store.Id.ToString());
+    }
 }
