@@ -1,12 +1,8 @@
 using System.Net;
-using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using MelveVo.Plugin.Payments.GoCardlessPayment;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Helpers;
-using MelveVo.Plugin.Payments.GoCardlessPayment.Services;
-using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Services.Orders;
@@ -27,20 +23,9 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
     /// <summary>Places an order (25.00 GBP) and, when asked, approves it on the GoCardless page; returns the order and its attempt.</summary>
     private async Task<(Order Order, GoCardlessTransaction Attempt)> PlaceAsync(bool approve = true)
     {
-        using var shopper = new Shopper();
-        var orderGuid = await shopper.CheckoutAsync();
-        if (approve)
-            await shopper.OnGoCardlessPageAsync("approve");
-        for (var i = 0; i < 10 && shopper.Url.AbsolutePath.StartsWith("/GoCardlessPayment/"); i++)
-        {
-            await Task.Delay(500);
-            await shopper.GetAsync(shopper.Url.PathAndQuery);
-        }
-        var order = await store.GetOrderAsync(orderGuid);
-        return (order, Assert.Single(await TransactionService().GetTransactionsByOrderIdAsync(order.Id)));
+        var (orderGuid, attempt) = await store.PayAsync(approve, wait: true);
+        return (await store.GetOrderAsync(orderGuid), attempt);
     }
-
-    private IGoCardlessTransactionService TransactionService() => store.Scope().ServiceProvider.GetRequiredService<IGoCardlessTransactionService>();
 
     private async Task<string> BlockAsync(int orderId)
     {
@@ -49,43 +34,11 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
         return block.Success ? block.Value : null;
     }
 
-    private Task<Shopper> PressAsync(int orderId, string button, string amount = null) => _admin.PostAsync($"/Admin/Order/Edit/{orderId}",
-        amount == null ? new() { [button] = "x" } : new() { [button] = "x", ["amountToRefund"] = amount });
-
     /// <summary>The block's refresh button, posted as the browser does it (formaction of the order form).</summary>
     private async Task<Shopper> RefreshAsync(int orderId)
     {
         var block = await BlockAsync(orderId);
-        return await _admin.PostAsync(WebUtility.HtmlDecode(Regex.Match(block, "formaction=\"([^\"]+)\"").Groups[1].Value));
-    }
-
-    /// <summary>Calls the GoCardless replacement as the merchant's own tools would, with the sandbox token.</summary>
-    private static async Task<(HttpStatusCode Status, JsonNode Body)> GoCardlessAsync(string path, object body = null, string idempotencyKey = null)
-    {
-        using var client = new HttpClient { BaseAddress = new Uri(StoreFixture.ApiUrl) };
-        client.DefaultRequestHeaders.Authorization = new("Bearer", StoreFixture.Token);
-        client.DefaultRequestHeaders.Add("GoCardless-Version", "2015-07-06");
-        if (idempotencyKey != null)
-            client.DefaultRequestHeaders.Add("Idempotency-Key", idempotencyKey);
-        var response = body == null ? await client.GetAsync(path) : await client.PostAsync(path, JsonContent.Create(body));
-        return (response.StatusCode, JsonNode.Parse(await response.Content.ReadAsStringAsync()));
-    }
-
-    private static Task Simulate(string scenario, string resource) => GoCardlessAsync($"/scenario_simulators/{scenario}/actions/run",
-        new { data = new { links = new { resource } } });
-
-    private static async Task<string> ExternalRefundAsync(string paymentId, long amount)
-    {
-        var refunded = (long)(await GoCardlessAsync($"/payments/{paymentId}")).Body["payments"]["amount_refunded"];
-        var (status, body) = await GoCardlessAsync("/refunds", new { refunds = new { amount, total_amount_confirmation = refunded + amount, links = new { payment = paymentId } } });
-        Assert.True(status == HttpStatusCode.Created, body.ToJsonString());
-        return (string)body["refunds"]["id"];
-    }
-
-    private static async Task WaitAsync(Func<Task<bool>> done)
-    {
-        for (var i = 0; i < 100 && !await done(); i++)
-            await Task.Delay(100);
+        return await _admin.PostAsync(Shopper.Link(block, "formaction=\"([^\"]+)\""));
     }
 
     [Fact]
@@ -105,7 +58,7 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
                 OrderGuid = Guid.NewGuid(), StoreId = 1, CustomerId = order.CustomerId, PaymentMethodSystemName = "Payments.CheckMoneyOrder",
                 CustomerCurrencyCode = "GBP", CurrencyRate = 1, OrderTotal = 10, OrderStatus = OrderStatus.Pending, PaymentStatus = PaymentStatus.Pending
             };
-            await store.Scope().ServiceProvider.GetRequiredService<IOrderService>().InsertOrderAsync(other);
+            await store.Service<IOrderService>().InsertOrderAsync(other);
             Assert.Null(await BlockAsync(other.Id));
             Assert.Contains("payment-status", _admin.Page);
         });
@@ -115,8 +68,8 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
         await store.WithSettingsAsync(s => (s.PaymentFlow, s.TestWebhookSecret) = (GoCardlessPaymentFlow.DirectDebit, "not_the_secret"), async () =>
         {
             var (order, attempt) = await PlaceAsync();
-            await Simulate("mandate_activated", attempt.MandateId);
-            await Simulate("payment_confirmed", attempt.PaymentId);
+            await GoCardlessSide.SimulateAsync("mandate_activated", attempt.MandateId);
+            await GoCardlessSide.SimulateAsync("payment_confirmed", attempt.PaymentId);
             await Task.Delay(500);
             Assert.Equal(PaymentStatus.Pending, (await ReloadAsync(order)).PaymentStatus);
 
@@ -135,18 +88,18 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
         var (order, attempt) = await PlaceAsync();
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
 
-        await PressAsync(order.Id, button, amount);
+        await _admin.OnOrderPageAsync(order.Id, button, amount);
         order = await ReloadAsync(order);
         Assert.Equal((paymentStatus, amountMinor / 100m), (order.PaymentStatus, order.RefundedAmount));
-        var row = Assert.Single(await TransactionService().GetRefundsByOrderIdAsync(order.Id));
+        var row = Assert.Single(await store.Rows().GetRefundsByOrderIdAsync(order.Id));
         Assert.Equal((amountMinor, true, false, GoCardlessReference.RefundKey(attempt.Reference, row.Id)), (row.AmountMinor, row.Booked, row.IsExternal, row.IdempotencyKey));
-        var (status, repeat) = await GoCardlessAsync("/refunds", new { refunds = new { amount = amountMinor, total_amount_confirmation = amountMinor,
+        var (status, repeat) = await GoCardlessSide.SendAsync("/refunds", new { refunds = new { amount = amountMinor, total_amount_confirmation = amountMinor,
             links = new { payment = attempt.PaymentId } } }, row.IdempotencyKey);
         Assert.Equal((HttpStatusCode.Conflict, row.RefundId), (status, (string)repeat["error"]["errors"][0]["links"]["conflicting_resource_id"]));
 
-        await Simulate(later, row.RefundId);
-        await WaitAsync(async () => (await TransactionService().GetRefundByIdAsync(row.Id)).Status == laterStatus);
-        Assert.Equal(laterStatus, (await TransactionService().GetRefundByIdAsync(row.Id)).Status);
+        await GoCardlessSide.SimulateAsync(later, row.RefundId);
+        await GoCardlessSide.WaitAsync(async () => (await store.Rows().GetRefundByIdAsync(row.Id)).Status == laterStatus);
+        Assert.Equal(laterStatus, (await store.Rows().GetRefundByIdAsync(row.Id)).Status);
         Assert.Matches($"(?s){row.RefundId}.*{later["refund_".Length..]}", await BlockAsync(order.Id));
     }
 
@@ -155,14 +108,14 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
         await store.WithSettingsAsync(s => s.TestWebhookSecret = "not_the_secret", async () =>
         {
             var (order, attempt) = await PlaceAsync();
-            await ExternalRefundAsync(attempt.PaymentId, 500);
+            await GoCardlessSide.ExternalRefundAsync(attempt.PaymentId, 500);
 
-            await PressAsync(order.Id, "btnPartiallyRefundOrder", "10");
+            await _admin.OnOrderPageAsync(order.Id, "btnPartiallyRefundOrder", "10");
             Assert.Contains("notification-error", _admin.Page);
             Assert.Contains("Unable to partially refund order. Error: GoCardless refused the refund (HTTP 422)", _admin.Page);
             order = await ReloadAsync(order);
             Assert.Equal((PaymentStatus.Paid, 0m), (order.PaymentStatus, order.RefundedAmount));
-            var row = Assert.Single(await TransactionService().GetRefundsByOrderIdAsync(order.Id));
+            var row = Assert.Single(await store.Rows().GetRefundsByOrderIdAsync(order.Id));
             Assert.Equal(GoCardlessRefundStatus.Failed, row.Status);
             Assert.Contains("total_amount_confirmation_invalid", row.Message);
             Assert.Contains(WebUtility.HtmlEncode(row.Message), await BlockAsync(order.Id));
@@ -177,10 +130,10 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
         {
             var (order, attempt) = await PlaceAsync(approve: flow == GoCardlessPaymentFlow.DirectDebit);
 
-            await PressAsync(order.Id, "btnCancelOrder");
+            await _admin.OnOrderPageAsync(order.Id, "btnCancelOrder");
             Assert.Equal(OrderStatus.Cancelled, (await ReloadAsync(order)).OrderStatus);
             var id = resource == "payments" ? attempt.PaymentId : attempt.BillingRequestId;
-            Assert.Equal(status, (string)(await GoCardlessAsync($"/{resource}/{id}")).Body[resource]["status"]);
+            Assert.Equal(status, (string)(await GoCardlessSide.SendAsync($"/{resource}/{id}")).Body[resource]["status"]);
             Assert.Equal(on, _admin.Page.Contains("cancelled remotely"));
         });
 
@@ -195,24 +148,24 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
     {
         var (order, attempt) = await PlaceAsync();
         if (button != null)
-            await PressAsync(order.Id, button, amount);
+            await _admin.OnOrderPageAsync(order.Id, button, amount);
         if (bounce)
         {
-            var own = Assert.Single(await TransactionService().GetRefundsByOrderIdAsync(order.Id));
-            await Simulate("refund_bounced", own.RefundId);
-            await WaitAsync(async () => (await TransactionService().GetRefundByIdAsync(own.Id)).Status == GoCardlessRefundStatus.Failed);
+            var own = Assert.Single(await store.Rows().GetRefundsByOrderIdAsync(order.Id));
+            await GoCardlessSide.SimulateAsync("refund_bounced", own.RefundId);
+            await GoCardlessSide.WaitAsync(async () => (await store.Rows().GetRefundByIdAsync(own.Id)).Status == GoCardlessRefundStatus.Failed);
         }
 
-        var refundId = await ExternalRefundAsync(attempt.PaymentId, externalMinor);
-        await WaitAsync(async () => (await TransactionService().GetRefundByRefundIdAsync(refundId))?.Booked == true);
+        var refundId = await GoCardlessSide.ExternalRefundAsync(attempt.PaymentId, externalMinor);
+        await GoCardlessSide.WaitAsync(async () => (await store.Rows().GetRefundByRefundIdAsync(refundId))?.Booked == true);
         await RefreshAsync(order.Id);
-        await Simulate("refund_paid", refundId);
-        await WaitAsync(async () => (await TransactionService().GetRefundByRefundIdAsync(refundId)).Status == GoCardlessRefundStatus.Paid);
+        await GoCardlessSide.SimulateAsync("refund_paid", refundId);
+        await GoCardlessSide.WaitAsync(async () => (await store.Rows().GetRefundByRefundIdAsync(refundId)).Status == GoCardlessRefundStatus.Paid);
 
-        var row = await TransactionService().GetRefundByRefundIdAsync(refundId);
+        var row = await store.Rows().GetRefundByRefundIdAsync(refundId);
         Assert.Equal((true, true, externalMinor, message), (row.IsExternal, row.Booked, row.AmountMinor, row.Message));
         order = await ReloadAsync(order);
         Assert.Equal((paymentStatus, refunded), (order.PaymentStatus, order.RefundedAmount));
-        Assert.Single((await TransactionService().GetRefundsByOrderIdAsync(order.Id)).Where(r => r.IsExternal));
+        Assert.Single((await store.Rows().GetRefundsByOrderIdAsync(order.Id)).Where(r => r.IsExternal));
     }
 }

@@ -18,12 +18,6 @@ public class ConfigureTests(StoreFixture store)
     private const string Page = "/Admin/GoCardlessPaymentSettings/Configure", Admin = "Admin.MelveVo.Plugin.Payments.GoCardlessPayment.",
         Texts = "Plugins.MelveVo.GoCardless.";
 
-    private async Task<string> TextAsync(string key)
-    {
-        using var scope = store.Scope();
-        return await scope.ServiceProvider.GetRequiredService<ILocalizationService>().GetResourceAsync(key);
-    }
-
     private async Task<GoCardlessPaymentSettings> LoadAsync(int storeId = 0)
     {
         using var scope = store.Scope();
@@ -72,14 +66,14 @@ public class ConfigureTests(StoreFixture store)
             var page = WebUtility.HtmlDecode(admin.Page);
             Assert.Equal(HttpStatusCode.OK, admin.Status);
             foreach (var warning in new[] { "CredentialsMissing", "WebhookMissing", "WebhookHttpsRequired", "AllowRePostingPaymentsDisabled" })
-                Assert.Contains($"<li>{await TextAsync(Admin + "Config.Warnings." + warning)}</li>", page);
-            Assert.Contains(string.Format(await TextAsync(Admin + "Config.ApiMode.Sandbox"), "api-sandbox.gocardless.com"), page);
-            Assert.Contains(string.Format(await TextAsync(Admin + "Config.ReferenceExample"), "123"), page);
+                Assert.Contains($"<li>{await store.TextAsync(Admin + "Config.Warnings." + warning)}</li>", page);
+            Assert.Contains(string.Format(await store.TextAsync(Admin + "Config.ApiMode.Sandbox"), "api-sandbox.gocardless.com"), page);
+            Assert.Contains(string.Format(await store.TextAsync(Admin + "Config.ReferenceExample"), "123"), page);
             Assert.Contains($"value=\"{StoreFixture.HostUrl}/GoCardlessPayment/Webhook\"", page);
             Assert.Contains("value=\"GBP\"", page);
             Assert.Contains("<span>English</span>", page);
             Assert.Contains("name=\"Locales[0].RedirectionTip\"", page);
-            Assert.Contains(await TextAsync(Admin + "Config.LicenseStatus"), page);
+            Assert.Contains(await store.TextAsync(Admin + "Config.LicenseStatus"), page);
             Assert.DoesNotContain("_OverrideForStore", page);
         }
         finally
@@ -87,11 +81,7 @@ public class ConfigureTests(StoreFixture store)
             paymentSettings.AllowRePostingPayments = true;
             using (var scope = store.Scope())
                 await scope.ServiceProvider.GetRequiredService<ISettingService>().SaveSettingAsync(paymentSettings);
-            await store.ConfigureAsync(settings =>
-            {
-                settings.TestAccessToken = StoreFixture.Token;
-                settings.TestWebhookSecret = StoreFixture.WebhookSecret;
-            });
+            await store.ConfigureTokenAsync();
         }
     }
 
@@ -121,11 +111,11 @@ public class ConfigureTests(StoreFixture store)
             await admin.PostAsync(Page, form);
 
             var page = WebUtility.HtmlDecode(admin.Page);
-            Assert.Contains(await TextAsync("Admin.Configuration.Updated"), page);
+            Assert.Contains(await store.TextAsync("Admin.Configuration.Updated"), page);
             if (warning == null)
                 Assert.DoesNotContain("notification-warning", page);
             else
-                Assert.Contains(string.Format(await TextAsync(Admin + warning), "XYZ"), page);
+                Assert.Contains(string.Format(await store.TextAsync(Admin + warning), "XYZ"), page);
             Assert.Equal(saved ?? property.GetValue(original), property.GetValue(await LoadAsync()));
         }
         finally
@@ -203,9 +193,9 @@ public class ConfigureTests(StoreFixture store)
             await admin.PostAsync(Page, new() { ["test"] = "test" });
             var page = WebUtility.HtmlDecode(admin.Page);
             foreach (var key in expected.Split('|'))
-                Assert.Contains((await TextAsync(Texts + key)).Split('{')[0], page);
+                Assert.Contains((await store.TextAsync(Texts + key)).Split('{')[0], page);
             foreach (var key in absent.Split('|'))
-                Assert.DoesNotContain((await TextAsync(Texts + key)).Split('{')[0], page);
+                Assert.DoesNotContain((await store.TextAsync(Texts + key)).Split('{')[0], page);
             if (verification != null)
                 Assert.Contains($"(status: {verification})", page);
         }
@@ -213,11 +203,7 @@ public class ConfigureTests(StoreFixture store)
         {
             creditor["verification_status"] = "successful";
             creditor["can_create_refunds"] = true;
-            await store.ConfigureAsync(settings =>
-            {
-                settings.TestAccessToken = StoreFixture.Token;
-                settings.TestWebhookSecret = StoreFixture.WebhookSecret;
-            });
+            await store.ConfigureTokenAsync();
         }
     }
 
@@ -234,9 +220,9 @@ public class ConfigureTests(StoreFixture store)
 
         using var admin = new Shopper();
         await admin.PostAsync("/Admin/GoCardlessPaymentSettings/RestoreDefaultResources");
-        Assert.Contains(await TextAsync(Admin + "Config.Restore.Success"), WebUtility.HtmlDecode(admin.Page));
-        Assert.Equal("GoCardless configuration", await TextAsync(changed));
-        Assert.Equal("Payment problem", await TextAsync(deleted));
+        Assert.Contains(await store.TextAsync(Admin + "Config.Restore.Success"), WebUtility.HtmlDecode(admin.Page));
+        Assert.Equal("GoCardless configuration", await store.TextAsync(changed));
+        Assert.Equal("Payment problem", await store.TextAsync(deleted));
     }
 
     [Fact]

@@ -47,8 +47,6 @@ public class InstallTests(StoreFixture store)
     [Fact]
     public async Task WebhookWithoutSignatureAnswers498()
     {
-        using var client = new HttpClient { BaseAddress = new Uri(StoreFixture.HostUrl) };
-        var response = await client.PostAsync("/GoCardlessPayment/Webhook", new StringContent("{\"events\":[]}"));
-        Assert.Equal((HttpStatusCode)498, response.StatusCode);
+        Assert.Equal((HttpStatusCode)498, await GoCardlessSide.PostWebhookAsync("{\"events\":[]}", null));
     }
 }

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using MelveVo.Plugin.Payments.GoCardlessPayment;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Nop.Services.Configuration;
 using Xunit;
 
 namespace GoCardlessPayment.Tests;
@@ -65,12 +64,8 @@ public class LicenceTests(StoreFixture store)
     }
 
     [Fact]
-    public async Task SavingTheSettingsRegistersTheStoreAgain()
-    {
-        using var scope = store.Scope();
-        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
-        var saved = await settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
-        try
+    public async Task SavingTheSettingsRegistersTheStoreAgain() =>
+        await store.WithSettingsAsync(_ => { }, async () =>
         {
             using var admin = new Shopper();
             await admin.GetAsync(Settings + "Configure");
@@ -82,12 +77,7 @@ public class LicenceTests(StoreFixture store)
 
             Assert.Equal(["/register"], asked);
             Assert.Contains("notification-success", admin.Page);
-        }
-        finally
-        {
-            await settingService.SaveSettingAsync(saved);
-        }
-    }
+        });
 
     /// <summary>No server, or one that cannot be reached, leaves the plug-in unlicensed: no trial passes locally.</summary>
     [Theory]

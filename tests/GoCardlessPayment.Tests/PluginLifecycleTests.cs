@@ -49,11 +49,7 @@ public class PluginLifecycleTests(StoreFixture store)
         finally
         {
             await PluginActionAsync(admin, "Install");
-            await store.ConfigureAsync(settings =>
-            {
-                settings.TestAccessToken = StoreFixture.Token;
-                settings.TestWebhookSecret = StoreFixture.WebhookSecret;
-            });
+            await store.ConfigureTokenAsync();
         }
     }
 

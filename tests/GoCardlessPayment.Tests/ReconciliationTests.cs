@@ -96,7 +96,7 @@ public class ReconciliationTests(StoreFixture store)
         await store.WithApiSettingAsync("GoCardless:WebhookUrl", "", async () =>
         {
             using var admin = new Shopper();
-            await admin.PostAsync($"/Admin/Order/Edit/{orderId}", new() { ["btnPartiallyRefundOrder"] = "x", ["amountToRefund"] = "5" });
+            await admin.OnOrderPageAsync(orderId, "btnPartiallyRefundOrder", "5");
             refund = Assert.Single(await store.Rows().GetRefundsByOrderIdAsync(orderId));
             await GoCardlessSide.SimulateAsync("refund_paid", refund.RefundId);
         });

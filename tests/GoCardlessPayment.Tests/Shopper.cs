@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 
 namespace GoCardlessPayment.Tests;
 
@@ -35,6 +36,23 @@ public sealed class Shopper : IDisposable
 
     /// <summary>Presses a button of the GoCardless hosted page (approve or exit).</summary>
     public Task<Shopper> OnGoCardlessPageAsync(string button) => PostAsync(new Uri(Url, Url.AbsolutePath + "/" + button).ToString());
+
+    /// <summary>Back in the store after GoCardless, reloads the pending page until it moves on (5 s at most).</summary>
+    public async Task LeavePendingPageAsync()
+    {
+        for (var i = 0; i < 10 && Url.AbsolutePath.StartsWith("/GoCardlessPayment/"); i++)
+        {
+            await Task.Delay(500);
+            await GetAsync(Url.PathAndQuery);
+        }
+    }
+
+    /// <summary>Presses a button of the admin order page, with the amount to refund when given.</summary>
+    public Task<Shopper> OnOrderPageAsync(int orderId, string button, string amount = null) => PostAsync($"/Admin/Order/Edit/{orderId}",
+        amount == null ? new() { [button] = "x" } : new() { [button] = "x", ["amountToRefund"] = amount });
+
+    /// <summary>The first group of the pattern in the html, decoded (e.g. a link's address).</summary>
+    public static string Link(string html, string pattern) => WebUtility.HtmlDecode(Regex.Match(html, pattern).Groups[1].Value);
 
     private async Task<Shopper> SendAsync(HttpRequestMessage request)
     {

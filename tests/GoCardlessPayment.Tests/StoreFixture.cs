@@ -6,6 +6,7 @@ using MelveVo.Plugin.Payments.GoCardlessPayment;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Configuration;
+using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Xunit;
 
@@ -41,12 +42,11 @@ public sealed class StoreFixture : IAsyncLifetime
         _api.StartServer();
         _licence.StartServer();
         Host.StartServer();
-        await ConfigureAsync(settings =>
-        {
-            settings.TestAccessToken = Token;
-            settings.TestWebhookSecret = WebhookSecret;
-        });
+        await ConfigureTokenAsync();
     }
+
+    /// <summary>Gives the plug-in the sandbox token and the replacement's webhook secret, as at the start.</summary>
+    public Task ConfigureTokenAsync() => ConfigureAsync(settings => (settings.TestAccessToken, settings.TestWebhookSecret) = (Token, WebhookSecret));
 
     /// <summary>Changes the plug-in's settings for all stores, as the configure page would.</summary>
     public async Task ConfigureAsync(Action<GoCardlessPaymentSettings> change)
@@ -56,6 +56,12 @@ public sealed class StoreFixture : IAsyncLifetime
         var settings = await settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
         change(settings);
         await settingService.SaveSettingAsync(settings);
+    }
+
+    public async Task<string> TextAsync(string key)
+    {
+        using var scope = Scope();
+        return await scope.ServiceProvider.GetRequiredService<ILocalizationService>().GetResourceAsync(key);
     }
 
     public async Task<Order> GetOrderAsync(Guid orderGuid)
