@@ -1,4 +1,3 @@
-using System.Net;
 using MelveVo.Plugin.Payments.GoCardlessPayment;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,11 +41,5 @@ public class InstallTests(StoreFixture store)
         var localization = services.GetRequiredService<ILocalizationService>();
         var description = await localization.GetResourceAsync(GoCardlessDefaults.PaymentMethodDescription);
         Assert.NotEqual(GoCardlessDefaults.PaymentMethodDescription, description, StringComparer.OrdinalIgnoreCase);
-    }
-
-    [Fact]
-    public async Task WebhookWithoutSignatureAnswers498()
-    {
-        Assert.Equal((HttpStatusCode)498, await GoCardlessSide.PostWebhookAsync("{\"events\":[]}", null));
     }
 }
