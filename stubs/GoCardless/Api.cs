@@ -17,7 +17,6 @@ public class Settings(IConfiguration configuration)
     public string WebhookUrl => _section["WebhookUrl"] ?? "http://127.0.0.1:5080/GoCardlessPayment/Webhook";
     public string WebhookSecret => _section["WebhookSecret"] ?? "webhook_secret";
     public int WebhookDelayMs => int.TryParse(_section["WebhookDelayMs"], out var delay) ? delay : 500;
-    public string CreditorName => _section["CreditorName"] ?? "Sandbox Merchant Ltd";
     public string[] Tokens => (_section["Tokens"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     /// <summary>API requests allowed per access token a minute, as GoCardless limits them (1000 unless set).</summary>
     public int RateLimit => int.TryParse(_section["RateLimit"], out var limit) ? limit : 1000;
@@ -155,7 +154,6 @@ public class WebhookSender
                 };
                 request.Headers.TryAddWithoutValidation("Webhook-Signature", Sign(_settings.WebhookSecret, body));
                 request.Headers.TryAddWithoutValidation("Origin", "https://api-sandbox.gocardless.com");
-                request.Headers.TryAddWithoutValidation("User-Agent", "gocardless-webhook-service/1.1");
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var response = await _clients.CreateClient().SendAsync(request, timeout.Token);
                 _logger.LogInformation("Webhook to {Url}: {Status} ({Bytes} bytes)", _settings.WebhookUrl, (int)response.StatusCode, body.Length);

@@ -1,4 +1,4 @@
-// Stand-in for the GoCardless API: the in-memory account (billing requests, flows, customers, mandates, payments, refunds, events).
+// Stand-in for the GoCardless API: the in-memory account (billing requests, flows, mandates, payments, refunds, events).
 using System.Globalization;
 using System.Text.Json.Nodes;
 using static GoCardlessStub.Json;
@@ -9,11 +9,11 @@ public class Bank
 {
     private static readonly string[] Chain = { "pending_submission", "submitted", "confirmed", "paid_out" };
 
-    private static readonly Dictionary<string, (string Origin, string Cause, string Text)> Steps = new()
+    private static readonly Dictionary<string, (string Cause, string Text)> Steps = new()
     {
-        ["submitted"] = ("gocardless", "payment_submitted", "Payment submitted to the banks. As a result, it can no longer be cancelled."),
-        ["confirmed"] = ("gocardless", "payment_confirmed", "Enough time has passed since the payment was submitted for the banks to return an error, so this payment is now confirmed."),
-        ["paid_out"] = ("gocardless", "payment_paid_out", "The payment has been paid out by GoCardless.")
+        ["submitted"] = ("payment_submitted", "Payment submitted to the banks. As a result, it can no longer be cancelled."),
+        ["confirmed"] = ("payment_confirmed", "Enough time has passed since the payment was submitted for the banks to return an error, so this payment is now confirmed."),
+        ["paid_out"] = ("payment_paid_out", "The payment has been paid out by GoCardless.")
     };
 
     private static readonly Dictionary<string, string> Schemes = new()
@@ -31,21 +31,14 @@ public class Bank
     private readonly WebhookSender _webhooks;
     private List<JsonObject> _batch;
 
-    public Bank(Settings settings, WebhookSender webhooks)
+    public Bank(WebhookSender webhooks)
     {
         _webhooks = webhooks;
-        JsonObject Identifier(string scheme, string currency) => new()
-        {
-            ["name"] = settings.CreditorName, ["scheme"] = scheme, ["currency"] = currency, ["status"] = "active",
-            ["reference"] = "275" + RandomDigits(3), ["minimum_advance_notice"] = 3, ["can_specify_mandate_reference"] = false
-        };
+        JsonObject Identifier(string scheme, string currency) => new() { ["scheme"] = scheme, ["currency"] = currency, ["status"] = "active" };
         Creditor = new JsonObject
         {
-            ["id"] = NewId("CR"), ["created_at"] = Now(), ["name"] = settings.CreditorName, ["address_line1"] = "1 Sandbox Street",
-            ["city"] = "London", ["postal_code"] = "EC1V 7LQ", ["country_code"] = "GB", ["creditor_type"] = "company",
-            ["verification_status"] = "successful", ["can_create_refunds"] = true,
-            ["scheme_identifiers"] = new JsonArray(Identifier("bacs", "GBP"), Identifier("sepa_core", "EUR"), Identifier("faster_payments", "GBP")),
-            ["links"] = new JsonObject()
+            ["id"] = NewId("CR"), ["name"] = "Sandbox Merchant Ltd", ["verification_status"] = "successful", ["can_create_refunds"] = true,
+            ["scheme_identifiers"] = new JsonArray(Identifier("bacs", "GBP"), Identifier("sepa_core", "EUR"), Identifier("faster_payments", "GBP"))
         };
     }
 
@@ -85,31 +78,14 @@ public class Bank
         return Clone(made);
     });
 
-    public JsonObject List(string key, string prefix, Func<JsonObject, bool> where, IQueryCollection query) => Do(() =>
+    /// <summary>The newest first page (up to limit, 50 unless given) of the events or of one kind of resource.</summary>
+    public JsonArray List(string prefix, Func<JsonObject, bool> where, IQueryCollection query) => Do(() =>
     {
-        var items = (prefix == "EV" ? _events : _all.Values.Where(r => Id(r).StartsWith(prefix, StringComparison.Ordinal))).Where(where).Reverse().ToList();
         var limit = query.ContainsKey("limit") ? (int.TryParse(query["limit"], out var l) ? l : 0) : 50;
         if (limit is < 1 or > 500)
             throw ApiException.Invalid("/limit", "must be a number between 1 and 500");
-        int start = 0, end = items.Count;
-        if (query.ContainsKey("after"))
-            start = items.FindIndex(i => Id(i) == query["after"]) + 1;
-        else if (query.ContainsKey("before") && items.FindIndex(i => Id(i) == query["before"]) is var b and >= 0)
-            (start, end) = (Math.Max(0, b - limit), b);
-        var page = items.Skip(start).Take(Math.Min(limit, end - start)).ToList();
-        return new JsonObject
-        {
-            [key] = new JsonArray(page.Select(i => (JsonNode)i.DeepClone()).ToArray()),
-            ["meta"] = new JsonObject
-            {
-                ["cursors"] = new JsonObject
-                {
-                    ["before"] = start > 0 && page.Count > 0 ? Id(page[0]) : null,
-                    ["after"] = start + page.Count < items.Count && page.Count > 0 ? Id(page[^1]) : null
-                },
-                ["limit"] = limit
-            }
-        };
+        var items = (prefix == "EV" ? _events : _all.Values.Where(r => Id(r).StartsWith(prefix, StringComparison.Ordinal))).Where(where).Reverse();
+        return new JsonArray(items.Take(limit).Select(i => (JsonNode)i.DeepClone()).ToArray());
     });
 
     public JsonObject CreateBillingRequest(JsonObject body)
@@ -131,7 +107,6 @@ public class Bank
             {
                 ["description"] = Str(pr["description"]), ["currency"] = currency, ["amount"] = amount,
                 ["scheme"] = Str(pr["scheme"]) ?? (currency == "GBP" ? "faster_payments" : "sepa_credit_transfer"),
-                ["funds_settlement"] = "managed", ["reference"] = Str(pr["reference"]),
                 ["metadata"] = Metadata(pr["metadata"], "/billing_requests/payment_request/metadata"), ["links"] = new JsonObject { ["payment"] = null }
             };
         }
@@ -144,41 +119,20 @@ public class Bank
                 throw ApiException.Invalid("/billing_requests/mandate_request/scheme", $"does not match the currency {currency}");
             mandateRequest = new JsonObject
             {
-                ["currency"] = currency, ["scheme"] = scheme, ["verify"] = Str(mr["verify"]) ?? "recommended",
+                ["currency"] = currency, ["scheme"] = scheme,
                 ["metadata"] = Metadata(mr["metadata"], "/billing_requests/mandate_request/metadata"), ["links"] = new JsonObject { ["mandate"] = null }
             };
         }
         var fallback = body["fallback_enabled"] is JsonValue f && f.TryGetValue<bool>(out var on) && on;
         if (fallback && paymentRequest == null)
             throw ApiException.Invalid("/billing_requests/fallback_enabled", "can only be used with a payment_request");
-        var metadata = Metadata(body["metadata"], "/billing_requests/metadata");
-        var customer = Add(new JsonObject
-        {
-            ["id"] = NewId("CU"), ["created_at"] = Now(), ["email"] = null, ["given_name"] = null, ["family_name"] = null, ["company_name"] = null,
-            ["address_line1"] = null, ["address_line2"] = null, ["city"] = null, ["region"] = null, ["postal_code"] = null,
-            ["country_code"] = null, ["language"] = "en", ["metadata"] = new JsonObject()
-        });
-        var actions = new List<string> { "collect_customer_details" };
-        if (mandateRequest != null)
-            actions.AddRange(new[] { "collect_bank_account", "confirm_payer_details" });
-        if (paymentRequest != null)
-            actions.AddRange(new[] { "select_institution", "bank_authorisation" });
         var br = Add(new JsonObject
         {
             ["id"] = NewId("BRQ"), ["created_at"] = Now(), ["status"] = "pending", ["payment_request"] = paymentRequest, ["mandate_request"] = mandateRequest,
-            ["metadata"] = metadata, ["fallback_enabled"] = fallback, ["fallback_occurred"] = false, ["purpose_code"] = null,
-            ["actions"] = new JsonArray(actions.Select(a => (JsonNode)new JsonObject
-            {
-                ["type"] = a, ["required"] = true, ["completes_actions"] = new JsonArray(), ["requires_actions"] = new JsonArray(), ["status"] = "pending"
-            }).ToArray()),
-            ["links"] = new JsonObject
-            {
-                ["customer"] = Id(customer), ["creditor"] = Id(Creditor),
-                ["payment_request"] = paymentRequest == null ? null : NewId("PRQ"), ["mandate_request"] = mandateRequest == null ? null : NewId("MRQ"),
-                ["payment_request_payment"] = null, ["mandate_request_mandate"] = null, ["customer_bank_account"] = null
-            }
+            ["metadata"] = Metadata(body["metadata"], "/billing_requests/metadata"), ["fallback_enabled"] = fallback, ["fallback_occurred"] = false,
+            ["links"] = new JsonObject { ["customer"] = NewId("CU"), ["payment_request_payment"] = null, ["mandate_request_mandate"] = null }
         });
-        Event(br, "created", "api", "billing_request_created", "This billing request has been created.");
+        Event(br, "created", "billing_request_created", "This billing request has been created.");
         return br;
     }
 
@@ -188,7 +142,7 @@ public class Bank
         if (Status(br) is not ("pending" or "ready_to_fulfil"))
             throw ApiException.State("cancellation_failed", $"The billing request is {Status(br)}, so it cannot be cancelled.");
         br["status"] = "cancelled";
-        Event(br, "cancelled", "api", "billing_request_cancelled", "This billing request has been cancelled.");
+        Event(br, "cancelled", "billing_request_cancelled", "This billing request has been cancelled.");
         return Clone(br);
     });
 
@@ -213,17 +167,13 @@ public class Bank
             ["id"] = id, ["created_at"] = Now(), ["authorisation_url"] = baseUrl + "/flow/" + id,
             ["expires_at"] = DateTime.UtcNow.AddDays(7).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
             ["redirect_uri"] = Str(body["redirect_uri"]), ["exit_uri"] = Str(body["exit_uri"]), ["language"] = language,
-            ["lock_bank_account"] = Bool(body["lock_bank_account"]), ["lock_customer_details"] = Bool(body["lock_customer_details"]),
-            ["lock_currency"] = Bool(body["lock_currency"]), ["skip_success_screen"] = Bool(body["skip_success_screen"]),
-            ["show_redirect_buttons"] = Bool(body["show_redirect_buttons"]), ["auto_fulfil"] = true, ["session_token"] = null,
-            ["prefilled_customer"] = Clone(body["prefilled_customer"]), ["prefilled_bank_account"] = Clone(body["prefilled_bank_account"]),
-            ["links"] = new JsonObject { ["billing_request"] = brId }
+            ["prefilled_customer"] = Clone(body["prefilled_customer"]), ["links"] = new JsonObject { ["billing_request"] = brId }
         });
-        Event(br, "flow_created", "api", "billing_request_flow_created", "A billing request flow has been created against this billing request.");
+        Event(br, "flow_created", "billing_request_flow_created", "A billing request flow has been created against this billing request.");
         return flow;
     }
 
-    /// <summary>What the hosted page shows: the flow, its billing request and the creditor name.</summary>
+    /// <summary>What the hosted page shows: the flow and its billing request.</summary>
     public (JsonObject Flow, JsonObject BillingRequest) Flow(string id) => Do(() =>
     {
         var flow = Get(id, "BRF");
@@ -236,64 +186,40 @@ public class Bank
         var flow = Get(flowId, "BRF");
         if (DateTime.Parse(Str(flow["expires_at"]), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) < DateTime.UtcNow)
             throw ApiException.State("billing_request_flow_expired", "This billing request flow has expired.");
-        Fulfil(Get(Str(flow["links"]["billing_request"]), "BRQ"), flow, "confirmed");
+        Fulfil(Get(Str(flow["links"]["billing_request"]), "BRQ"));
         return Clone(flow);
     });
 
-    /// <summary>Creates the customer's bank account and the mandate and/or instant payment, then marks the request fulfilled.</summary>
-    private void Fulfil(JsonObject br, JsonObject flow, string paymentOutcome)
+    /// <summary>Creates the mandate and/or the confirmed instant payment, then marks the request fulfilled.</summary>
+    private void Fulfil(JsonObject br)
     {
         if (Status(br) is not ("pending" or "ready_to_fulfil"))
             throw ApiException.State("billing_request_not_pending", $"The billing request is {Status(br)}, so it cannot be fulfilled.");
         var links = (JsonObject)br["links"];
-        var customer = _all[Str(links["customer"])];
-        if (flow?["prefilled_customer"] is JsonObject prefilled)
-            foreach (var (key, value) in prefilled)
-                if (customer.ContainsKey(key) && value != null)
-                    customer[key] = value.DeepClone();
-        customer["given_name"] ??= "Sandbox";
-        customer["family_name"] ??= "Payer";
-        var mr = br["mandate_request"] as JsonObject;
-        var pr = br["payment_request"] as JsonObject;
-        var account = Add(new JsonObject
-        {
-            ["id"] = NewId("BA"), ["created_at"] = Now(), ["account_holder_name"] = $"{Str(customer["given_name"])} {Str(customer["family_name"])}".ToUpperInvariant(),
-            ["account_number_ending"] = RandomDigits(2), ["bank_name"] = "SANDBOX BANK PLC", ["country_code"] = Str(customer["country_code"]) ?? "GB",
-            ["currency"] = Str((mr ?? pr)["currency"]), ["enabled"] = true, ["metadata"] = new JsonObject(), ["links"] = new JsonObject { ["customer"] = Id(customer) }
-        });
-        links["customer_bank_account"] = Id(account);
-        var eventLinks = new JsonObject { ["customer"] = Id(customer), ["customer_bank_account"] = Id(account) };
-        if (mr != null)
+        var eventLinks = new JsonObject { ["customer"] = Str(links["customer"]) };
+        if (br["mandate_request"] is JsonObject mr)
         {
             var mandate = Add(new JsonObject
             {
-                ["id"] = NewId("MD"), ["created_at"] = Now(), ["reference"] = "SANDBOX-" + RandomDigits(6), ["status"] = "pending_submission",
-                ["scheme"] = Str(mr["scheme"]), ["next_possible_charge_date"] = Day(DateTime.UtcNow.AddDays(4)), ["payments_require_approval"] = false,
-                ["authorisation_source"] = "web", ["metadata"] = Clone(mr["metadata"]),
-                ["links"] = new JsonObject { ["creditor"] = Id(Creditor), ["customer"] = Id(customer), ["customer_bank_account"] = Id(account) }
+                ["id"] = NewId("MD"), ["created_at"] = Now(), ["status"] = "pending_submission", ["scheme"] = Str(mr["scheme"]),
+                ["next_possible_charge_date"] = Day(DateTime.UtcNow.AddDays(4)), ["links"] = new JsonObject { ["customer"] = Str(links["customer"]) }
             });
             mr["links"]["mandate"] = Id(mandate);
             links["mandate_request_mandate"] = Id(mandate);
             eventLinks["mandate_request_mandate"] = Id(mandate);
-            Event(mandate, "created", "api", "mandate_created", "Mandate created by a billing request.");
+            Event(mandate, "created", "mandate_created", "Mandate created by a billing request.");
         }
-        if (pr != null)
+        if (br["payment_request"] is JsonObject pr)
         {
-            var payment = NewPayment(Long(pr["amount"]).Value, Str(pr["currency"]), Str(pr["description"]), Str(pr["reference"]),
-                Clone(pr["metadata"]), Str(pr["scheme"]), null, Day(DateTime.UtcNow));
+            var payment = NewPayment(Long(pr["amount"]).Value, Str(pr["currency"]), Clone(pr["metadata"]), Str(pr["scheme"]), null, Day(DateTime.UtcNow));
             pr["links"]["payment"] = Id(payment);
             links["payment_request_payment"] = Id(payment);
             eventLinks["payment_request_payment"] = Id(payment);
-            Event(payment, "created", "gocardless", "payment_created", "Payment created by a billing request.");
-            if (paymentOutcome == "failed")
-                Fail(payment, "bank", "bank_authorisation_failed", "The payer's bank did not complete the payment.");
-            else
-                Advance(payment, paymentOutcome);
+            Event(payment, "created", "payment_created", "Payment created by a billing request.");
+            Advance(payment, "confirmed");
         }
         br["status"] = "fulfilled";
-        foreach (var action in br["actions"].AsArray())
-            action["status"] = "completed";
-        Event(br, "fulfilled", "api", "billing_request_fulfilled", "This billing request has been fulfilled, and the resources have been created.", null, eventLinks);
+        Event(br, "fulfilled", "billing_request_fulfilled", "This billing request has been fulfilled, and the resources have been created.", null, eventLinks);
     }
 
     public JsonObject CreatePayment(JsonObject body)
@@ -317,9 +243,8 @@ public class Bank
             throw ApiException.Invalid("/payments/charge_date", "must be a date (YYYY-MM-DD)");
         if (string.CompareOrdinal(chargeDate, earliest) < 0)
             throw ApiException.Invalid("/payments/charge_date", $"must be on or after the mandate's next_possible_charge_date {earliest}");
-        var payment = NewPayment(amount.Value, currency, Str(body["description"]), Str(body["reference"]),
-            Metadata(body["metadata"], "/payments/metadata"), scheme, mandateId, chargeDate);
-        Event(payment, "created", "api", "payment_created", "Payment created via the API.");
+        var payment = NewPayment(amount.Value, currency, Metadata(body["metadata"], "/payments/metadata"), scheme, mandateId, chargeDate);
+        Event(payment, "created", "payment_created", "Payment created via the API.");
         return payment;
     }
 
@@ -329,7 +254,7 @@ public class Bank
         if (Status(payment) is not ("pending_submission" or "pending_customer_approval"))
             throw ApiException.State("cancellation_failed", $"The payment is {Status(payment)}, so it can no longer be cancelled.");
         payment["status"] = "cancelled";
-        Event(payment, "cancelled", "api", "payment_cancelled", "The payment was cancelled.");
+        Event(payment, "cancelled", "payment_cancelled", "The payment was cancelled.");
         return Clone(payment);
     });
 
@@ -339,7 +264,7 @@ public class Bank
         if (Status(mandate) is not ("pending_customer_approval" or "pending_submission" or "submitted" or "active" or "suspended_by_payer"))
             throw ApiException.State("cancellation_failed", $"The mandate is {Status(mandate)}, so it cannot be cancelled.");
         mandate["status"] = "cancelled";
-        Event(mandate, "cancelled", "api", "mandate_cancelled", "The mandate was cancelled at your request.");
+        Event(mandate, "cancelled", "mandate_cancelled", "The mandate was cancelled at your request.");
         CancelPayments(mandate, "mandate_cancelled", "The mandate for this payment was cancelled at your request.");
         return Clone(mandate);
     });
@@ -359,7 +284,7 @@ public class Bank
         var amount = Long(body["amount"]);
         if (amount is null or <= 0)
             throw ApiException.Invalid("/refunds/amount", "must be a whole number of minor units greater than 0");
-        var total = refunds.Where(r => Status(r) is not ("cancelled" or "bounced" or "funds_returned")).Sum(r => Long(r["amount"]) ?? 0) + amount.Value;
+        var total = refunds.Where(r => Status(r) != "bounced").Sum(r => Long(r["amount"]) ?? 0) + amount.Value;
         if (total > Long(payment["amount"]))
             throw ApiException.Invalid("/refunds/amount", "exceeds the amount of the payment that is left to refund");
         var confirmation = Long(body["total_amount_confirmation"]);
@@ -370,20 +295,17 @@ public class Bank
                 $"The total_amount_confirmation ({confirmation}) does not match the total refunded for the payment including this refund ({total}).");
         var refund = Add(new JsonObject
         {
-            ["id"] = NewId("RF"), ["created_at"] = Now(), ["amount"] = amount, ["currency"] = Str(payment["currency"]), ["reference"] = Str(body["reference"]),
-            ["status"] = "created", ["metadata"] = Metadata(body["metadata"], "/refunds/metadata"),
-            ["links"] = new JsonObject { ["payment"] = paymentId, ["mandate"] = Str(payment["links"]["mandate"]) }
+            ["id"] = NewId("RF"), ["created_at"] = Now(), ["amount"] = amount, ["currency"] = Str(payment["currency"]), ["status"] = "created",
+            ["metadata"] = Metadata(body["metadata"], "/refunds/metadata"), ["links"] = new JsonObject { ["payment"] = paymentId }
         });
         payment["amount_refunded"] = total;
-        Event(refund, "created", "api", "refund_created", "The refund has been created, and will be submitted in the next batch.");
+        Event(refund, "created", "refund_created", "The refund has been created, and will be submitted in the next batch.");
         return refund;
     }
 
     public static readonly string[] Simulators =
     {
-        "payment_submitted", "payment_confirmed", "payment_paid_out", "payment_failed", "payment_late_failure", "payment_charged_back",
-        "mandate_activated", "mandate_failed", "mandate_expired", "refund_paid", "refund_settled", "refund_bounced", "refund_funds_returned",
-        "billing_request_fulfilled", "billing_request_fulfilled_and_payment_failed", "billing_request_fulfilled_and_payment_paid_out"
+        "payment_confirmed", "payment_paid_out", "payment_failed", "payment_charged_back", "mandate_activated", "mandate_failed", "refund_paid", "refund_bounced"
     };
 
     public JsonObject Simulate(string name, string id) => Do(() =>
@@ -393,11 +315,11 @@ public class Bank
         if (string.IsNullOrWhiteSpace(id))
             throw ApiException.Invalid("/data/links/resource", "can't be blank");
         var kind = name[..name.IndexOf('_')];
-        var resource = Get(id, kind switch { "payment" => "PM", "mandate" => "MD", "refund" => "RF", _ => "BRQ" });
+        var resource = Get(id, kind switch { "payment" => "PM", "mandate" => "MD", _ => "RF" });
         var status = Status(resource);
         switch (name)
         {
-            case "payment_submitted" or "payment_confirmed" or "payment_paid_out":
+            case "payment_confirmed" or "payment_paid_out":
                 var target = name["payment_".Length..];
                 Require(resource, name, Array.IndexOf(Chain, status) is var at && at >= 0 && at < Array.IndexOf(Chain, target));
                 Advance(resource, target);
@@ -405,19 +327,15 @@ public class Bank
             case "payment_failed":
                 Require(resource, name, status is "pending_submission" or "submitted");
                 Advance(resource, "submitted");
-                Fail(resource, "bank", "insufficient_funds", "The customer's account had insufficient funds to make this payment.");
-                break;
-            case "payment_late_failure":
-                Require(resource, name, Chain.Contains(status));
-                Advance(resource, status == "paid_out" ? status : "confirmed");
-                Fail(resource, "bank", "refer_to_payer", "The customer's bank returned this payment after it had been confirmed (late failure).");
+                resource["status"] = "failed";
+                Event(resource, "failed", "insufficient_funds", "The customer's account had insufficient funds to make this payment.",
+                    new JsonObject { ["will_attempt_retry"] = false });
                 break;
             case "payment_charged_back":
                 Require(resource, name, Chain.Contains(status));
                 Advance(resource, "paid_out");
                 resource["status"] = "charged_back";
-                Event(resource, "charged_back", "bank", "authorisation_disputed",
-                    "The customer has disputed having been notified of this Direct Debit, or having authorised it.", BankDetails(resource, "DDICA-5", "MD01"));
+                Event(resource, "charged_back", "authorisation_disputed", "The customer has disputed having been notified of this Direct Debit, or having authorised it.");
                 break;
             case "mandate_activated":
                 Require(resource, name, status is "pending_submission" or "submitted");
@@ -426,34 +344,20 @@ public class Bank
             case "mandate_failed":
                 Require(resource, name, status is "pending_submission" or "submitted");
                 resource["status"] = "failed";
-                Event(resource, "failed", "bank", "invalid_bank_details", "The specified bank account does not exist or was closed.", BankDetails(resource, "AUDDIS-5", "AC01"));
+                Event(resource, "failed", "invalid_bank_details", "The specified bank account does not exist or was closed.");
                 CancelPayments(resource, "mandate_failed", "The mandate for this payment failed.");
                 break;
-            case "mandate_expired":
-                Require(resource, name, status == "active");
-                resource["status"] = "expired";
-                Event(resource, "expired", "gocardless", "mandate_expired", "No collection attempts were made against the mandate for over 13 months, so it has expired.");
-                CancelPayments(resource, "mandate_expired", "The mandate for this payment has expired.");
-                break;
-            case "refund_paid" or "refund_settled":
+            case "refund_paid":
                 Require(resource, name, status is "created" or "pending_submission" or "submitted");
                 resource["status"] = "paid";
-                Event(resource, "paid", "gocardless", "refund_paid", "The refund has been paid to your customer.");
-                if (name == "refund_settled")
-                    Event(resource, "refund_settled", "gocardless", "refund_settled", "The refund has been deducted from a payout.");
-                break;
-            case "refund_bounced" or "refund_funds_returned":
-                var bounced = name == "refund_bounced";
-                Require(resource, name, bounced ? status is "created" or "pending_submission" or "submitted" or "paid" : status == "paid");
-                resource["status"] = bounced ? "bounced" : "funds_returned";
-                var payment = _all[Str(resource["links"]["payment"])];
-                payment["amount_refunded"] = Long(payment["amount_refunded"]) - Long(resource["amount"]);
-                Event(resource, bounced ? "bounced" : "funds_returned", "bank", bounced ? "refund_bounced" : "refund_funds_returned",
-                    bounced ? "The refund bounced and the funds have been returned to you." : "The refund did not reach your customer, so the funds have been returned to you.");
+                Event(resource, "paid", "refund_paid", "The refund has been paid to your customer.");
                 break;
             default:
-                Fulfil(resource, _all.Values.LastOrDefault(r => Id(r).StartsWith("BRF", StringComparison.Ordinal) && Str(r["links"]["billing_request"]) == id),
-                    name.EndsWith("failed", StringComparison.Ordinal) ? "failed" : name.EndsWith("paid_out", StringComparison.Ordinal) ? "paid_out" : "confirmed");
+                Require(resource, name, status is "created" or "pending_submission" or "submitted" or "paid");
+                resource["status"] = "bounced";
+                var payment = _all[Str(resource["links"]["payment"])];
+                payment["amount_refunded"] = Long(payment["amount_refunded"]) - Long(resource["amount"]);
+                Event(resource, "bounced", "refund_bounced", "The refund bounced and the funds have been returned to you.");
                 break;
         }
         return new JsonObject { ["id"] = name };
@@ -462,11 +366,6 @@ public class Bank
     private static string Id(JsonObject resource) => (string)resource["id"];
 
     private static string Status(JsonObject resource) => (string)resource["status"];
-
-    private static bool? Bool(JsonNode node) => node is JsonValue v && v.TryGetValue<bool>(out var b) ? b : null;
-
-    private static string RandomDigits(int count) =>
-        string.Concat(Enumerable.Range(0, count).Select(_ => (char)('0' + System.Security.Cryptography.RandomNumberGenerator.GetInt32(10))));
 
     private JsonObject Add(JsonObject resource) => _all[Id(resource)] = resource;
 
@@ -479,12 +378,11 @@ public class Bank
             throw ApiException.State("invalid_state", $"{Id(resource)} is {Status(resource)}, so the {scenario} scenario cannot run on it.");
     }
 
-    private JsonObject NewPayment(long amount, string currency, string description, string reference, JsonObject metadata, string scheme, string mandate, string chargeDate) => Add(new JsonObject
+    private JsonObject NewPayment(long amount, string currency, JsonObject metadata, string scheme, string mandate, string chargeDate) => Add(new JsonObject
     {
         ["id"] = NewId("PM"), ["created_at"] = Now(), ["charge_date"] = chargeDate, ["amount"] = amount, ["amount_refunded"] = 0L,
-        ["currency"] = currency, ["description"] = description, ["reference"] = reference, ["status"] = "pending_submission",
-        ["scheme"] = scheme, ["retry_if_possible"] = false, ["metadata"] = metadata ?? new JsonObject(),
-        ["links"] = new JsonObject { ["creditor"] = Id(Creditor), ["mandate"] = mandate }
+        ["currency"] = currency, ["status"] = "pending_submission", ["scheme"] = scheme, ["metadata"] = metadata ?? new JsonObject(),
+        ["links"] = new JsonObject { ["mandate"] = mandate }
     });
 
     /// <summary>Moves a payment along pending_submission → submitted → confirmed → paid_out, one event per step.
@@ -500,16 +398,8 @@ public class Bank
         for (var i = Array.IndexOf(Chain, Status(payment)) + 1; i <= Array.IndexOf(Chain, target); i++)
         {
             payment["status"] = Chain[i];
-            Event(payment, Chain[i], Steps[Chain[i]].Origin, Steps[Chain[i]].Cause, Steps[Chain[i]].Text);
+            Event(payment, Chain[i], Steps[Chain[i]].Cause, Steps[Chain[i]].Text);
         }
-    }
-
-    private void Fail(JsonObject payment, string origin, string cause, string text)
-    {
-        payment["status"] = "failed";
-        var details = BankDetails(payment, "ARUDD-0", "AM04");
-        details["will_attempt_retry"] = false;
-        Event(payment, "failed", origin, cause, text, details);
     }
 
     private void Activate(JsonObject mandate)
@@ -517,11 +407,11 @@ public class Bank
         if (Status(mandate) == "pending_submission")
         {
             mandate["status"] = "submitted";
-            Event(mandate, "submitted", "gocardless", "mandate_submitted", "The mandate has been submitted to the banks.");
+            Event(mandate, "submitted", "mandate_submitted", "The mandate has been submitted to the banks.");
         }
         mandate["status"] = "active";
         mandate["next_possible_charge_date"] = Day(DateTime.UtcNow.AddDays(2));
-        Event(mandate, "active", "gocardless", "mandate_activated",
+        Event(mandate, "active", "mandate_activated",
             "The time window after submission for the banks to refuse a mandate has ended without any errors being received, so this mandate is now active.");
     }
 
@@ -531,18 +421,12 @@ public class Bank
                      && Status(r) is "pending_submission" or "pending_customer_approval").ToList())
         {
             payment["status"] = "cancelled";
-            Event(payment, "cancelled", "gocardless", cause, text);
+            Event(payment, "cancelled", cause, text);
         }
     }
 
-    private static JsonObject BankDetails(JsonObject resource, string bacsCode, string sepaCode) => new()
-    {
-        ["scheme"] = Str(resource["scheme"]),
-        ["reason_code"] = Str(resource["scheme"]) switch { "bacs" => bacsCode, "sepa_core" => sepaCode, _ => null }
-    };
-
     /// <summary>Records an event for a resource (and queues it for the webhook of the current piece of work).</summary>
-    private void Event(JsonObject resource, string action, string origin, string cause, string description, JsonObject more = null, JsonObject links = null)
+    private void Event(JsonObject resource, string action, string cause, string description, JsonObject more = null, JsonObject links = null)
     {
         var id = Id(resource);
         var (type, key) = id[..2] switch { "PM" => ("payments", "payment"), "MD" => ("mandates", "mandate"), "RF" => ("refunds", "refund"), _ => ("billing_requests", "billing_request") };
@@ -551,13 +435,12 @@ public class Bank
             eventLinks["payment"] = Str(resource["links"]["payment"]);
         foreach (var (name, value) in links ?? new JsonObject())
             eventLinks[name] = value?.DeepClone();
-        var details = new JsonObject { ["origin"] = origin, ["cause"] = cause, ["description"] = description };
+        var details = new JsonObject { ["cause"] = cause, ["description"] = description };
         foreach (var (name, value) in more ?? new JsonObject())
             details[name] = value?.DeepClone();
         var created = new JsonObject
         {
-            ["id"] = NewId("EV"), ["created_at"] = Now(), ["resource_type"] = type, ["action"] = action, ["links"] = eventLinks,
-            ["details"] = details, ["metadata"] = new JsonObject(), ["resource_metadata"] = Clone(resource["metadata"]) ?? new JsonObject()
+            ["id"] = NewId("EV"), ["created_at"] = Now(), ["resource_type"] = type, ["action"] = action, ["links"] = eventLinks, ["details"] = details
         };
         _events.Add(created);
         _batch?.Add(created);

@@ -1,7 +1,7 @@
 // Stand-in for the GoCardless API: a sandbox on 127.0.0.1 (default port 5070) with the REST endpoints the plug-in calls,
 // a hosted billing request flow page, scenario simulators and signed webhooks.
 // Settings: --urls, --GoCardless:WebhookUrl, --GoCardless:WebhookSecret, --GoCardless:Tokens=tok1,tok2,
-// --GoCardless:WebhookDelayMs, --GoCardless:CreditorName, --GoCardless:RateLimit (or the same names as environment variables, GoCardless__WebhookUrl …).
+// --GoCardless:WebhookDelayMs, --GoCardless:RateLimit (or the same names as environment variables, GoCardless__WebhookUrl …).
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -39,12 +39,9 @@ app.Use(async (context, next) =>
                 throw ApiException.Usage(400, "missing_version_header", "Please specify a GoCardless-Version header");
             if (version != "2015-07-06")
                 throw ApiException.Usage(400, "version_not_found", "The requested GoCardless-Version was not found");
-            // Rate limit per token and minute, with GoCardless's RateLimit-* headers.
+            // Rate limit per token and minute.
             var window = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMinute;
             var used = rateWindows.AddOrUpdate(auth[7..].Trim(), _ => (window, 1), (_, w) => w.Window == window ? (window, w.Count + 1) : (window, 1)).Count;
-            context.Response.Headers["RateLimit-Limit"] = settings.RateLimit.ToString(CultureInfo.InvariantCulture);
-            context.Response.Headers["RateLimit-Remaining"] = Math.Max(settings.RateLimit - used, 0).ToString(CultureInfo.InvariantCulture);
-            context.Response.Headers["RateLimit-Reset"] = new DateTime((window + 1) * TimeSpan.TicksPerMinute, DateTimeKind.Utc).ToString("R");
             if (used > settings.RateLimit)
                 throw ApiException.Usage(429, "rate_limit_exceeded", "You have exceeded the rate limit. See the RateLimit-Reset header for when you can retry.");
         }
@@ -79,14 +76,12 @@ async Task<IResult> Create(HttpRequest request, string key, Func<JsonObject, Jso
     return Answer(key, bank.Create(key, idempotencyKey, () => make(body)), 201);
 }
 
-static bool Link(JsonObject resource, string name, string value) => Json.Str(resource["links"]?[name]) == value;
-static Func<JsonObject, bool> Links(IQueryCollection q, params string[] names) => r => names.All(k => !q.ContainsKey(k) || Link(r, k, q[k]));
+static bool Link(JsonObject resource, string name, IQueryCollection q, string key) => !q.ContainsKey(key) || Json.Str(resource["links"]?[name]) == q[key];
 
 app.MapPost("/billing_requests", (HttpRequest r) => Create(r, "billing_requests", bank.CreateBillingRequest));
 app.MapGet("/billing_requests/{id}", (string id) => Answer("billing_requests", bank.Read(id, "BRQ")));
 app.MapPost("/billing_requests/{id}/actions/cancel", (string id) => Answer("billing_requests", bank.CancelBillingRequest(id)));
 app.MapPost("/billing_request_flows", (HttpRequest r) => Create(r, "billing_request_flows", body => bank.CreateFlow(body, $"{r.Scheme}://{r.Host}")));
-app.MapGet("/billing_request_flows/{id}", (string id) => Answer("billing_request_flows", bank.Read(id, "BRF")));
 app.MapPost("/payments", (HttpRequest r) => Create(r, "payments", bank.CreatePayment));
 app.MapGet("/payments/{id}", (string id) => Answer("payments", bank.Read(id, "PM")));
 app.MapPost("/payments/{id}/actions/cancel", (string id) => Answer("payments", bank.CancelPayment(id)));
@@ -94,23 +89,15 @@ app.MapGet("/mandates/{id}", (string id) => Answer("mandates", bank.Read(id, "MD
 app.MapPost("/mandates/{id}/actions/cancel", (string id) => Answer("mandates", bank.CancelMandate(id)));
 app.MapPost("/refunds", (HttpRequest r) => Create(r, "refunds", bank.CreateRefund));
 app.MapGet("/refunds/{id}", (string id) => Answer("refunds", bank.Read(id, "RF")));
-app.MapGet("/refunds", (HttpRequest r) => Results.Text(bank.List("refunds", "RF", Links(r.Query, "payment", "mandate"), r.Query).Text(), "application/json"));
+app.MapGet("/refunds", (HttpRequest r) => Answer("refunds", bank.List("RF", e => Link(e, "payment", r.Query, "payment"), r.Query)));
+// The events of one parent resource (parent_resource_type=payments&parent_resource_id=…), or of a payment (payment=…), and of an action.
 app.MapGet("/events", (HttpRequest r) =>
 {
     var q = r.Query;
-    var parent = q["parent_resource_type"].ToString().TrimEnd('s');
-    return Results.Text(bank.List("events", "EV", e =>
-        (parent.Length == 0 || Link(e, parent, q["parent_resource_id"]))
-        && (!q.ContainsKey("resource_type") || Json.Str(e["resource_type"]) == q["resource_type"])
-        && (!q.ContainsKey("action") || Json.Str(e["action"]) == q["action"])
-        && Links(q, "payment", "mandate", "refund", "billing_request")(e), q).Text(), "application/json");
+    return Answer("events", bank.List("EV", e => Link(e, q["parent_resource_type"].ToString().TrimEnd('s'), q, "parent_resource_id")
+        && Link(e, "payment", q, "payment") && (!q.ContainsKey("action") || Json.Str(e["action"]) == q["action"]), q));
 });
-app.MapGet("/creditors", () => Results.Text(new JsonObject
-{
-    ["creditors"] = new JsonArray(bank.Creditor.DeepClone()),
-    ["meta"] = new JsonObject { ["cursors"] = new JsonObject { ["before"] = null, ["after"] = null }, ["limit"] = 50 }
-}.Text(), "application/json"));
-app.MapGet("/creditors/{id}", (string id) => id == Json.Str(bank.Creditor["id"]) ? Answer("creditors", bank.Creditor.DeepClone()) : throw ApiException.NotFound());
+app.MapGet("/creditors", () => Answer("creditors", new JsonArray(bank.Creditor.DeepClone())));
 app.MapPost("/scenario_simulators/{name}/actions/run", async (string name, HttpRequest r) =>
 {
     var body = await Body(r);
@@ -135,19 +122,20 @@ app.MapGet("/flow/{id}", (string id) =>
         return Html("Link not found", "<p>This payment link does not exist.</p>", 404);
     }
     string E(JsonNode node) => WebUtility.HtmlEncode(Json.Str(node) ?? "");
+    var creditor = Json.Str(bank.Creditor["name"]);
     var status = Json.Str(br["status"]);
     if (status != "pending" || DateTime.Parse(Json.Str(flow["expires_at"]), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) < DateTime.UtcNow)
-        return Html(settings.CreditorName, $"<p>This payment link can no longer be used (billing request {E(br["id"])} is {E(status)}).</p>");
+        return Html(creditor, $"<p>This payment link can no longer be used (billing request {E(br["id"])} is {E(status)}).</p>");
     var text = new StringBuilder();
     if (br["payment_request"] is JsonObject pr)
         text.Append($"<p>Pay <b>{(Json.Long(pr["amount"]) ?? 0) / 100m:0.00} {E(pr["currency"])}</b> now by bank transfer ({E(pr["scheme"])}): {E(pr["description"])}</p>");
     if (br["mandate_request"] is JsonObject mr)
-        text.Append($"<p>Set up a Direct Debit mandate ({E(mr["scheme"])}, {E(mr["currency"])}) with {WebUtility.HtmlEncode(settings.CreditorName)}.</p>");
+        text.Append($"<p>Set up a Direct Debit mandate ({E(mr["scheme"])}, {E(mr["currency"])}) with {WebUtility.HtmlEncode(creditor)}.</p>");
     if (flow["prefilled_customer"] is JsonObject c)
         text.Append($"<p>Payer: {E(c["given_name"])} {E(c["family_name"])} {E(c["company_name"])} {E(c["email"])}</p>");
     text.Append($"<form method=\"post\" action=\"/flow/{E(flow["id"])}/approve\"><button type=\"submit\" name=\"approve\">Approve</button></form>");
     text.Append($"<form method=\"post\" action=\"/flow/{E(flow["id"])}/exit\"><button type=\"submit\" name=\"exit\">Exit</button></form>");
-    return Html(settings.CreditorName, text.ToString());
+    return Html(creditor, text.ToString());
 });
 app.MapPost("/flow/{id}/approve", (string id) =>
 {

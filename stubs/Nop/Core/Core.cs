@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Globalization;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Configuration;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -21,16 +20,13 @@ namespace Nop.Core
 
     public class NopException : Exception
     {
-        public NopException() { }
         public NopException(string message) : base(message) { }
-        public NopException(string messageFormat, params object[] args) : base(string.Format(messageFormat, args)) { }
         public NopException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public interface IWorkContext
     {
         Task<Customer> GetCurrentCustomerAsync();
-        Task SetCurrentCustomerAsync(Customer customer = null);
         Task<Vendor> GetCurrentVendorAsync();
         Task<Currency> GetWorkingCurrencyAsync();
         Task SetWorkingCurrencyAsync(Currency currency);
@@ -49,8 +45,6 @@ namespace Nop.Core
         string GetStoreLocation(bool? useSsl = null);
         string GetCurrentIpAddress();
         string GetCurrentRequestProtocol();
-        string GetThisPageUrl(bool includeQueryString, bool? useSsl = null, bool lowercaseUrl = false);
-        bool IsCurrentConnectionSecured();
     }
 
     public class WebHelper : IWebHelper
@@ -83,15 +77,6 @@ namespace Nop.Core
             return location.EndsWith('/') ? location : location + "/";
         }
 
-        public string GetThisPageUrl(bool includeQueryString, bool? useSsl = null, bool lowercaseUrl = false)
-        {
-            var request = Request;
-            if (request == null)
-                return string.Empty;
-            var url = GetStoreLocation(useSsl).TrimEnd('/') + request.Path + (includeQueryString ? request.QueryString.ToString() : "");
-            return lowercaseUrl ? url.ToLowerInvariant() : url;
-        }
-
         public string GetCurrentIpAddress()
         {
             var context = _httpContextAccessor.HttpContext;
@@ -105,7 +90,6 @@ namespace Nop.Core
     public class WebWorkContext : IWorkContext
     {
         public const string CustomerCookieName = ".Nop.Customer";
-        public const string CurrencyCookieName = ".Nop.Currency";
         private readonly IHttpContextAccessor _httpContextAccessor;
         private readonly IRepository<Customer> _customerRepository;
         private readonly IRepository<Currency> _currencyRepository;
@@ -136,7 +120,7 @@ namespace Nop.Core
 
             if (customer == null)
             {
-                customer = new Customer { CustomerGuid = Guid.NewGuid(), Active = true, CreatedOnUtc = DateTime.UtcNow, LastActivityDateUtc = DateTime.UtcNow };
+                customer = new Customer { CustomerGuid = Guid.NewGuid() };
                 await _customerRepository.InsertAsync(customer);
                 if (context != null && !context.Response.HasStarted)
                     context.Response.Cookies.Append(CustomerCookieName, customer.CustomerGuid.ToString(),
@@ -145,21 +129,6 @@ namespace Nop.Core
 
             _cachedCustomer = customer;
             return customer;
-        }
-
-        public async Task SetCurrentCustomerAsync(Customer customer = null)
-        {
-            if (customer == null)
-            {
-                _cachedCustomer = null;
-                await GetCurrentCustomerAsync();
-                return;
-            }
-            _cachedCustomer = customer;
-            var context = _httpContextAccessor.HttpContext;
-            if (context != null && !context.Response.HasStarted)
-                context.Response.Cookies.Append(CustomerCookieName, customer.CustomerGuid.ToString(),
-                    new CookieOptions { HttpOnly = true, Expires = DateTimeOffset.UtcNow.AddYears(1), IsEssential = true });
         }
 
         public Task<Vendor> GetCurrentVendorAsync() => Task.FromResult<Vendor>(null);
@@ -267,15 +236,6 @@ namespace Nop.Core
         }
 
         public static T To<T>(object value) => (T)To(value, typeof(T));
-
-        public static string ToInvariantString(object value)
-        {
-            if (value == null)
-                return null;
-            if (value is List<string> strings)
-                return string.Join(",", strings);
-            return TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
-        }
     }
 }
 
@@ -291,7 +251,7 @@ namespace Nop.Core.Caching
 
         public CacheKey Create(Func<object, object> createCacheKeyParameters, params object[] keyObjects)
         {
-            var cacheKey = new CacheKey(Key, Prefixes.ToArray()) { CacheTime = CacheTime };
+            var cacheKey = new CacheKey(Key, Prefixes.ToArray());
             if (!keyObjects.Any())
                 return cacheKey;
             cacheKey.Key = string.Format(cacheKey.Key, keyObjects.Select(createCacheKeyParameters).ToArray());
@@ -302,18 +262,12 @@ namespace Nop.Core.Caching
 
         public string Key { get; protected set; }
         public List<string> Prefixes { get; protected set; } = new();
-        public int CacheTime { get; set; } = 60;
     }
 
     public interface IStaticCacheManager
     {
-        Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
-        Task<T> GetAsync<T>(CacheKey key, Func<T> acquire);
         Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
-        Task SetAsync<T>(CacheKey key, T data);
         Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-        Task ClearAsync();
-        CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
     }
 
     public class MemoryStaticCacheManager : IStaticCacheManager
@@ -331,24 +285,6 @@ namespace Nop.Core.Caching
         public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters)
             => cacheKey.Create(CreateParameter, cacheKeyParameters);
 
-        public async Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire)
-        {
-            if (_items.TryGetValue(key.Key, out var item) && item.Expires > DateTime.UtcNow)
-                return (T)item.Value;
-            var value = await acquire();
-            if (value != null && key.CacheTime > 0)
-                await SetAsync(key, value);
-            return value;
-        }
-
-        public Task<T> GetAsync<T>(CacheKey key, Func<T> acquire) => GetAsync(key, () => Task.FromResult(acquire()));
-
-        public Task SetAsync<T>(CacheKey key, T data)
-        {
-            _items[key.Key] = (data, DateTime.UtcNow.AddMinutes(key.CacheTime), key.Prefixes.ToList());
-            return Task.CompletedTask;
-        }
-
         public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
         {
             _items.TryRemove(PrepareKeyForDefaultCache(cacheKey, cacheKeyParameters).Key, out _);
@@ -362,12 +298,6 @@ namespace Nop.Core.Caching
             foreach (var pair in _items)
                 if (pair.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || pair.Value.Prefixes.Contains(prefix))
                     _items.TryRemove(pair.Key, out _);
-            return Task.CompletedTask;
-        }
-
-        public Task ClearAsync()
-        {
-            _items.Clear();
             return Task.CompletedTask;
         }
     }

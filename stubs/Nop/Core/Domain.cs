@@ -7,7 +7,6 @@ namespace Nop.Core.Domain.Orders
     {
         Pending = 10,
         Processing = 20,
-        Complete = 30,
         Cancelled = 40
     }
 
@@ -17,30 +16,19 @@ namespace Nop.Core.Domain.Orders
         public int StoreId { get; set; }
         public int CustomerId { get; set; }
         public int BillingAddressId { get; set; }
-        public int? ShippingAddressId { get; set; }
         public int OrderStatusId { get; set; }
         public int PaymentStatusId { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string CustomerCurrencyCode { get; set; }
         public decimal CurrencyRate { get; set; }
-        public decimal OrderSubtotalInclTax { get; set; }
-        public decimal OrderSubtotalExclTax { get; set; }
-        public decimal OrderShippingInclTax { get; set; }
-        public decimal OrderShippingExclTax { get; set; }
-        public decimal PaymentMethodAdditionalFeeInclTax { get; set; }
-        public decimal PaymentMethodAdditionalFeeExclTax { get; set; }
-        public decimal OrderTax { get; set; }
-        public decimal OrderDiscount { get; set; }
         public decimal OrderTotal { get; set; }
         public decimal RefundedAmount { get; set; }
         public int CustomerLanguageId { get; set; }
-        public string CustomerIp { get; set; }
         public string AuthorizationTransactionId { get; set; }
         public string AuthorizationTransactionCode { get; set; }
         public string AuthorizationTransactionResult { get; set; }
         public string CaptureTransactionId { get; set; }
         public string CaptureTransactionResult { get; set; }
-        public string SubscriptionTransactionId { get; set; }
         public DateTime? PaidDateUtc { get; set; }
         public string CustomValuesXml { get; set; }
         public bool Deleted { get; set; }
@@ -64,7 +52,6 @@ namespace Nop.Core.Domain.Orders
     {
         public int OrderId { get; set; }
         public string Note { get; set; }
-        public int DownloadId { get; set; }
         public bool DisplayToCustomer { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
@@ -84,12 +71,6 @@ namespace Nop.Core.Domain.Orders
         public bool RoundPricesDuringCalculation { get; set; } = true;
     }
 
-    public partial class OrderSettings : ISettings
-    {
-        public bool IsReOrderAllowed { get; set; } = true;
-        public bool AnonymousCheckoutAllowed { get; set; } = true;
-    }
-
     public class OrderStatusChangedEvent
     {
         public OrderStatusChangedEvent(Order order, OrderStatus previousOrderStatus)
@@ -100,30 +81,6 @@ namespace Nop.Core.Domain.Orders
 
         public Order Order { get; }
         public OrderStatus PreviousOrderStatus { get; }
-    }
-
-    public class OrderPaidEvent
-    {
-        public OrderPaidEvent(Order order) => Order = order;
-        public Order Order { get; }
-    }
-
-    public class OrderPlacedEvent
-    {
-        public OrderPlacedEvent(Order order) => Order = order;
-        public Order Order { get; }
-    }
-
-    public class OrderRefundedEvent
-    {
-        public OrderRefundedEvent(Order order, decimal amount)
-        {
-            Order = order;
-            Amount = amount;
-        }
-
-        public Order Order { get; }
-        public decimal Amount { get; }
     }
 }
 
@@ -143,9 +100,6 @@ namespace Nop.Core.Domain.Payments
     {
         public List<string> ActivePaymentMethodSystemNames { get; set; } = new();
         public bool AllowRePostingPayments { get; set; } = true;
-        public bool BypassPaymentMethodSelectionIfOnlyOne { get; set; } = true;
-        public bool ShowPaymentMethodDescriptions { get; set; } = true;
-        public bool SkipPaymentInfoStepForRedirectionPaymentMethods { get; set; }
     }
 }
 
@@ -164,7 +118,6 @@ namespace Nop.Core.Domain.ScheduleTasks
         public string Name { get; set; }
         public int Seconds { get; set; }
         public string Type { get; set; }
-        public DateTime? LastEnabledUtc { get; set; }
         public bool Enabled { get; set; }
         public bool StopOnError { get; set; }
         public DateTime? LastStartUtc { get; set; }
@@ -177,15 +130,10 @@ namespace Nop.Core.Domain.Directory
 {
     public partial class Currency : BaseEntity
     {
-        public string Name { get; set; }
         public string CurrencyCode { get; set; }
         public decimal Rate { get; set; }
-        public string DisplayLocale { get; set; }
-        public string CustomFormatting { get; set; }
         public bool Published { get; set; }
         public int DisplayOrder { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
-        public DateTime UpdatedOnUtc { get; set; }
     }
 
     public partial class CurrencySettings : ISettings
@@ -198,19 +146,13 @@ namespace Nop.Core.Domain.Directory
     {
         public string Name { get; set; }
         public string TwoLetterIsoCode { get; set; }
-        public string ThreeLetterIsoCode { get; set; }
-        public int NumericIsoCode { get; set; }
         public bool Published { get; set; }
         public int DisplayOrder { get; set; }
     }
 
     public partial class StateProvince : BaseEntity
     {
-        public int CountryId { get; set; }
         public string Name { get; set; }
-        public string Abbreviation { get; set; }
-        public bool Published { get; set; }
-        public int DisplayOrder { get; set; }
     }
 }
 
@@ -224,13 +166,10 @@ namespace Nop.Core.Domain.Common
         public string Company { get; set; }
         public int? CountryId { get; set; }
         public int? StateProvinceId { get; set; }
-        public string County { get; set; }
         public string City { get; set; }
         public string Address1 { get; set; }
         public string Address2 { get; set; }
         public string ZipPostalCode { get; set; }
-        public string PhoneNumber { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     public partial class GenericAttribute : BaseEntity
@@ -240,7 +179,6 @@ namespace Nop.Core.Domain.Common
         public string Key { get; set; }
         public string Value { get; set; }
         public int StoreId { get; set; }
-        public DateTime? CreatedOrUpdatedDateUTC { get; set; }
     }
 }
 
@@ -249,17 +187,13 @@ namespace Nop.Core.Domain.Customers
     public partial class Customer : BaseEntity
     {
         public Guid CustomerGuid { get; set; }
-        public string Username { get; set; }
         public string Email { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public int? CurrencyId { get; set; }
         public int? LanguageId { get; set; }
         public int? BillingAddressId { get; set; }
-        public bool Active { get; set; }
         public bool Deleted { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
-        public DateTime LastActivityDateUtc { get; set; }
     }
 }
 
@@ -269,8 +203,6 @@ namespace Nop.Core.Domain.Localization
     {
         public string Name { get; set; }
         public string LanguageCulture { get; set; }
-        public string UniqueSeoCode { get; set; }
-        public bool Rtl { get; set; }
         public bool Published { get; set; }
         public int DisplayOrder { get; set; }
     }
@@ -293,7 +225,6 @@ namespace Nop.Core.Domain.Localization
 
     public partial class LocalizationSettings : ISettings
     {
-        public int DefaultAdminLanguageId { get; set; } = 1;
         public bool SeoFriendlyUrlsForLanguagesEnabled { get; set; }
     }
 }
@@ -304,11 +235,9 @@ namespace Nop.Core.Domain.Stores
     {
         public string Name { get; set; }
         public string Url { get; set; }
-        public bool SslEnabled { get; set; }
         public string Hosts { get; set; }
         public int DefaultLanguageId { get; set; }
         public int DisplayOrder { get; set; }
-        public string CompanyName { get; set; }
         public bool Deleted { get; set; }
 
         public bool ContainsHostValue(string host)
@@ -321,10 +250,6 @@ namespace Nop.Core.Domain.Vendors
 {
     public partial class Vendor : BaseEntity
     {
-        public string Name { get; set; }
-        public string Email { get; set; }
-        public bool Active { get; set; }
-        public bool Deleted { get; set; }
     }
 }
 
@@ -332,11 +257,8 @@ namespace Nop.Core.Domain.Logging
 {
     public enum LogLevel
     {
-        Debug = 10,
-        Information = 20,
         Warning = 30,
-        Error = 40,
-        Fatal = 50
+        Error = 40
     }
 
     public partial class Log : BaseEntity
@@ -344,10 +266,6 @@ namespace Nop.Core.Domain.Logging
         public int LogLevelId { get; set; }
         public string ShortMessage { get; set; }
         public string FullMessage { get; set; }
-        public string IpAddress { get; set; }
-        public int? CustomerId { get; set; }
-        public string PageUrl { get; set; }
-        public string ReferrerUrl { get; set; }
         public DateTime CreatedOnUtc { get; set; }
 
         public LogLevel LogLevel

@@ -16,11 +16,7 @@ namespace Nop.Core.Infrastructure
 
     public interface IEngine
     {
-        IServiceProvider ServiceProvider { get; }
         T Resolve<T>(IServiceScope scope = null) where T : class;
-        object Resolve(Type type, IServiceScope scope = null);
-        IEnumerable<T> ResolveAll<T>();
-        object ResolveUnregistered(Type type);
         IServiceScope CreateScope();
     }
 
@@ -69,10 +65,6 @@ namespace Nop.Core.Infrastructure
         public T Resolve<T>(IServiceScope scope = null) where T : class => (T)Resolve(typeof(T), scope);
 
         public object Resolve(Type type, IServiceScope scope = null) => GetServiceProvider(scope).GetService(type);
-
-        public IEnumerable<T> ResolveAll<T>() => (IEnumerable<T>)GetServiceProvider().GetServices(typeof(T));
-
-        public object ResolveUnregistered(Type type) => ActivatorUtilities.CreateInstance(GetServiceProvider(), type);
     }
 
     public static class EngineContext
@@ -91,7 +83,6 @@ namespace Nop.Core.Infrastructure
     public interface ITypeFinder
     {
         IEnumerable<Type> FindClassesOfType<T>(bool onlyConcreteClasses = true);
-        IEnumerable<Type> FindClassesOfType(Type assignTypeFrom, bool onlyConcreteClasses = true);
         IList<Assembly> GetAssemblies();
     }
 

@@ -2,9 +2,6 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using Nop.Core;
-using Nop.Core.Events;
-using Nop.Core.Infrastructure;
-using Nop.Services.Events;
 
 namespace Nop.Data
 {
@@ -12,14 +9,9 @@ namespace Nop.Data
     {
         IQueryable<TEntity> Table { get; }
         Task<TEntity> GetByIdAsync(int? id, Func<object, object> getCacheKey = null, bool includeDeleted = true);
-        Task<IList<TEntity>> GetByIdsAsync(IList<int> ids, Func<object, object> getCacheKey = null, bool includeDeleted = true);
-        Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<object, object> getCacheKey = null, bool includeDeleted = true);
         Task InsertAsync(TEntity entity, bool publishEvent = true);
-        Task InsertAsync(IList<TEntity> entities, bool publishEvent = true);
         Task UpdateAsync(TEntity entity, bool publishEvent = true);
-        Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true);
         Task DeleteAsync(TEntity entity, bool publishEvent = true);
-        Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true);
         Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate);
     }
 
@@ -45,20 +37,6 @@ namespace Nop.Data
                 return _rows.Values.Select(Copy).ToList();
         }
 
-        private static Task PublishAsync<TEvent>(TEvent eventMessage)
-        {
-            IEventPublisher publisher = null;
-            try
-            {
-                publisher = EngineContext.Current.Resolve<IEventPublisher>();
-            }
-            catch (InvalidOperationException)
-            {
-                // no engine yet, or no scope to build consumers in (start-up seeding): nothing to hand the event to
-            }
-            return publisher?.PublishAsync(eventMessage) ?? Task.CompletedTask;
-        }
-
         public IQueryable<TEntity> Table => Snapshot().AsQueryable();
 
         public Task<TEntity> GetByIdAsync(int? id, Func<object, object> getCacheKey = null, bool includeDeleted = true)
@@ -73,26 +51,7 @@ namespace Nop.Data
             }
         }
 
-        public async Task<IList<TEntity>> GetByIdsAsync(IList<int> ids, Func<object, object> getCacheKey = null, bool includeDeleted = true)
-        {
-            var result = new List<TEntity>();
-            foreach (var id in ids ?? new List<int>())
-                if (await GetByIdAsync(id, getCacheKey, includeDeleted) is { } entity)
-                    result.Add(entity);
-            return result;
-        }
-
-        public Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<object, object> getCacheKey = null, bool includeDeleted = true)
-        {
-            var query = Table;
-            if (!includeDeleted)
-                query = query.Where(e => !IsDeleted(e));
-            if (func != null)
-                query = func(query);
-            return Task.FromResult<IList<TEntity>>(query.ToList());
-        }
-
-        public async Task InsertAsync(TEntity entity, bool publishEvent = true)
+        public Task InsertAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
             lock (_sync)
@@ -100,36 +59,21 @@ namespace Nop.Data
                 entity.Id = ++_identity;
                 _rows[entity.Id] = Copy(entity);
             }
-            if (publishEvent)
-                await PublishAsync(new EntityInsertedEvent<TEntity>(entity));
+            return Task.CompletedTask;
         }
 
-        public async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
-        {
-            foreach (var entity in entities)
-                await InsertAsync(entity, publishEvent);
-        }
-
-        public async Task UpdateAsync(TEntity entity, bool publishEvent = true)
+        public Task UpdateAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
             lock (_sync)
             {
-                if (!_rows.ContainsKey(entity.Id))
-                    return;
-                _rows[entity.Id] = Copy(entity);
+                if (_rows.ContainsKey(entity.Id))
+                    _rows[entity.Id] = Copy(entity);
             }
-            if (publishEvent)
-                await PublishAsync(new EntityUpdatedEvent<TEntity>(entity));
+            return Task.CompletedTask;
         }
 
-        public async Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true)
-        {
-            foreach (var entity in entities)
-                await UpdateAsync(entity, publishEvent);
-        }
-
-        public async Task DeleteAsync(TEntity entity, bool publishEvent = true)
+        public Task DeleteAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
             var deletedProperty = entity.GetType().GetProperty("Deleted");
@@ -144,14 +88,7 @@ namespace Nop.Data
                 else
                     _rows.Remove(entity.Id);
             }
-            if (publishEvent)
-                await PublishAsync(new EntityDeletedEvent<TEntity>(entity));
-        }
-
-        public async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)
-        {
-            foreach (var entity in entities)
-                await DeleteAsync(entity, publishEvent);
+            return Task.CompletedTask;
         }
 
         public Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)
@@ -168,27 +105,6 @@ namespace Nop.Data
     }
 }
 
-namespace Nop.Core.Events
-{
-    public class EntityInsertedEvent<T> where T : BaseEntity
-    {
-        public EntityInsertedEvent(T entity) => Entity = entity;
-        public T Entity { get; }
-    }
-
-    public class EntityUpdatedEvent<T> where T : BaseEntity
-    {
-        public EntityUpdatedEvent(T entity) => Entity = entity;
-        public T Entity { get; }
-    }
-
-    public class EntityDeletedEvent<T> where T : BaseEntity
-    {
-        public EntityDeletedEvent(T entity) => Entity = entity;
-        public T Entity { get; }
-    }
-}
-
 namespace System.Linq
 {
     public static class AsyncIQueryableExtensions
@@ -196,28 +112,10 @@ namespace System.Linq
         public static Task<List<TSource>> ToListAsync<TSource>(this IQueryable<TSource> source)
             => Task.FromResult(source.ToList());
 
-        public static Task<TSource[]> ToArrayAsync<TSource>(this IQueryable<TSource> source)
-            => Task.FromResult(source.ToArray());
-
         public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null)
             => Task.FromResult(predicate == null ? source.FirstOrDefault() : source.FirstOrDefault(predicate));
 
-        public static Task<TSource> FirstAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null)
-            => Task.FromResult(predicate == null ? source.First() : source.First(predicate));
-
-        public static Task<TSource> SingleOrDefaultAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null)
-            => Task.FromResult(predicate == null ? source.SingleOrDefault() : source.SingleOrDefault(predicate));
-
         public static Task<bool> AnyAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null)
             => Task.FromResult(predicate == null ? source.Any() : source.Any(predicate));
-
-        public static Task<bool> AllAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate)
-            => Task.FromResult(source.All(predicate));
-
-        public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null)
-            => Task.FromResult(predicate == null ? source.Count() : source.Count(predicate));
-
-        public static Task<decimal> SumAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, decimal>> selector)
-            => Task.FromResult(source.Sum(selector));
     }
 }

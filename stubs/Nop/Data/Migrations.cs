@@ -9,24 +9,14 @@ using Nop.Core;
 
 namespace Nop.Data.Migrations
 {
-    public enum MigrationProcessType
-    {
-        NoMatter,
-        Installation,
-        Update
-    }
-
     public partial class NopMigrationAttribute : MigrationAttribute
     {
         private static readonly string[] _dateFormats = { "yyyy-MM-dd HH:mm:ss", "yyyy.MM.dd HH:mm:ss", "yyyy/MM/dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss:fffffff", "yyyy.MM.dd HH:mm:ss:fffffff", "yyyy/MM/dd HH:mm:ss:fffffff" };
 
-        public NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess = MigrationProcessType.NoMatter)
+        public NopMigrationAttribute(string dateTime, string description)
             : base(DateTime.ParseExact(dateTime, _dateFormats, CultureInfo.InvariantCulture).Ticks, description)
         {
-            TargetMigrationProcess = targetMigrationProcess;
         }
-
-        public MigrationProcessType TargetMigrationProcess { get; set; }
     }
 }
 

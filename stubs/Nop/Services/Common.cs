@@ -17,51 +17,32 @@ namespace Nop.Services.Logging
 {
     public interface ILogger
     {
-        bool IsEnabled(LogLevel level);
-        Task<Log> InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
-        Task InformationAsync(string message, Exception exception = null, Customer customer = null);
         Task WarningAsync(string message, Exception exception = null, Customer customer = null);
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
         Task<IList<Log>> GetAllLogsAsync(DateTime? fromUtc = null, DateTime? toUtc = null, string message = "", LogLevel? logLevel = null);
-        Task<Log> GetLogByIdAsync(int logId);
-        Task ClearLogAsync(DateTime? olderThan = null);
     }
 
     public class DefaultLogger : ILogger
     {
         private readonly IRepository<Log> _logRepository;
-        private readonly IWebHelper _webHelper;
-        private readonly IHttpContextAccessor _httpContextAccessor;
 
-        public DefaultLogger(IRepository<Log> logRepository, IWebHelper webHelper, IHttpContextAccessor httpContextAccessor)
+        public DefaultLogger(IRepository<Log> logRepository)
         {
             _logRepository = logRepository;
-            _webHelper = webHelper;
-            _httpContextAccessor = httpContextAccessor;
         }
-
-        public bool IsEnabled(LogLevel level) => true;
 
         public async Task<Log> InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null)
         {
-            var request = _httpContextAccessor.HttpContext?.Request;
             var log = new Log
             {
                 LogLevel = logLevel,
                 ShortMessage = shortMessage,
                 FullMessage = fullMessage,
-                IpAddress = request == null ? string.Empty : _webHelper.GetCurrentIpAddress(),
-                CustomerId = customer?.Id,
-                PageUrl = request == null ? string.Empty : _webHelper.GetThisPageUrl(true),
-                ReferrerUrl = request?.Headers.Referer.ToString() ?? string.Empty,
                 CreatedOnUtc = DateTime.UtcNow
             };
             await _logRepository.InsertAsync(log, false);
             return log;
         }
-
-        public Task InformationAsync(string message, Exception exception = null, Customer customer = null)
-            => InsertLogAsync(LogLevel.Information, message, exception?.ToString() ?? string.Empty, customer);
 
         public Task WarningAsync(string message, Exception exception = null, Customer customer = null)
             => InsertLogAsync(LogLevel.Warning, message, exception?.ToString() ?? string.Empty, customer);
@@ -75,11 +56,6 @@ namespace Nop.Services.Logging
                     && (!logLevel.HasValue || l.LogLevelId == (int)logLevel.Value)
                     && (string.IsNullOrEmpty(message) || (l.ShortMessage ?? "").Contains(message) || (l.FullMessage ?? "").Contains(message)))
                 .OrderByDescending(l => l.CreatedOnUtc).ThenByDescending(l => l.Id).ToList());
-
-        public Task<Log> GetLogByIdAsync(int logId) => _logRepository.GetByIdAsync(logId);
-
-        public Task ClearLogAsync(DateTime? olderThan = null)
-            => _logRepository.DeleteAsync(l => !olderThan.HasValue || l.CreatedOnUtc < olderThan.Value);
     }
 }
 
@@ -106,7 +82,6 @@ namespace Nop.Services.Messages
 
     public interface INotificationService
     {
-        void Notification(NotifyType type, string message, bool encode = true);
         void SuccessNotification(string message, bool encode = true);
         void WarningNotification(string message, bool encode = true);
         void ErrorNotification(string message, bool encode = true);
@@ -170,23 +145,17 @@ namespace Nop.Services.Helpers
 {
     public interface IDateTimeHelper
     {
-        Task<DateTime> ConvertToUserTimeAsync(DateTime dt);
         Task<DateTime> ConvertToUserTimeAsync(DateTime dt, DateTimeKind sourceDateTimeKind);
-        DateTime ConvertToUtcTime(DateTime dt);
     }
 
     /// The user's time zone is UTC.
     public class DateTimeHelper : IDateTimeHelper
     {
-        public Task<DateTime> ConvertToUserTimeAsync(DateTime dt) => ConvertToUserTimeAsync(dt, dt.Kind);
-
         public Task<DateTime> ConvertToUserTimeAsync(DateTime dt, DateTimeKind sourceDateTimeKind)
         {
             dt = DateTime.SpecifyKind(dt, sourceDateTimeKind);
             return Task.FromResult(sourceDateTimeKind == DateTimeKind.Local ? dt.ToUniversalTime() : DateTime.SpecifyKind(dt, DateTimeKind.Utc));
         }
-
-        public DateTime ConvertToUtcTime(DateTime dt) => dt.Kind == DateTimeKind.Local ? dt.ToUniversalTime() : DateTime.SpecifyKind(dt, DateTimeKind.Utc);
     }
 }
 
@@ -194,37 +163,21 @@ namespace Nop.Services.Security
 {
     public static class StandardPermission
     {
-        public static class Security
-        {
-            public const string ACCESS_ADMIN_PANEL = "Security.AccessAdminPanel";
-        }
-
         public static class Orders
         {
             public const string ORDERS_VIEW = "Orders.OrdersView";
-            public const string ORDERS_CREATE_EDIT_DELETE = "Orders.OrdersCreateEditDelete";
-        }
-
-        public static class Configuration
-        {
-            public const string MANAGE_PAYMENT_METHODS = "Configuration.ManagePaymentMethods";
-            public const string MANAGE_WIDGETS = "Configuration.ManageWidgets";
-            public const string MANAGE_PLUGINS = "Configuration.ManagePlugins";
         }
     }
 
     public interface IPermissionService
     {
         Task<bool> AuthorizeAsync(string permissionSystemName);
-        Task<bool> AuthorizeAsync(string permissionSystemName, Customer customer);
     }
 
     /// The stand-in's admin is open: every permission is granted.
     public class PermissionService : IPermissionService
     {
         public Task<bool> AuthorizeAsync(string permissionSystemName) => Task.FromResult(!string.IsNullOrEmpty(permissionSystemName));
-
-        public Task<bool> AuthorizeAsync(string permissionSystemName, Customer customer) => AuthorizeAsync(permissionSystemName);
     }
 }
 
@@ -235,7 +188,6 @@ namespace Nop.Services.Stores
         Task<IList<Store>> GetAllStoresAsync();
         Task<Store> GetStoreByIdAsync(int storeId);
         Task InsertStoreAsync(Store store);
-        Task UpdateStoreAsync(Store store);
     }
 
     public class StoreService : IStoreService
@@ -258,8 +210,6 @@ namespace Nop.Services.Stores
         public Task<Store> GetStoreByIdAsync(int storeId) => _storeRepository.GetByIdAsync(storeId);
 
         public Task InsertStoreAsync(Store store) => _storeRepository.InsertAsync(store);
-
-        public Task UpdateStoreAsync(Store store) => _storeRepository.UpdateAsync(store);
     }
 }
 
@@ -268,7 +218,6 @@ namespace Nop.Services.Common
     public interface IGenericAttributeService
     {
         Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
-        Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
     }
 
     public class GenericAttributeService : IGenericAttributeService
@@ -293,37 +242,12 @@ namespace Nop.Services.Common
                 return Task.FromResult(defaultValue);
             return Task.FromResult(CommonHelper.To<TPropType>(attribute.Value));
         }
-
-        public async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
-        {
-            ArgumentNullException.ThrowIfNull(entity);
-            var valueStr = CommonHelper.ToInvariantString(value);
-            var attribute = Find(entity, key, storeId);
-            if (attribute != null)
-            {
-                if (string.IsNullOrWhiteSpace(valueStr))
-                    await _genericAttributeRepository.DeleteAsync(attribute);
-                else
-                {
-                    attribute.Value = valueStr;
-                    attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
-                    await _genericAttributeRepository.UpdateAsync(attribute);
-                }
-            }
-            else if (!string.IsNullOrWhiteSpace(valueStr))
-                await _genericAttributeRepository.InsertAsync(new GenericAttribute
-                {
-                    EntityId = entity.Id, Key = key, KeyGroup = entity.GetType().Name, Value = valueStr, StoreId = storeId,
-                    CreatedOrUpdatedDateUTC = DateTime.UtcNow
-                });
-        }
     }
 
     public interface IAddressService
     {
         Task<Address> GetAddressByIdAsync(int addressId);
         Task InsertAddressAsync(Address address);
-        Task UpdateAddressAsync(Address address);
     }
 
     public class AddressService : IAddressService
@@ -336,12 +260,8 @@ namespace Nop.Services.Common
 
         public Task InsertAddressAsync(Address address)
         {
-            if (address.CreatedOnUtc == default)
-                address.CreatedOnUtc = DateTime.UtcNow;
             return _addressRepository.InsertAsync(address);
         }
-
-        public Task UpdateAddressAsync(Address address) => _addressRepository.UpdateAsync(address);
     }
 }
 
@@ -350,11 +270,7 @@ namespace Nop.Services.Customers
     public interface ICustomerService
     {
         Task<Customer> GetCustomerByIdAsync(int customerId);
-        Task<Customer> GetCustomerByGuidAsync(Guid customerGuid);
-        Task<Customer> GetCustomerByEmailAsync(string email);
-        Task InsertCustomerAsync(Customer customer);
         Task UpdateCustomerAsync(Customer customer);
-        bool IsGuest(Customer customer);
     }
 
     public class CustomerService : ICustomerService
@@ -365,26 +281,7 @@ namespace Nop.Services.Customers
 
         public Task<Customer> GetCustomerByIdAsync(int customerId) => _customerRepository.GetByIdAsync(customerId);
 
-        public Task<Customer> GetCustomerByGuidAsync(Guid customerGuid)
-            => Task.FromResult(_customerRepository.Table.FirstOrDefault(c => c.CustomerGuid == customerGuid));
-
-        public Task<Customer> GetCustomerByEmailAsync(string email)
-            => Task.FromResult(string.IsNullOrWhiteSpace(email) ? null
-                : _customerRepository.Table.Where(c => !c.Deleted).OrderBy(c => c.Id)
-                    .FirstOrDefault(c => string.Equals(c.Email, email.Trim(), StringComparison.OrdinalIgnoreCase)));
-
-        public Task InsertCustomerAsync(Customer customer)
-        {
-            if (customer.CustomerGuid == Guid.Empty)
-                customer.CustomerGuid = Guid.NewGuid();
-            if (customer.CreatedOnUtc == default)
-                customer.CreatedOnUtc = DateTime.UtcNow;
-            return _customerRepository.InsertAsync(customer);
-        }
-
         public Task UpdateCustomerAsync(Customer customer) => _customerRepository.UpdateAsync(customer);
-
-        public bool IsGuest(Customer customer) => string.IsNullOrEmpty(customer?.Email);
     }
 }
 
@@ -396,7 +293,6 @@ namespace Nop.Services.Directory
         Task<Currency> GetCurrencyByCodeAsync(string currencyCode);
         Task<IList<Currency>> GetAllCurrenciesAsync(bool showHidden = false, int storeId = 0);
         Task<decimal> ConvertFromPrimaryStoreCurrencyAsync(decimal amount, Currency targetCurrencyCode);
-        Task<decimal> ConvertToPrimaryStoreCurrencyAsync(decimal amount, Currency sourceCurrencyCode);
     }
 
     public class CurrencyService : ICurrencyService
@@ -435,22 +331,11 @@ namespace Nop.Services.Directory
             var inExchange = primary.Id == exchange.Id ? amount : amount / primary.Rate;
             return targetCurrencyCode.Id == exchange.Id ? inExchange : inExchange * targetCurrencyCode.Rate;
         }
-
-        public async Task<decimal> ConvertToPrimaryStoreCurrencyAsync(decimal amount, Currency sourceCurrencyCode)
-        {
-            var settings = await _settingService.LoadSettingAsync<CurrencySettings>();
-            var primary = await GetCurrencyByIdAsync(settings.PrimaryStoreCurrencyId);
-            var exchange = await GetPrimaryExchangeRateCurrencyAsync();
-            var inExchange = sourceCurrencyCode.Id == exchange.Id ? amount : amount / sourceCurrencyCode.Rate;
-            return primary.Id == exchange.Id ? inExchange : inExchange * primary.Rate;
-        }
     }
 
     public interface ICountryService
     {
-        Task<Country> GetCountryByIdAsync(int countryId);
         Task<Country> GetCountryByAddressAsync(Address address);
-        Task<Country> GetCountryByTwoLetterIsoCodeAsync(string twoLetterIsoCode);
         Task<IList<Country>> GetAllCountriesAsync(int languageId = 0, bool showHidden = false);
     }
 
@@ -460,13 +345,7 @@ namespace Nop.Services.Directory
 
         public CountryService(IRepository<Country> countryRepository) => _countryRepository = countryRepository;
 
-        public Task<Country> GetCountryByIdAsync(int countryId) => _countryRepository.GetByIdAsync(countryId);
-
         public Task<Country> GetCountryByAddressAsync(Address address) => _countryRepository.GetByIdAsync(address?.CountryId ?? 0);
-
-        public Task<Country> GetCountryByTwoLetterIsoCodeAsync(string twoLetterIsoCode)
-            => Task.FromResult(string.IsNullOrEmpty(twoLetterIsoCode) ? null
-                : _countryRepository.Table.FirstOrDefault(c => c.TwoLetterIsoCode.ToLower() == twoLetterIsoCode.ToLower()));
 
         public Task<IList<Country>> GetAllCountriesAsync(int languageId = 0, bool showHidden = false)
             => Task.FromResult<IList<Country>>(_countryRepository.Table.Where(c => showHidden || c.Published)
@@ -475,7 +354,6 @@ namespace Nop.Services.Directory
 
     public interface IStateProvinceService
     {
-        Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId);
         Task<StateProvince> GetStateProvinceByAddressAsync(Address address);
     }
 
@@ -484,8 +362,6 @@ namespace Nop.Services.Directory
         private readonly IRepository<StateProvince> _stateProvinceRepository;
 
         public StateProvinceService(IRepository<StateProvince> stateProvinceRepository) => _stateProvinceRepository = stateProvinceRepository;
-
-        public Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId) => _stateProvinceRepository.GetByIdAsync(stateProvinceId);
 
         public Task<StateProvince> GetStateProvinceByAddressAsync(Address address) => _stateProvinceRepository.GetByIdAsync(address?.StateProvinceId ?? 0);
     }

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
-using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Configuration;
@@ -42,12 +41,7 @@ namespace Nop.Services.Configuration
 
     public interface ISettingService
     {
-        Task<Setting> GetSettingByIdAsync(int settingId);
         Task<Setting> GetSettingAsync(string key, int storeId = 0, bool loadSharedValueIfNotFound = false);
-        Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
-        Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true);
-        Task<IList<Setting>> GetAllSettingsAsync();
-        Task DeleteSettingAsync(Setting setting);
         Task<bool> SettingExistsAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
         Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new();
         Task<ISettings> LoadSettingAsync(Type type, int storeId = 0);
@@ -110,8 +104,6 @@ namespace Nop.Services.Configuration
             }
         }
 
-        public Task<Setting> GetSettingByIdAsync(int settingId) => _settingRepository.GetByIdAsync(settingId);
-
         public Task<Setting> GetSettingAsync(string key, int storeId = 0, bool loadSharedValueIfNotFound = false)
         {
             if (string.IsNullOrEmpty(key))
@@ -122,14 +114,6 @@ namespace Nop.Services.Configuration
             if (setting == null && storeId > 0 && loadSharedValueIfNotFound)
                 setting = settings.FirstOrDefault(s => s.StoreId == 0);
             return Task.FromResult(setting);
-        }
-
-        public async Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false)
-        {
-            var setting = await GetSettingAsync(key, storeId, loadSharedValueIfNotFound);
-            if (setting == null)
-                return defaultValue;
-            return TryFromStoredValue(setting.Value, typeof(T), out var value) ? (T)value : defaultValue;
         }
 
         public async Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true)
@@ -148,9 +132,6 @@ namespace Nop.Services.Configuration
             if (clearCache)
                 await ClearCacheAsync();
         }
-
-        public Task<IList<Setting>> GetAllSettingsAsync()
-            => Task.FromResult<IList<Setting>>(_settingRepository.Table.OrderBy(s => s.Name).ThenBy(s => s.StoreId).ToList());
 
         public async Task DeleteSettingAsync(Setting setting)
         {

@@ -100,8 +100,6 @@ namespace Nop.Services.ScheduleTasks
         public Task InsertTaskAsync(ScheduleTask task)
         {
             ArgumentNullException.ThrowIfNull(task);
-            if (task.Enabled && !task.LastEnabledUtc.HasValue)
-                task.LastEnabledUtc = DateTime.UtcNow;
             return _taskRepository.InsertAsync(task);
         }
 

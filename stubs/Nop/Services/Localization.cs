@@ -17,7 +17,6 @@ namespace Nop.Services.Localization
     {
         Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false, int storeId = 0);
         Task<Language> GetLanguageByIdAsync(int languageId);
-        Task InsertLanguageAsync(Language language);
     }
 
     public class LanguageService : ILanguageService
@@ -31,8 +30,6 @@ namespace Nop.Services.Localization
                 .OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToList());
 
         public Task<Language> GetLanguageByIdAsync(int languageId) => _languageRepository.GetByIdAsync(languageId);
-
-        public Task InsertLanguageAsync(Language language) => _languageRepository.InsertAsync(language);
     }
 
     public interface ILocalizedEntityService
@@ -83,11 +80,8 @@ namespace Nop.Services.Localization
     {
         Task<string> GetResourceAsync(string resourceKey);
         Task<string> GetResourceAsync(string resourceKey, int languageId, bool logIfNotFound = true, string defaultValue = "", bool returnEmptyIfNotFound = false);
-        Task<IList<LocaleStringResource>> GetAllResourcesAsync(int languageId);
-        Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue, string languageCulture = null);
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
         Task DeleteLocaleResourceAsync(string resourceName);
-        Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
         Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
         Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct;
         Task<string> GetLocalizedSettingAsync<TSettings>(TSettings settings, Expression<Func<TSettings, string>> keySelector,
@@ -138,19 +132,6 @@ namespace Nop.Services.Localization
             if (!string.IsNullOrEmpty(defaultValue))
                 return defaultValue;
             return returnEmptyIfNotFound ? string.Empty : resourceKey;
-        }
-
-        public Task<IList<LocaleStringResource>> GetAllResourcesAsync(int languageId)
-            => Task.FromResult<IList<LocaleStringResource>>(_resourceRepository.Table.Where(r => r.LanguageId == languageId).OrderBy(r => r.ResourceName).ToList());
-
-        public async Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue, string languageCulture = null)
-        {
-            foreach (var language in await _languageService.GetAllLanguagesAsync(true))
-            {
-                if (!string.IsNullOrEmpty(languageCulture) && !languageCulture.Equals(language.LanguageCulture, StringComparison.InvariantCultureIgnoreCase))
-                    continue;
-                await SetResourceAsync(language.Id, resourceName, resourceValue);
-            }
         }
 
         public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)

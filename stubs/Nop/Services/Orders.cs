@@ -3,7 +3,6 @@
 using System.Globalization;
 using System.Xml;
 using Nop.Core;
-using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
@@ -20,11 +19,9 @@ namespace Nop.Services.Orders
     {
         Task<Order> GetOrderByIdAsync(int orderId);
         Task<Order> GetOrderByGuidAsync(Guid orderGuid);
-        Task<Order> GetOrderByCustomOrderNumberAsync(string customOrderNumber);
         Task<IList<Order>> SearchOrdersAsync(int storeId = 0, int customerId = 0, List<int> osIds = null, List<int> psIds = null, string paymentMethodSystemName = null);
         Task InsertOrderAsync(Order order);
         Task UpdateOrderAsync(Order order);
-        Task DeleteOrderAsync(Order order);
         Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null);
         Task InsertOrderNoteAsync(OrderNote orderNote);
     }
@@ -45,10 +42,6 @@ namespace Nop.Services.Orders
         public Task<Order> GetOrderByGuidAsync(Guid orderGuid)
             => Task.FromResult(orderGuid == Guid.Empty ? null : _orderRepository.Table.FirstOrDefault(o => o.OrderGuid == orderGuid));
 
-        public Task<Order> GetOrderByCustomOrderNumberAsync(string customOrderNumber)
-            => Task.FromResult(string.IsNullOrEmpty(customOrderNumber) ? null
-                : _orderRepository.Table.FirstOrDefault(o => o.CustomOrderNumber == customOrderNumber));
-
         public Task<IList<Order>> SearchOrdersAsync(int storeId = 0, int customerId = 0, List<int> osIds = null, List<int> psIds = null, string paymentMethodSystemName = null)
             => Task.FromResult<IList<Order>>(_orderRepository.Table
                 .Where(o => !o.Deleted && (storeId == 0 || o.StoreId == storeId) && (customerId == 0 || o.CustomerId == customerId)
@@ -60,8 +53,6 @@ namespace Nop.Services.Orders
         public Task InsertOrderAsync(Order order) => _orderRepository.InsertAsync(order);
 
         public Task UpdateOrderAsync(Order order) => _orderRepository.UpdateAsync(order);
-
-        public Task DeleteOrderAsync(Order order) => _orderRepository.DeleteAsync(order);
 
         public Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null)
             => Task.FromResult<IList<OrderNote>>(_orderNoteRepository.Table
@@ -82,7 +73,6 @@ namespace Nop.Services.Orders
     public interface IOrderProcessingService
     {
         Task<PlaceOrderResult> PlaceOrderAsync(ProcessPaymentRequest processPaymentRequest);
-        Task CheckOrderStatusAsync(Order order);
         bool CanCancelOrder(Order order);
         Task CancelOrderAsync(Order order, bool notifyCustomer);
         bool CanMarkOrderAsPaid(Order order);
@@ -106,12 +96,11 @@ namespace Nop.Services.Orders
         private readonly IRepository<Customer> _customerRepository;
         private readonly IRepository<Currency> _currencyRepository;
         private readonly ISettingService _settingService;
-        private readonly IWebHelper _webHelper;
         private readonly IStoreContext _storeContext;
 
         public OrderProcessingService(IOrderService orderService, IPaymentService paymentService, IEventPublisher eventPublisher,
             ILogger logger, IRepository<Customer> customerRepository, IRepository<Currency> currencyRepository,
-            ISettingService settingService, IWebHelper webHelper, IStoreContext storeContext)
+            ISettingService settingService, IStoreContext storeContext)
         {
             _storeContext = storeContext;
             _orderService = orderService;
@@ -121,7 +110,6 @@ namespace Nop.Services.Orders
             _customerRepository = customerRepository;
             _currencyRepository = currencyRepository;
             _settingService = settingService;
-            _webHelper = webHelper;
         }
 
         private Task AddOrderNoteAsync(Order order, string note)
@@ -187,9 +175,6 @@ namespace Nop.Services.Orders
                 CustomerLanguageId = customer.LanguageId ?? 1,
                 CustomerCurrencyCode = customerCurrency?.CurrencyCode,
                 CurrencyRate = customerCurrency == null ? 1m : customerCurrency.Rate / primaryRate,
-                CustomerIp = _webHelper.GetCurrentIpAddress(),
-                OrderSubtotalInclTax = processPaymentRequest.OrderTotal,
-                OrderSubtotalExclTax = processPaymentRequest.OrderTotal,
                 OrderTotal = processPaymentRequest.OrderTotal,
                 RefundedAmount = decimal.Zero,
                 PaymentMethodSystemName = processPaymentRequest.PaymentMethodSystemName,
@@ -198,7 +183,6 @@ namespace Nop.Services.Orders
                 AuthorizationTransactionResult = processPaymentResult.AuthorizationTransactionResult,
                 CaptureTransactionId = processPaymentResult.CaptureTransactionId,
                 CaptureTransactionResult = processPaymentResult.CaptureTransactionResult,
-                SubscriptionTransactionId = processPaymentResult.SubscriptionTransactionId,
                 PaymentStatus = processPaymentResult.NewPaymentStatus,
                 PaidDateUtc = null,
                 OrderStatus = OrderStatus.Pending,
@@ -210,10 +194,7 @@ namespace Nop.Services.Orders
             await _orderService.UpdateOrderAsync(order);
             await AddOrderNoteAsync(order, "Order placed");
 
-            await _eventPublisher.PublishAsync(new OrderPlacedEvent(order));
             await CheckOrderStatusAsync(order);
-            if (order.PaymentStatus == PaymentStatus.Paid)
-                await _eventPublisher.PublishAsync(new OrderPaidEvent(order));
 
             result.PlacedOrder = order;
             return result;
@@ -273,8 +254,6 @@ namespace Nop.Services.Orders
             await _orderService.UpdateOrderAsync(order);
             await AddOrderNoteAsync(order, "Order has been marked as paid");
             await CheckOrderStatusAsync(order);
-            if (order.PaymentStatus == PaymentStatus.Paid)
-                await _eventPublisher.PublishAsync(new OrderPaidEvent(order));
         }
 
         public async Task<bool> CanRefundAsync(Order order)
@@ -340,7 +319,6 @@ namespace Nop.Services.Orders
                     ? $"Order has been partially refunded. Amount = {amountToRefund}"
                     : $"Order has been refunded. Amount = {amountToRefund}");
                 await CheckOrderStatusAsync(stored);
-                await _eventPublisher.PublishAsync(new OrderRefundedEvent(stored, amountToRefund));
                 return new List<string>();
             }
 
@@ -368,7 +346,6 @@ namespace Nop.Services.Orders
             await _orderService.UpdateOrderAsync(order);
             await AddOrderNoteAsync(order, $"Order has been marked as refunded. Amount = {amountToRefund}");
             await CheckOrderStatusAsync(order);
-            await _eventPublisher.PublishAsync(new OrderRefundedEvent(order, amountToRefund));
         }
 
         public bool CanPartiallyRefundOffline(Order order, decimal amountToRefund)
@@ -391,7 +368,6 @@ namespace Nop.Services.Orders
             await _orderService.UpdateOrderAsync(order);
             await AddOrderNoteAsync(order, $"Order has been marked as partially refunded. Amount = {amountToRefund}");
             await CheckOrderStatusAsync(order);
-            await _eventPublisher.PublishAsync(new OrderRefundedEvent(order, amountToRefund));
         }
     }
 
@@ -425,10 +401,7 @@ namespace Nop.Services.Orders
 
     public enum CustomValueDisplayLocation
     {
-        BillingAddress,
-        ShippingAddress,
-        Payment,
-        Shipping
+        Payment = 2
     }
 
     public class CustomValue

@@ -10,8 +10,6 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Infrastructure;
-using Nop.Services.Configuration;
-using Nop.Services.Payments;
 
 namespace Nop.Services.Plugins
 {
@@ -48,17 +46,13 @@ namespace Nop.Services.Plugins
         public string FriendlyName { get; set; }
         public string SystemName { get; set; }
         public string Version { get; set; }
-        public IList<string> SupportedVersions { get; set; } = new List<string>();
         public string Author { get; set; }
         public int DisplayOrder { get; set; }
         public string FileName { get; set; }
-        public string Description { get; set; }
         public IList<int> LimitedToStores { get; set; } = new List<int>();
-        public IList<int> LimitedToCustomerRoles { get; set; } = new List<int>();
         public bool Installed { get; set; }
         public Type PluginType { get; set; }
         public Assembly ReferencedAssembly { get; set; }
-        public string OriginalAssemblyFile { get; set; }
 
         /// Builds the plug-in through DI (current scope) and hands it its descriptor, as nopCommerce does.
         public virtual TPlugin Instance<TPlugin>(IServiceProvider serviceProvider = null) where TPlugin : class, IPlugin
@@ -78,13 +72,10 @@ namespace Nop.Services.Plugins
             public string FriendlyName { get; set; }
             public string SystemName { get; set; }
             public string Version { get; set; }
-            public List<string> SupportedVersions { get; set; }
             public string Author { get; set; }
             public int DisplayOrder { get; set; }
             public string FileName { get; set; }
-            public string Description { get; set; }
             public List<int> LimitedToStores { get; set; }
-            public List<int> LimitedToCustomerRoles { get; set; }
         }
 
         public static PluginDescriptor FromJson(string json)
@@ -96,9 +87,8 @@ namespace Nop.Services.Plugins
             return new PluginDescriptor
             {
                 Group = data.Group, FriendlyName = data.FriendlyName, SystemName = data.SystemName, Version = data.Version,
-                SupportedVersions = data.SupportedVersions ?? new List<string>(), Author = data.Author, DisplayOrder = data.DisplayOrder,
-                FileName = data.FileName, Description = data.Description, LimitedToStores = data.LimitedToStores ?? new List<int>(),
-                LimitedToCustomerRoles = data.LimitedToCustomerRoles ?? new List<int>()
+                Author = data.Author, DisplayOrder = data.DisplayOrder,
+                FileName = data.FileName, LimitedToStores = data.LimitedToStores ?? new List<int>()
             };
         }
     }
@@ -133,7 +123,6 @@ namespace Nop.Services.Plugins
                     continue;
                 descriptor.PluginType = pluginType;
                 descriptor.ReferencedAssembly = assembly;
-                descriptor.OriginalAssemblyFile = assembly.Location;
                 PluginDescriptors.Add(descriptor);
             }
         }
@@ -263,10 +252,7 @@ namespace Nop.Services.Plugins
 
     public interface IPluginManager<TPlugin> where TPlugin : class, IPlugin
     {
-        Task<IList<TPlugin>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0);
         Task<TPlugin> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0);
-        Task<IList<TPlugin>> LoadActivePluginsAsync(List<string> systemNames, Customer customer = null, int storeId = 0);
-        bool IsPluginActive(TPlugin plugin, List<string> systemNames);
     }
 
     public class PluginManager<TPlugin> : IPluginManager<TPlugin> where TPlugin : class, IPlugin
@@ -306,17 +292,12 @@ namespace Nop.Services.Payments
 
     public enum RecurringPaymentType
     {
-        NotSupported = 0,
-        Manual = 10,
-        Automatic = 20
+        NotSupported = 0
     }
 
     public enum PaymentMethodType
     {
-        Unknown = 0,
-        Standard = 10,
-        Redirection = 15,
-        Button = 20
+        Redirection = 15
     }
 
     public interface IPaymentMethod : IPlugin
@@ -325,21 +306,14 @@ namespace Nop.Services.Payments
         Task PostProcessPaymentAsync(PostProcessPaymentRequest postProcessPaymentRequest);
         Task<bool> HidePaymentMethodAsync(IList<ShoppingCartItem> cart);
         Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart);
-        Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest);
         Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest);
-        Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest);
-        Task<ProcessPaymentResult> ProcessRecurringPaymentAsync(ProcessPaymentRequest processPaymentRequest);
-        Task<CancelRecurringPaymentResult> CancelRecurringPaymentAsync(CancelRecurringPaymentRequest cancelPaymentRequest);
         Task<bool> CanRePostProcessPaymentAsync(Order order);
         Task<IList<string>> ValidatePaymentFormAsync(IFormCollection form);
         Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form);
         Type GetPublicViewComponent();
         Task<string> GetPaymentMethodDescriptionAsync();
-        bool SupportCapture { get; }
         bool SupportPartiallyRefund { get; }
         bool SupportRefund { get; }
-        bool SupportVoid { get; }
-        RecurringPaymentType RecurringPaymentType { get; }
         PaymentMethodType PaymentMethodType { get; }
         bool SkipPaymentInfo { get; }
     }
@@ -356,26 +330,19 @@ namespace Nop.Services.Payments
         public int StoreId { get; set; }
         public int CustomerId { get; set; }
         public Guid OrderGuid { get; set; }
-        public DateTime? OrderGuidGeneratedOnUtc { get; set; }
         public decimal OrderTotal { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public Order InitialOrder { get; set; }
-        public bool IsRecurringPayment { get; set; }
         public Dictionary<string, object> CustomValues { get; set; } = new();
     }
 
     public class ProcessPaymentResult : PaymentResultBase
     {
-        public string AvsResult { get; set; }
-        public string Cvv2Result { get; set; }
         public string AuthorizationTransactionId { get; set; }
         public string AuthorizationTransactionCode { get; set; }
         public string AuthorizationTransactionResult { get; set; }
         public string CaptureTransactionId { get; set; }
         public string CaptureTransactionResult { get; set; }
-        public string SubscriptionTransactionId { get; set; }
-        public bool AllowStoringCreditCardNumber { get; set; }
-        public bool RecurringPaymentFailed { get; set; }
         public PaymentStatus NewPaymentStatus { get; set; } = PaymentStatus.Pending;
     }
 
@@ -386,14 +353,10 @@ namespace Nop.Services.Payments
 
     public class CapturePaymentRequest
     {
-        public Order Order { get; set; }
     }
 
     public class CapturePaymentResult : PaymentResultBase
     {
-        public string CaptureTransactionId { get; set; }
-        public string CaptureTransactionResult { get; set; }
-        public PaymentStatus NewPaymentStatus { get; set; } = PaymentStatus.Pending;
     }
 
     public class RefundPaymentRequest
@@ -410,17 +373,14 @@ namespace Nop.Services.Payments
 
     public class VoidPaymentRequest
     {
-        public Order Order { get; set; }
     }
 
     public class VoidPaymentResult : PaymentResultBase
     {
-        public PaymentStatus NewPaymentStatus { get; set; } = PaymentStatus.Pending;
     }
 
     public class CancelRecurringPaymentRequest
     {
-        public Order Order { get; set; }
     }
 
     public class CancelRecurringPaymentResult : PaymentResultBase
@@ -431,7 +391,6 @@ namespace Nop.Services.Payments
     {
         Task<IList<IPaymentMethod>> LoadActivePluginsAsync(Customer customer = null, int storeId = 0, int filterByCountryId = 0);
         bool IsPluginActive(IPaymentMethod paymentMethod);
-        Task<bool> IsPluginActiveAsync(string systemName, Customer customer = null, int storeId = 0);
     }
 
     public class PaymentPluginManager : PluginManager<IPaymentMethod>, IPaymentPluginManager
@@ -445,9 +404,6 @@ namespace Nop.Services.Payments
             => LoadActivePluginsAsync(_paymentSettings.ActivePaymentMethodSystemNames, customer, storeId);
 
         public bool IsPluginActive(IPaymentMethod paymentMethod) => IsPluginActive(paymentMethod, _paymentSettings.ActivePaymentMethodSystemNames);
-
-        public async Task<bool> IsPluginActiveAsync(string systemName, Customer customer = null, int storeId = 0)
-            => IsPluginActive(await LoadPluginBySystemNameAsync(systemName, customer, storeId));
     }
 
     public interface IPaymentService
@@ -455,11 +411,9 @@ namespace Nop.Services.Payments
         Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest);
         Task PostProcessPaymentAsync(PostProcessPaymentRequest postProcessPaymentRequest);
         Task<bool> CanRePostProcessPaymentAsync(Order order);
-        Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart, string paymentMethodSystemName);
         Task<bool> SupportRefundAsync(string paymentMethodSystemName);
         Task<bool> SupportPartiallyRefundAsync(string paymentMethodSystemName);
         Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest);
-        Task<PaymentMethodType> GetPaymentMethodTypeAsync(string paymentMethodSystemName);
     }
 
     public class PaymentService : IPaymentService
@@ -504,13 +458,6 @@ namespace Nop.Services.Payments
             return await paymentMethod.CanRePostProcessPaymentAsync(order);
         }
 
-        public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart, string paymentMethodSystemName)
-        {
-            var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(paymentMethodSystemName);
-            var result = paymentMethod == null ? decimal.Zero : await paymentMethod.GetAdditionalHandlingFeeAsync(cart);
-            return result < decimal.Zero ? decimal.Zero : Math.Round(result, 2);
-        }
-
         public async Task<bool> SupportRefundAsync(string paymentMethodSystemName)
             => (await _paymentPluginManager.LoadPluginBySystemNameAsync(paymentMethodSystemName))?.SupportRefund ?? false;
 
@@ -523,9 +470,6 @@ namespace Nop.Services.Payments
                 ?? throw new NopException("Payment method couldn't be loaded");
             return await paymentMethod.RefundAsync(refundPaymentRequest);
         }
-
-        public async Task<PaymentMethodType> GetPaymentMethodTypeAsync(string paymentMethodSystemName)
-            => (await _paymentPluginManager.LoadPluginBySystemNameAsync(paymentMethodSystemName))?.PaymentMethodType ?? PaymentMethodType.Unknown;
     }
 }
 
@@ -535,7 +479,6 @@ namespace Nop.Services.Cms
 
     public interface IWidgetPlugin : IPlugin
     {
-        bool HideInWidgetList { get; }
         Task<IList<string>> GetWidgetZonesAsync();
         Type GetWidgetViewComponent(string widgetZone);
     }
@@ -543,7 +486,6 @@ namespace Nop.Services.Cms
     public interface IWidgetPluginManager : IPluginManager<IWidgetPlugin>
     {
         Task<IList<IWidgetPlugin>> LoadActivePluginsAsync(Customer customer = null, int storeId = 0, string widgetZone = null);
-        bool IsPluginActive(IWidgetPlugin widget);
     }
 
     public class WidgetPluginManager : PluginManager<IWidgetPlugin>, IWidgetPluginManager
@@ -564,7 +506,5 @@ namespace Nop.Services.Cms
                     result.Add(widget);
             return result;
         }
-
-        public bool IsPluginActive(IWidgetPlugin widget) => IsPluginActive(widget, _widgetSettings.ActiveWidgetSystemNames);
     }
 }

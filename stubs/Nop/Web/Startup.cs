@@ -1,8 +1,6 @@
 // Stand-in for nopCommerce Nop.Web.Framework.Infrastructure.Extensions: the host wiring nopCommerce does at start-up
 // (services, INopStartup, settings, plug-in application parts; engine, route providers, default routes, seed data).
-using System.Reflection;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -158,7 +156,7 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
         {
             var languages = services.GetRequiredService<IRepository<Language>>();
             if (!languages.Table.Any())
-                await languages.InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 }, false);
+                await languages.InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", Published = true, DisplayOrder = 1 }, false);
 
             // the core texts the plug-in reads (nopCommerce ships them with its language pack)
             var resources = services.GetRequiredService<IRepository<LocaleStringResource>>();
@@ -172,10 +170,9 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
             var currencies = services.GetRequiredService<IRepository<Currency>>();
             if (!currencies.Table.Any())
             {
-                var now = DateTime.UtcNow;
-                await currencies.InsertAsync(new Currency { Name = "British Pound", CurrencyCode = "GBP", Rate = 1m, DisplayLocale = "en-GB", Published = true, DisplayOrder = 1, CreatedOnUtc = now, UpdatedOnUtc = now }, false);
-                await currencies.InsertAsync(new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1.17m, DisplayLocale = "", CustomFormatting = "€0.00", Published = true, DisplayOrder = 2, CreatedOnUtc = now, UpdatedOnUtc = now }, false);
-                await currencies.InsertAsync(new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1.27m, DisplayLocale = "en-US", Published = true, DisplayOrder = 3, CreatedOnUtc = now, UpdatedOnUtc = now }, false);
+                await currencies.InsertAsync(new Currency { CurrencyCode = "GBP", Rate = 1m, Published = true, DisplayOrder = 1 }, false);
+                await currencies.InsertAsync(new Currency { CurrencyCode = "EUR", Rate = 1.17m, Published = true, DisplayOrder = 2 }, false);
+                await currencies.InsertAsync(new Currency { CurrencyCode = "USD", Rate = 1.27m, Published = true, DisplayOrder = 3 }, false);
             }
 
             var stores = services.GetRequiredService<IRepository<Store>>();
@@ -184,7 +181,7 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
                 var url = StoreService.GetStoreUrl(configuration);
                 await stores.InsertAsync(new Store
                 {
-                    Name = "Your store name", Url = url, Hosts = new Uri(url).Authority, DefaultLanguageId = 1, DisplayOrder = 1, CompanyName = "Your company name"
+                    Name = "Your store name", Url = url, Hosts = new Uri(url).Authority, DefaultLanguageId = 1, DisplayOrder = 1
                 }, false);
             }
 
@@ -192,14 +189,14 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
             if (!countries.Table.Any())
             {
                 var order = 1;
-                foreach (var (name, two, three, numeric) in new[]
+                foreach (var (name, two) in new[]
                          {
-                             ("United Kingdom", "GB", "GBR", 826), ("Ireland", "IE", "IRL", 372), ("Germany", "DE", "DEU", 276),
-                             ("France", "FR", "FRA", 250), ("Netherlands", "NL", "NLD", 528), ("Spain", "ES", "ESP", 724),
-                             ("United States", "US", "USA", 840), ("Sweden", "SE", "SWE", 752), ("Denmark", "DK", "DNK", 208),
-                             ("Australia", "AU", "AUS", 36), ("New Zealand", "NZ", "NZL", 554), ("Canada", "CA", "CAN", 124)
+                             ("United Kingdom", "GB"), ("Ireland", "IE"), ("Germany", "DE"),
+                             ("France", "FR"), ("Netherlands", "NL"), ("Spain", "ES"),
+                             ("United States", "US"), ("Sweden", "SE"), ("Denmark", "DK"),
+                             ("Australia", "AU"), ("New Zealand", "NZ"), ("Canada", "CA")
                          })
-                    await countries.InsertAsync(new Country { Name = name, TwoLetterIsoCode = two, ThreeLetterIsoCode = three, NumericIsoCode = numeric, Published = true, DisplayOrder = order++ }, false);
+                    await countries.InsertAsync(new Country { Name = name, TwoLetterIsoCode = two, Published = true, DisplayOrder = order++ }, false);
             }
 
             var settingService = services.GetRequiredService<ISettingService>();
