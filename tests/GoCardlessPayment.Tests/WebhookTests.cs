@@ -13,6 +13,13 @@ namespace GoCardlessPayment.Tests;
 [Collection(StoreCollection.Name)]
 public class WebhookTests(StoreFixture store)
 {
+    private async Task<bool> EventHandledAsync(string paymentId, string action, params GoCardlessEventResult[] results)
+    {
+        var sent = (await GoCardlessSide.ApiAsync($"/events?payment={paymentId}&action={action}"))["events"][0];
+        return await GoCardlessSide.WaitAsync(async () =>
+            (await store.Rows().GetEventByEventIdAsync((string)sent["id"])) is { } row && results.Contains(row.Result));
+    }
+
     private Task<bool> PaymentStatusIsAsync(Guid orderGuid, PaymentStatus status) =>
         GoCardlessSide.WaitAsync(async () => (await store.GetOrderAsync(orderGuid)).PaymentStatus == status);
 
@@ -21,13 +28,13 @@ public class WebhookTests(StoreFixture store)
         await store.WithSettingsAsync(s => s.PaidOn = GoCardlessPaidOn.PaidOut, async () =>
         {
             var (orderGuid, attempt) = await store.PayAsync();
+            Assert.True(await EventHandledAsync(attempt.PaymentId, "confirmed", GoCardlessEventResult.Processed, GoCardlessEventResult.Deferred));
             Assert.Equal(PaymentStatus.Pending, (await store.GetOrderAsync(orderGuid)).PaymentStatus);
 
             await GoCardlessSide.SimulateAsync("payment_paid_out", attempt.PaymentId);
 
-            Assert.True(await PaymentStatusIsAsync(orderGuid, PaymentStatus.Paid));
-            var paidOut = (await GoCardlessSide.ApiAsync($"/events?payment={attempt.PaymentId}&action=paid_out"))["events"][0];
-            Assert.Equal(GoCardlessEventResult.Processed, (await store.Rows().GetEventByEventIdAsync((string)paidOut["id"])).Result);
+            Assert.True(await EventHandledAsync(attempt.PaymentId, "paid_out", GoCardlessEventResult.Processed));
+            Assert.Equal(PaymentStatus.Paid, (await store.GetOrderAsync(orderGuid)).PaymentStatus);
         });
 
     [Theory]
