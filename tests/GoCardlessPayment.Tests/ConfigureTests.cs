@@ -237,6 +237,7 @@ public class ConfigureTests(StoreFixture store)
             await admin.GetAsync(getLog);
             Assert.Equal(Page, admin.Url.AbsolutePath); //no log: back to the page
 
+            await store.HoldTaskRunnerAsync();
             await store.ConfigureAsync(settings => settings.showDebugInfo = true);
             await admin.PostAsync(Page, new() { ["test"] = "test" });
             await admin.GetAsync(getLog);

@@ -131,4 +131,31 @@ internal static class GoCardlessSide
                 return true;
         return false;
     }
+
+    /// <summary>Waits until the store has handled every event GoCardless has made so far about the attempt (its billing request,
+    /// mandate, payment and refunds): then no webhook of it is on its way or half done.</summary>
+    public static async Task<bool> EventsHandledAsync(this StoreFixture store, GoCardlessTransaction attempt)
+    {
+        var sent = new List<string>();
+        foreach (var (type, id) in new[] { ("billing_requests", attempt.BillingRequestId), ("mandates", attempt.MandateId), ("payments", attempt.PaymentId) })
+            if (id != null)
+                sent.AddRange((await ApiAsync($"/events?parent_resource_type={type}&parent_resource_id={id}"))["events"].AsArray().Select(e => (string)e["id"]));
+        return await WaitAsync(async () =>
+        {
+            foreach (var id in sent)
+                if ((await store.Rows().GetEventByEventIdAsync(id))?.Result is null or GoCardlessEventResult.Received)
+                    return false;
+            return true;
+        });
+    }
+
+    /// <summary>Puts the host's next run of the plug-in's task a minute off, as a run would, so that it cannot write or change
+    /// anything while a test reads.</summary>
+    public static async Task HoldTaskRunnerAsync(this StoreFixture store)
+    {
+        var tasks = store.Service<IScheduleTaskService>();
+        var task = await tasks.GetTaskByTypeAsync(GoCardlessDefaults.TaskType);
+        task.LastStartUtc = DateTime.UtcNow;
+        await tasks.UpdateTaskAsync(task);
+    }
 }

@@ -33,6 +33,7 @@ public class ReconciliationTests(StoreFixture store)
         {
             var (orderGuid, attempt) = await store.PayAsync();
             Assert.Equal(GoCardlessTransactionStatus.PaymentPending, attempt.Status);
+            Assert.True(await store.EventsHandledAsync(attempt));
             await store.WithApiSettingAsync("GoCardless:WebhookUrl", "", async () =>
             {
                 await GoCardlessSide.SimulateAsync("mandate_activated", attempt.MandateId);
@@ -90,9 +91,10 @@ public class ReconciliationTests(StoreFixture store)
     [Fact]
     public async Task RefundWhoseWebhookNeverCameIsRecheckedWhenDue()
     {
-        var (orderGuid, _) = await store.PayAsync();
+        var (orderGuid, attempt) = await store.PayAsync();
         var orderId = (await store.GetOrderAsync(orderGuid)).Id;
         GoCardlessRefund refund = null;
+        Assert.True(await store.EventsHandledAsync(attempt));
         await store.WithApiSettingAsync("GoCardless:WebhookUrl", "", async () =>
         {
             using var admin = new Shopper();

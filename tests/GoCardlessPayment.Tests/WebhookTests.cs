@@ -48,7 +48,7 @@ public class WebhookTests(StoreFixture store)
             foreach (var scenario in scenarios.Split(' '))
             {
                 await GoCardlessSide.SimulateAsync(scenario, scenario.StartsWith("mandate") ? attempt.MandateId : attempt.PaymentId);
-                await Task.Delay(500);
+                Assert.True(await store.EventsHandledAsync(attempt), scenario);
             }
 
             var orderId = (await store.GetOrderAsync(orderGuid)).Id;
