@@ -2,6 +2,7 @@
 // (descriptor from Plugins/<folder>/plugin.json, BasePlugin, IPaymentMethod, IWidgetPlugin, plug-in managers).
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
@@ -51,7 +52,9 @@ namespace Nop.Services.Plugins
         public string FileName { get; set; }
         public IList<int> LimitedToStores { get; set; } = new List<int>();
         public bool Installed { get; set; }
+        [JsonIgnore]
         public Type PluginType { get; set; }
+        [JsonIgnore]
         public Assembly ReferencedAssembly { get; set; }
 
         /// Builds the plug-in through DI (current scope) and hands it its descriptor, as nopCommerce does.
@@ -66,30 +69,12 @@ namespace Nop.Services.Plugins
 
         public override string ToString() => FriendlyName;
 
-        private class PluginJson
-        {
-            public string Group { get; set; }
-            public string FriendlyName { get; set; }
-            public string SystemName { get; set; }
-            public string Version { get; set; }
-            public string Author { get; set; }
-            public int DisplayOrder { get; set; }
-            public string FileName { get; set; }
-            public List<int> LimitedToStores { get; set; }
-        }
-
         public static PluginDescriptor FromJson(string json)
         {
-            var data = JsonSerializer.Deserialize<PluginJson>(json, new JsonSerializerOptions
+            return JsonSerializer.Deserialize<PluginDescriptor>(json, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true
             });
-            return new PluginDescriptor
-            {
-                Group = data.Group, FriendlyName = data.FriendlyName, SystemName = data.SystemName, Version = data.Version,
-                Author = data.Author, DisplayOrder = data.DisplayOrder,
-                FileName = data.FileName, LimitedToStores = data.LimitedToStores ?? new List<int>()
-            };
         }
     }
 
