@@ -16,5 +16,6 @@ public class SchemaMigration : AutoReversingMigration
         Create.TableFor<GoCardlessTransaction>();
         Create.TableFor<GoCardlessRefund>();
         Create.TableFor<GoCardlessEvent>();
+        Create.Index().OnTable(nameof(GoCardlessEvent)).OnColumn(nameof(GoCardlessEvent.EventId)).Ascending().WithOptions().Unique();
     }
 }
