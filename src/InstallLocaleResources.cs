@@ -37,7 +37,7 @@ public static class InstallLocaleResources
         }
 
         if (missing.Count > 0)
-            await localizationService.AddOrUpdateLocaleResourceAsync(missing);
+            await localizationService.AddOrUpdateLocaleResourceAsync(missing, language.Id);
     }
 
     /// <summary>

@@ -125,6 +125,22 @@ public class ConfigureTests(StoreFixture store)
     }
 
     [Fact]
+    public async Task RefusedValueShowsTheFieldAndWhyAndSavesNothing()
+    {
+        var original = await LoadAsync();
+        var form = Form(original);
+        form["AdditionalFee"] = "abc";
+        form["Description"] = "Not saved {order}";
+        using var admin = new Shopper();
+        await admin.PostAsync(Page, form);
+
+        var page = WebUtility.HtmlDecode(admin.Page);
+        Assert.Contains($"The value 'abc' is not valid for {await store.TextAsync(Admin + "AdditionalFee")}.", page);
+        Assert.DoesNotContain(await store.TextAsync("Admin.Configuration.Updated"), page);
+        Assert.Equal(original.Description, (await LoadAsync()).Description);
+    }
+
+    [Fact]
     public async Task StoreScopeSavesOverridesForTheStoreAndDebugFlagAndSerialForAllStores()
     {
         using var admin = new Shopper();

@@ -2,7 +2,9 @@ using System.Reflection;
 using MelveVo.Plugin.Payments.GoCardlessPayment;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Cms;
+using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Payments;
+using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.ScheduleTasks;
@@ -54,13 +56,16 @@ public class PluginLifecycleTests(StoreFixture store)
     }
 
     [Fact]
-    public async Task UpdateAddsTheMissingTextAndTaskAndKeepsAChangedText()
+    public async Task UpdateAddsTheMissingTextToItsLanguageAndTheTaskAndKeepsChangedTexts()
     {
+        var french = new Language { Name = "Français", LanguageCulture = "fr-FR", Published = true, DisplayOrder = 2 };
         using (var scope = store.Scope())
         {
             var localization = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
+            await scope.ServiceProvider.GetRequiredService<IRepository<Language>>().InsertAsync(french);
             await localization.DeleteLocaleResourceAsync(ErrorTitleKey);
             await localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { [TitleKey] = "My title" });
+            await localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { [ErrorTitleKey] = "Problème de paiement" }, french.Id);
             var tasks = scope.ServiceProvider.GetRequiredService<IScheduleTaskService>();
             await tasks.DeleteTaskAsync(await tasks.GetTaskByTypeAsync(GoCardlessDefaults.TaskType));
         }
@@ -75,12 +80,18 @@ public class PluginLifecycleTests(StoreFixture store)
             var localization = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
             Assert.Equal("Payment problem", await localization.GetResourceAsync(ErrorTitleKey, 1, false, "", true));
             Assert.Equal("My title", await localization.GetResourceAsync(TitleKey, 1, false, "", true));
+            Assert.Equal("Problème de paiement", await localization.GetResourceAsync(ErrorTitleKey, french.Id, false, "", true));
             var task = await scope.ServiceProvider.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(GoCardlessDefaults.TaskType);
             Assert.NotNull(task);
             Assert.True(task.Enabled);
         }
         finally
         {
+            using (var scope = store.Scope())
+            {
+                await scope.ServiceProvider.GetRequiredService<IRepository<Language>>().DeleteAsync(french);
+                await scope.ServiceProvider.GetRequiredService<ILocalizationService>().DeleteLocaleResourcesAsync("", french.Id);
+            }
             await admin.PostAsync("/Admin/GoCardlessPaymentSettings/RestoreDefaultResources");
         }
     }
