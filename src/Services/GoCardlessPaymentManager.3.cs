@@ -156,6 +156,9 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         var amount = System.Math.Abs(refundPaymentRequest.AmountToRefund);
         var amountMinor = await ConvertTargetToMinorUnit(original, order, amount);
+        // the refund that completes the order's total takes no more than is left of the payment, as each refund is converted and rounded on its own
+        if (order.RefundedAmount + amount >= order.OrderTotal)
+            amountMinor = System.Math.Min(amountMinor, original.AmountMinor - (await _transactionService.GetRefundsByTransactionIdAsync(original.Id)).Where(r => r.IsCounted).Sum(r => r.AmountMinor));
         var currencyIsoCode = original.CurrencyCode;
 
         // nopCommerce books the refunded amount itself when this call succeeds, so the row is booked from the start

@@ -104,6 +104,21 @@ public class AdminOrderTests(StoreFixture store) : IDisposable
     }
 
     [Fact]
+    public async Task HalfRefundsOfAnOrderPaidInAnotherCurrencyRefundExactlyThePayment() =>
+        await store.WithSettingsAsync(s => s.Currencies = "GBP,EUR", async () =>
+        {
+            var (orderGuid, attempt) = await store.PayAsync(wait: true, currency: "EUR");
+            var order = await store.GetOrderAsync(orderGuid);
+            Assert.Equal(("EUR", 2925L, PaymentStatus.Paid), (attempt.CurrencyCode, attempt.AmountMinor, order.PaymentStatus));
+
+            await _admin.OnOrderPageAsync(order.Id, "btnPartiallyRefundOrder", "12.50");
+            await _admin.OnOrderPageAsync(order.Id, "btnPartiallyRefundOrder", "12.50");
+            Assert.Equal(PaymentStatus.Refunded, (await ReloadAsync(order)).PaymentStatus);
+            Assert.Equal([1463L, 1462L], (await store.Rows().GetRefundsByOrderIdAsync(order.Id)).OrderBy(r => r.Id).Select(r => r.AmountMinor));
+            Assert.Equal(2925, (long)(await GoCardlessSide.ApiAsync("/payments/" + attempt.PaymentId))["payments"]["amount_refunded"]);
+        });
+
+    [Fact]
     public async Task RefusedRefundShowsItsErrorAndNoteAndBooksNothing() =>
         await store.WithSettingsAsync(s => s.TestWebhookSecret = "not_the_secret", async () =>
         {

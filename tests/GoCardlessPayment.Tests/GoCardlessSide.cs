@@ -95,13 +95,13 @@ internal static class GoCardlessSide
         finally { configuration[key] = saved; }
     }
 
-    /// <summary>Places a 25.00 GBP order and approves it on the GoCardless page; without comeBack the customer never returns to the store,
-    /// with wait the customer stays on the pending page until the store moves on.</summary>
+    /// <summary>Places a 25.00 GBP order (in the customer's currency) and approves it on the GoCardless page; without comeBack the customer never
+    /// returns to the store, with wait the customer stays on the pending page until the store moves on.</summary>
     public static async Task<(Guid Order, GoCardlessTransaction Attempt)> PayAsync(this StoreFixture store, bool approve = true, bool comeBack = true,
-        bool wait = false)
+        bool wait = false, string currency = "GBP")
     {
         using var shopper = new Shopper();
-        var orderGuid = await shopper.CheckoutAsync();
+        var orderGuid = await shopper.CheckoutAsync(currency);
         if (approve && comeBack)
             await shopper.OnGoCardlessPageAsync("approve");
         else if (approve)
