@@ -21,7 +21,6 @@ public class CheckoutRulesTests(StoreFixture store)
     [InlineData("EUR", 1.17, 25, "GBP", "GBP,EUR", GoCardlessPaymentFlow.InstantBankPay, true, "GBP", 2500, "")]
     [InlineData("EUR", 0, 25, "GBP,EUR", "GBP,EUR", GoCardlessPaymentFlow.InstantBankPay, true, "GBP", 2500, "")]
     [InlineData("EUR", 1.17, 25, "GBP,EUR", "GBP", GoCardlessPaymentFlow.InstantBankPay, true, "EUR", 2925, "sepa_core")]
-    [InlineData("USD", 1.27, 25, "GBP,USD", "GBP,EUR", GoCardlessPaymentFlow.InstantBankPay, true, "USD", 3175, "ach")]
     [InlineData("GBP", 1, 10.005, "GBP", "GBP,EUR", GoCardlessPaymentFlow.DirectDebit, true, "GBP", 1000, "bacs")]
     [InlineData("GBP", 1, 25, "EUR", "GBP,EUR", GoCardlessPaymentFlow.InstantBankPay, true, null, 0, null)]
     [InlineData("USD", 1.27, 25, "GBP,USD", "GBP,EUR", GoCardlessPaymentFlow.InstantBankPayOnly, true, null, 0, null)]

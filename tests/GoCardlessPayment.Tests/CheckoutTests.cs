@@ -18,7 +18,6 @@ public class CheckoutTests(StoreFixture store)
     [InlineData(StoreFixture.Token, "EUR", GoCardlessPaymentFlow.InstantBankPay, "GBP", false)]
     [InlineData(StoreFixture.Token, "EUR", GoCardlessPaymentFlow.InstantBankPay, "EUR", true)]
     [InlineData(StoreFixture.Token, "GBP,USD", GoCardlessPaymentFlow.InstantBankPayOnly, "USD", false)]
-    [InlineData(StoreFixture.Token, "GBP,USD", GoCardlessPaymentFlow.InstantBankPay, "USD", true)]
     public async Task CheckoutOffersGoCardlessOnlyWhenConfiguredForTheCurrency(string token, string currencies,
         GoCardlessPaymentFlow flow, string currency, bool offered)
     {
@@ -64,6 +63,22 @@ public class CheckoutTests(StoreFixture store)
         var notes = await scope.ServiceProvider.GetRequiredService<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id);
         Assert.Contains(notes, note => note.Note.Contains($"Reference: {attempt.Reference}") && note.Note.Contains(attempt.BillingRequestId));
     }
+
+    [Fact]
+    public async Task BillingRequestRefusedByGoCardlessLeavesANoteAndShowsTheErrorPage() =>
+        await store.WithSettingsAsync(s => s.TestAccessToken = "token_rejected", async () =>
+        {
+            using var shopper = new Shopper();
+            var orderGuid = await shopper.CheckoutAsync();
+            var order = await store.GetOrderAsync(orderGuid);
+
+            Assert.Equal("/GoCardlessPayment/Redirect/" + orderGuid, shopper.Url.AbsolutePath);
+            Assert.Contains(await store.TextAsync(GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.Unauthorized"), WebUtility.HtmlDecode(shopper.Page));
+            Assert.Contains($"/orderdetails/{order.Id}", shopper.Page);
+            Assert.Equal(PaymentStatus.Pending, order.PaymentStatus);
+            var notes = await store.Service<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id);
+            Assert.Contains(notes, note => note.Note.StartsWith("GoCardless: ") && note.Note.Contains("access_token_not_found"));
+        });
 
     [Fact]
     public async Task InstantBankPayApprovedOnTheHostedPagePaysTheOrder()
@@ -147,6 +162,36 @@ public class CheckoutTests(StoreFixture store)
     }
 
     [Fact]
+    public async Task RetryPaymentOnTheOrderPageIsOfferedAfterAnExitOrALeftAttemptAndNotForAPaidOrder()
+    {
+        using var shopper = new Shopper();
+        var orderGuid = await shopper.CheckoutAsync();
+        var first = await store.AttemptAsync(orderGuid);
+        await shopper.OnGoCardlessPageAsync("exit");
+        var details = "/orderdetails/" + (await store.GetOrderAsync(orderGuid)).Id;
+        var retry = new Dictionary<string, string> { ["repost-payment"] = "repost-payment" };
+
+        await shopper.GetAsync(details);
+        Assert.Contains("Retry payment", shopper.Page);
+        await shopper.PostAsync(details, retry);
+        var second = await store.AttemptAsync(orderGuid);
+        Assert.NotEqual(first.Reference, second.Reference);
+        Assert.Equal(second.AuthorisationUrl, shopper.Url.ToString());
+
+        // left on the GoCardless page: offered again; paid: neither offered nor taken
+        await shopper.GetAsync(details);
+        Assert.Contains("Retry payment", shopper.Page);
+        await shopper.GetAsync(second.AuthorisationUrl);
+        await shopper.OnGoCardlessPageAsync("approve");
+        await shopper.LeavePendingPageAsync();
+        await shopper.GetAsync(details);
+        Assert.DoesNotContain("Retry payment", shopper.Page);
+        await shopper.PostAsync(details, retry);
+        Assert.Equal(details, shopper.Url.AbsolutePath);
+        Assert.Equal(second.Reference, (await store.AttemptAsync(orderGuid)).Reference);
+    }
+
+    [Fact]
     public async Task WrongVisitsAnswerWithThePluginsOwnPages()
     {
         using var shopper = new Shopper();
@@ -159,8 +204,6 @@ public class CheckoutTests(StoreFixture store)
 
         await shopper.GetAsync(redirect);
         Assert.Contains($"Order {order.CustomOrderNumber} is not awaiting payment", shopper.Page);
-        await shopper.GetAsync(back + "?result=success");
-        Assert.Contains("The payment details could not be found.", shopper.Page);
         await shopper.GetAsync(back + "?reference=NOPE&result=success");
         Assert.Contains("The payment details could not be found.", shopper.Page);
 

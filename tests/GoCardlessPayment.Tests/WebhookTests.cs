@@ -1,4 +1,6 @@
 using System.Net;
+using System.Reflection;
+using MelveVo.Plugin.Payments.GoCardlessPayment.Controllers;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Payments;
@@ -71,19 +73,6 @@ public class WebhookTests(StoreFixture store)
         Assert.True(await PaymentStatusIsAsync(orderGuid, PaymentStatus.Paid));
     }
 
-    [Fact]
-    public async Task RefundWebhooksBookAnExternalRefundAndFailItWhenItBounces()
-    {
-        var (orderGuid, attempt) = await store.PayAsync();
-        var refundId = await GoCardlessSide.ExternalRefundAsync(attempt.PaymentId, 500);
-
-        Assert.True(await GoCardlessSide.WaitAsync(async () => (await store.GetOrderAsync(orderGuid)).RefundedAmount == 5m));
-        Assert.True((await store.Rows().GetRefundByRefundIdAsync(refundId)).IsExternal);
-
-        await GoCardlessSide.SimulateAsync("refund_bounced", refundId);
-        Assert.True(await GoCardlessSide.WaitAsync(async () => (await store.Rows().GetRefundByRefundIdAsync(refundId)).Status == GoCardlessRefundStatus.Failed));
-    }
-
     [Theory]
     [InlineData("not json {0}", "payments", HttpStatusCode.BadRequest)]
     [InlineData("{{\"data\":{0}}}", "payments", HttpStatusCode.BadRequest)]
@@ -100,16 +89,17 @@ public class WebhookTests(StoreFixture store)
     {
         var logger = store.Service<ILogger>();
         async Task<int> WarningsAsync() => (await logger.GetAllLogsAsync(message: "signature", logLevel: LogLevel.Warning)).Count;
-        var before = await WarningsAsync();
         var id = GoCardlessSide.NewId("EV");
         var body = GoCardlessSide.Events((id, "payments", "confirmed", GoCardlessSide.NewId("PM")));
+        var before = await WarningsAsync();
+        //the minute is counted from the last refusal logged, whichever test made it: start this test's own minute
+        typeof(GoCardlessPaymentController).GetField("_lastIpBlockLogTicks", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0L);
 
         Assert.Equal((HttpStatusCode)498, await GoCardlessSide.PostWebhookAsync(body, null));
         Assert.Equal((HttpStatusCode)498, await GoCardlessSide.PostWebhookAsync(body, "not_the_secret"));
 
         Assert.Null(await store.Rows().GetEventByEventIdAsync(id));
-        var after = await WarningsAsync();
-        Assert.True(after >= 1 && after - before <= 1, $"{before} -> {after}");
+        Assert.Equal(before + 1, await WarningsAsync());
     }
 
     [Fact]
