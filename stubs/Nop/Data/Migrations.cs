@@ -1,11 +1,14 @@
-// Stand-in for nopCommerce Nop.Data.Migrations / Nop.Data.Extensions: the migration attribute and Create.TableFor<T>(),
-// which builds a table from an entity's properties as nopCommerce does (the in-memory host needs no migration run).
+// Stand-in for nopCommerce Nop.Data.Migrations / Nop.Data.Extensions / Nop.Data.Mapping.Builders: the migration attribute,
+// the entity builder base type and Create.TableFor<T>(), which applies an entity's builder and maps the columns it left
+// undefined from the entity's properties as nopCommerce does (the in-memory host needs no migration run).
 using System.Globalization;
 using System.Reflection;
 using FluentMigrator;
 using FluentMigrator.Builders.Create;
 using FluentMigrator.Builders.Create.Table;
 using Nop.Core;
+using Nop.Core.Infrastructure;
+using Nop.Data.Mapping.Builders;
 
 namespace Nop.Data.Migrations
 {
@@ -17,6 +20,14 @@ namespace Nop.Data.Migrations
             : base(DateTime.ParseExact(dateTime, _dateFormats, CultureInfo.InvariantCulture).Ticks, description)
         {
         }
+    }
+}
+
+namespace Nop.Data.Mapping.Builders
+{
+    public abstract partial class NopEntityBuilder<TEntity> where TEntity : BaseEntity
+    {
+        public abstract void MapEntity(CreateTableExpressionBuilder table);
     }
 }
 
@@ -32,9 +43,12 @@ namespace Nop.Data.Extensions
 
         public static ICreateTableColumnOptionOrWithColumnSyntax TableFor<TEntity>(this ICreateExpressionRoot expressionRoot) where TEntity : BaseEntity
         {
-            var builder = expressionRoot.Table(typeof(TEntity).Name).WithColumn(nameof(BaseEntity.Id)).AsInt32().PrimaryKey().Identity();
+            var table = (CreateTableExpressionBuilder)expressionRoot.Table(typeof(TEntity).Name);
+            table.WithColumn(nameof(BaseEntity.Id)).AsInt32().PrimaryKey().Identity();
+            if (new AppDomainTypeFinder().FindClassesOfType<NopEntityBuilder<TEntity>>().FirstOrDefault() is { } entityBuilder)
+                ((NopEntityBuilder<TEntity>)Activator.CreateInstance(entityBuilder)!).MapEntity(table);
             foreach (var property in typeof(TEntity).GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                         .Where(p => p.CanRead && p.CanWrite && p.Name != nameof(BaseEntity.Id)))
+                         .Where(p => p.CanRead && p.CanWrite && !table.Expression.Columns.Any(c => c.Name == p.Name)))
             {
                 var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
                 var nullable = Nullable.GetUnderlyingType(property.PropertyType) != null || !type.IsValueType;
@@ -43,7 +57,7 @@ namespace Nop.Data.Extensions
                 if (!_columnTypes.Contains(type))
                     continue;
                 ICreateTableColumnOptionOrWithColumnSyntax column;
-                var columnBuilder = builder.WithColumn(property.Name);
+                var columnBuilder = table.WithColumn(property.Name);
                 if (type == typeof(string)) column = columnBuilder.AsString(int.MaxValue);
                 else if (type == typeof(int)) column = columnBuilder.AsInt32();
                 else if (type == typeof(long)) column = columnBuilder.AsInt64();
@@ -57,9 +71,9 @@ namespace Nop.Data.Extensions
                 else if (type == typeof(DateTimeOffset)) column = columnBuilder.AsDateTimeOffset();
                 else if (type == typeof(Guid)) column = columnBuilder.AsGuid();
                 else column = columnBuilder.AsBinary(int.MaxValue);
-                builder = nullable ? column.Nullable() : column.NotNullable();
+                _ = nullable ? column.Nullable() : column.NotNullable();
             }
-            return builder;
+            return table;
         }
     }
 }
