@@ -104,7 +104,6 @@ public static class GoCardlessDefaults
     };
     public static IReadOnlySet<string> InstantSchemes { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        "bacs",
         "sepa_credit_transfer",
         "faster_payments"
     };

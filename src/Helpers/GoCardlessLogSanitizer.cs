@@ -67,7 +67,7 @@ public static class GoCardlessLogSanitizer
                     {
                         prop.Value = Mask;
                     }
-                    else if (NeutralisedProperties.Contains(prop.Name) && prop.Value.Type == JTokenType.String)
+                    else if (NeutralisedProperties.Contains(prop.Name) && prop.Value.Type is JTokenType.String or JTokenType.Object)
                     {
                         //Replace the value but keep an explicit marker so triage knows a
                         //value was present.

@@ -84,7 +84,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     {
         Language language = null;
 
-        if (order.CustomerLanguageId > 0)
+        if (order?.CustomerLanguageId > 0)
             language = await _languageService.GetLanguageByIdAsync(order.CustomerLanguageId);
 
         language ??= await _workContext.GetWorkingLanguageAsync();

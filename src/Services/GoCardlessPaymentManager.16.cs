@@ -100,9 +100,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     break;
                 }
 
-                if (previousStatus == GoCardlessTransactionStatus.Failed
-                    || previousStatus == GoCardlessTransactionStatus.Cancelled
-                    || previousStatus == GoCardlessTransactionStatus.ChargedBack)
+                if (order == null)
                 {
                     await SaveOrderNoteAsync(order, $"{transactionNotePrefix} status {state.Status}, but the order could not be loaded.", false, false);
                     break;

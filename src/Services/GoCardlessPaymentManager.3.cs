@@ -240,8 +240,8 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         await UpdateTransactionAsync(original, DateTime.UtcNow);
         await SaveOrderNoteAsync(order, $"GoCardless refund {row.RefundId} of {FormatMinor(amountMinor, currencyIsoCode)} requested for payment {original.PaymentId}, reference {original.Reference}.");
 
-        // A full refund reaches Refunded; a partial refund stays PartiallyRefunded.
-        var paymentStatus = refundPaymentRequest.AmountToRefund >= order.OrderTotal
+        // A refund that brings the refunded total to the order total reaches Refunded; otherwise the order stays PartiallyRefunded.
+        var paymentStatus = order.RefundedAmount + refundPaymentRequest.AmountToRefund >= order.OrderTotal
                 ? PaymentStatus.Refunded
                 : PaymentStatus.PartiallyRefunded;
 

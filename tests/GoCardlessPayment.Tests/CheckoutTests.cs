@@ -135,6 +135,8 @@ public class CheckoutTests(StoreFixture store)
             Assert.Equal(attempt.MandateId, (string)payment["links"]["mandate"]);
             Assert.Equal(2500, (long)payment["amount"]);
             Assert.Equal(PaymentStatus.Pending, (await store.GetOrderAsync(orderGuid)).PaymentStatus);
+            Assert.True(await store.EventsHandledAsync(attempt));
+            Assert.Contains("Direct Debit (BACS Direct Debit)", (await store.GetOrderAsync(orderGuid)).CustomValuesXml);
         });
     }
 

@@ -259,6 +259,11 @@ public class ConfigureTests(StoreFixture store)
             await admin.GetAsync(getLog);
             Assert.Equal(getLog, admin.Url.AbsolutePath);
             Assert.Contains("TestConnection host=api-sandbox.gocardless.com token=san...", admin.Page);
+            using var shopper = new Shopper();
+            Assert.True(await store.EventsHandledAsync(await store.AttemptAsync(await shopper.CheckoutAsync())));
+            await admin.GetAsync(getLog);
+            Assert.Contains("\"metadata\":\"***\"", admin.Page);
+            Assert.DoesNotContain("customer_guid", admin.Page);
 
             await admin.GetAsync(clearLog);
             await admin.GetAsync(getLog);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Reflection;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Controllers;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
+using MelveVo.Plugin.Payments.GoCardlessPayment.Services;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Payments;
 using Nop.Data;
@@ -64,6 +65,27 @@ public class WebhookTests(StoreFixture store)
             Assert.Equal(customerTold, (await orders.GetOrderNotesByOrderIdAsync(orderId, true)).Any(n => n.Note == failedText));
             if (scenarios == "mandate_failed")
                 Assert.Equal("failed", (await store.Rows().GetTransactionByIdAsync(attempt.Id)).MandateStatus);
+        });
+
+    [Fact]
+    public async Task PaymentInProgressAgainAfterItFailedIsRecorded() =>
+        await store.WithSettingsAsync(s => s.PaymentFlow = GoCardlessPaymentFlow.DirectDebit, async () =>
+        {
+            var (orderGuid, attempt) = await store.PayAsync();
+            await GoCardlessSide.SimulateAsync("mandate_activated", attempt.MandateId);
+            await GoCardlessSide.SimulateAsync("payment_failed", attempt.PaymentId);
+            Assert.True(await store.EventsHandledAsync(attempt));
+
+            var orderId = (await store.GetOrderAsync(orderGuid)).Id;
+            async Task<int> RecordedAsync() => (await store.Service<IOrderService>().GetOrderNotesByOrderIdAsync(orderId))
+                .Count(n => n.Note.EndsWith("The payment has been recorded."));
+            var recorded = await RecordedAsync();
+            await ((GoCardlessPaymentManager)store.Service<IGoCardlessPaymentManager>()).ProcessPaymentAsync(attempt.Id, new GoCardlessPaymentState
+            {
+                State = GoCardlessState.InProgress, Status = "pending_submission", PaymentId = attempt.PaymentId, CurrencyCode = "GBP", AmountMinor = attempt.AmountMinor
+            }, "test");
+            Assert.Equal(recorded + 1, await RecordedAsync());
+            Assert.Equal(GoCardlessTransactionStatus.PaymentPending, (await store.Rows().GetTransactionByIdAsync(attempt.Id)).Status);
         });
 
     [Fact]
