@@ -65,8 +65,8 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
     {
         if (_showDebugInfo) await _zendatraLogger.LogMessageAsync(message);
     }
-    private async Task<string> GetResourceAsync(string key) => await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Payments.GoCardlessPayment." + key);
-    private string GetViewPath(string viewName) => PluginLog.Folder + "Plugins/MelveVo.Plugin.Payments.GoCardlessPayment/Views/" + viewName + ".cshtml";
+    private async Task<string> GetResourceAsync(string key) => await _localizationService.GetResourceAsync(ResourcePrefix + key);
+    private string GetViewPath(string viewName) => PluginLog.Folder + Folders.Webhook + viewName + ".cshtml";
     private async Task ShowLicenceMessageAsync()
     {
         string licenceAsync = await _testDataPlugin.GetMessageAboutLicenceAsync();
@@ -77,12 +77,10 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
     private void ShowSuccess(string message, bool encode = true) => _notificationService.SuccessNotification(message, encode);
     private static bool IsPublicHttpsUrl(string url)
     {
-        Uri uri;
-        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out uri)) return false;
+        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out var uri)) return false;
         if (!uri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) return false;
         if (uri.IsLoopback || uri.Host.Contains(global::a.buo("", 58409), StringComparison.OrdinalIgnoreCase) || !uri.Host.Contains('.')) return false;
-        IPAddress ipAddress;
-        if (IPAddress.TryParse(uri.Host.Trim(['[', ']']), out ipAddress) && IsPrivateAddress(ipAddress))
+        if (IPAddress.TryParse(uri.Host.Trim(['[', ']']), out var ipAddress) && IsPrivateAddress(ipAddress))
             return false;
         return true;
     }
@@ -98,11 +96,11 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
     {
         if (storeScope > 0)
         {
-            Nop.Core.Domain.Stores.Store? store = await _storeService.GetStoreByIdAsync(storeScope);
+            var store = await _storeService.GetStoreByIdAsync(storeScope);
             if (store != null) return store.Url ?? "";
         }
-        Nop.Core.Domain.Stores.Store? store2 = await _storeContext.GetCurrentStoreAsync();
-        return store2?.Url ?? "";
+        var currentStore = await _storeContext.GetCurrentStoreAsync();
+        return currentStore?.Url ?? "";
     }
     private static IList<string> ParseCurrencyCodes(string value) => (value ?? "").Split(CurrencySeparators, StringSplitOptions.RemoveEmptyEntries).Select(static code => code.Trim().ToUpperInvariant()).Where(static code => code.Length > 0).Distinct(StringComparer.Ordinal).ToList();
     private IActionResult RedirectToConfigure() => RedirectToAction("Configure", "GoCardlessPaymentSettings", new { area = "Admin" });
@@ -110,9 +108,9 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
     public async Task<IActionResult> Configure()
     {
         await InstallLocaleResources.UpdateAsync();
-        int num = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        GoCardlessPaymentSettings goCardlessPaymentSettings = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>(num);
-        GoCardlessPaymentSettings goCardlessPaymentSettings2 = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
+        int storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+        GoCardlessPaymentSettings goCardlessPaymentSettings = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>(storeScope);
+        GoCardlessPaymentSettings globalSettings = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
         ConfigurationModel model = new ConfigurationModel
         {
             UseSandbox = goCardlessPaymentSettings.UseSandbox,
@@ -134,51 +132,50 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
             RedirectionTip = goCardlessPaymentSettings.RedirectionTip,
             AdditionalFee = goCardlessPaymentSettings.AdditionalFee,
             AdditionalFeePercentage = goCardlessPaymentSettings.AdditionalFeePercentage,
-            showDebugInfo = goCardlessPaymentSettings2.showDebugInfo,
-            SerialNumber = goCardlessPaymentSettings2.SerialNumber
+            showDebugInfo = globalSettings.showDebugInfo,
+            SerialNumber = globalSettings.SerialNumber
         };
         model.PaymentFlowValues = await goCardlessPaymentSettings.PaymentFlow.ToSelectListAsync();
         model.PaidOnValues = await goCardlessPaymentSettings.PaidOn.ToSelectListAsync();
-        model.ActiveStoreScopeConfiguration = num;
-        ConfigurationModel model2 = model;
-        await AddLocalesAsync<ConfigurationModel.ConfigurationLocalizedModel>(_languageService, model2.Locales, async delegate (ConfigurationModel.ConfigurationLocalizedModel locale, int languageId)
+        model.ActiveStoreScopeConfiguration = storeScope;
+        await AddLocalesAsync(_languageService, model.Locales, async (locale, languageId) =>
         {
-            locale.RedirectionTip = await _localizationService.GetLocalizedSettingAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.RedirectionTip, languageId, 0, false, false);
+            locale.RedirectionTip = await _localizationService.GetLocalizedSettingAsync(goCardlessPaymentSettings, x => x.RedirectionTip, languageId, 0, false, false);
         });
         if (goCardlessPaymentSettings.UseSandbox)
         {
-            model2.ApiMode = string.Format(await GetResourceAsync("Config.ApiMode.Sandbox"), new Uri(GoCardlessDefaults.SandboxBaseUrl).Host);
+            model.ApiMode = string.Format(await GetResourceAsync("Config.ApiMode.Sandbox"), new Uri(GoCardlessDefaults.SandboxBaseUrl).Host);
         }
         else
         {
-            model2.ApiMode = await GetResourceAsync("Config.ApiMode.Live");
+            model.ApiMode = await GetResourceAsync("Config.ApiMode.Live");
         }
-        model2.ReferenceExample = string.Format(await GetResourceAsync("Config.ReferenceExample"), GoCardlessTextHelper.GetPrefix(goCardlessPaymentSettings.TransactionPrefix) + "123");
-        model2.WebhookUrl = _goCardlessPaymentManager.GetWebhookUrl(await GetStoreUrlAsync(num));
-        model2.LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync();
-        model2.StoreUrl = await _testDataPlugin.GetStoreUrlAsync();
-        model2.TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd();
-        if (num > 0)
+        model.ReferenceExample = string.Format(await GetResourceAsync("Config.ReferenceExample"), GoCardlessTextHelper.GetPrefix(goCardlessPaymentSettings.TransactionPrefix) + "123");
+        model.WebhookUrl = _goCardlessPaymentManager.GetWebhookUrl(await GetStoreUrlAsync(storeScope));
+        model.LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync();
+        model.StoreUrl = await _testDataPlugin.GetStoreUrlAsync();
+        model.TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd();
+        if (storeScope > 0)
         {
-            model2.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.UseSandbox, num);
-            model2.TestAccessToken_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.TestAccessToken, num);
-            model2.TestWebhookSecret_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.TestWebhookSecret, num);
-            model2.LiveAccessToken_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.LiveAccessToken, num);
-            model2.LiveWebhookSecret_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.LiveWebhookSecret, num);
-            model2.PaymentFlowId_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.PaymentFlow, num);
-            model2.InstantCurrencies_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.InstantCurrencies, num);
-            model2.EnableFallback_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.EnableFallback, num);
-            model2.PaidOnId_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.PaidOn, num);
-            model2.Currencies_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.Currencies, num);
-            model2.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.SupportMultiCurrency, num);
-            model2.CancelPaymentWithOrder_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.CancelPaymentWithOrder, num);
-            model2.TransactionPrefix_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.TransactionPrefix, num);
-            model2.Description_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.Description, num);
-            model2.SendCustomerData_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.SendCustomerData, num);
-            model2.SkipSuccessScreen_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.SkipSuccessScreen, num);
-            model2.RedirectionTip_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.RedirectionTip, num);
-            model2.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.AdditionalFee, num);
-            model2.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.AdditionalFeePercentage, num);
+            model.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.UseSandbox, storeScope);
+            model.TestAccessToken_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.TestAccessToken, storeScope);
+            model.TestWebhookSecret_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.TestWebhookSecret, storeScope);
+            model.LiveAccessToken_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.LiveAccessToken, storeScope);
+            model.LiveWebhookSecret_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.LiveWebhookSecret, storeScope);
+            model.PaymentFlowId_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.PaymentFlow, storeScope);
+            model.InstantCurrencies_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.InstantCurrencies, storeScope);
+            model.EnableFallback_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.EnableFallback, storeScope);
+            model.PaidOnId_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.PaidOn, storeScope);
+            model.Currencies_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.Currencies, storeScope);
+            model.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.SupportMultiCurrency, storeScope);
+            model.CancelPaymentWithOrder_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.CancelPaymentWithOrder, storeScope);
+            model.TransactionPrefix_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.TransactionPrefix, storeScope);
+            model.Description_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.Description, storeScope);
+            model.SendCustomerData_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.SendCustomerData, storeScope);
+            model.SkipSuccessScreen_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.SkipSuccessScreen, storeScope);
+            model.RedirectionTip_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.RedirectionTip, storeScope);
+            model.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.AdditionalFee, storeScope);
+            model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.AdditionalFeePercentage, storeScope);
         }
         if (_testDataPlugin.HasErrors())
         {
@@ -190,34 +187,34 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
         await ShowLicenceMessageAsync();
         if (!_goCardlessPaymentManager.IsConfigured(goCardlessPaymentSettings))
         {
-            model2.Warnings.Add(await GetResourceAsync("Config.Warnings.CredentialsMissing"));
+            model.Warnings.Add(await GetResourceAsync("Config.Warnings.CredentialsMissing"));
         }
         if (string.IsNullOrEmpty(_goCardlessPaymentManager.GetWebhookSecret(goCardlessPaymentSettings, goCardlessPaymentSettings.UseSandbox)))
         {
-            model2.Warnings.Add(await GetResourceAsync("Config.Warnings.WebhookMissing"));
+            model.Warnings.Add(await GetResourceAsync("Config.Warnings.WebhookMissing"));
         }
-        if (!IsPublicHttpsUrl(model2.WebhookUrl))
+        if (!IsPublicHttpsUrl(model.WebhookUrl))
         {
-            model2.Warnings.Add(await GetResourceAsync("Config.Warnings.WebhookHttpsRequired"));
+            model.Warnings.Add(await GetResourceAsync("Config.Warnings.WebhookHttpsRequired"));
         }
         if (!_paymentSettings.AllowRePostingPayments)
         {
-            model2.Warnings.Add(await GetResourceAsync("Config.Warnings.AllowRePostingPaymentsDisabled"));
+            model.Warnings.Add(await GetResourceAsync("Config.Warnings.AllowRePostingPaymentsDisabled"));
         }
-        return View(GetViewPath("Configure"), model2);
+        return View(GetViewPath("Configure"), model);
     }
     [HttpPost]
     [CheckPermission("Configuration.ManagePaymentMethods")]
-    [FormValueRequired(new string[] { "save" })]
+    [FormValueRequired("save")]
     public async Task<IActionResult> Configure(ConfigurationModel model)
     {
-        if (!base.ModelState.IsValid)
+        if (!ModelState.IsValid)
         {
             return await Configure();
         }
-        int num = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        GoCardlessPaymentSettings goCardlessPaymentSettings = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>(num);
-        GoCardlessPaymentSettings goCardlessPaymentSettings2 = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
+        int storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+        GoCardlessPaymentSettings goCardlessPaymentSettings = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>(storeScope);
+        GoCardlessPaymentSettings globalSettings = await _settingService.LoadSettingAsync<GoCardlessPaymentSettings>();
         goCardlessPaymentSettings.UseSandbox = model.UseSandbox;
         goCardlessPaymentSettings.TestAccessToken = (model.TestAccessToken ?? "").Trim();
         goCardlessPaymentSettings.TestWebhookSecret = (model.TestWebhookSecret ?? "").Trim();
@@ -233,32 +230,32 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
         }
         goCardlessPaymentSettings.PaymentFlow = Enum.IsDefined(typeof(GoCardlessPaymentFlow), model.PaymentFlowId) ? ((GoCardlessPaymentFlow)model.PaymentFlowId) : GoCardlessPaymentFlow.OnClient;
         goCardlessPaymentSettings.EnableFallback = model.EnableFallback;
-        goCardlessPaymentSettings.PaidOn = Enum.IsDefined(typeof(GoCardlessPaidOn), (object)model.PaidOnId) ? ((GoCardlessPaidOn)model.PaidOnId) : GoCardlessPaidOn.Instantly;
-        var source = ParseCurrencyCodes(model.Currencies);
-        var firstOrDefault = source.FirstOrDefault((string code) => !GoCardlessCurrencyHelper.IsSupported(code));
-        if (firstOrDefault != null)
+        goCardlessPaymentSettings.PaidOn = Enum.IsDefined(typeof(GoCardlessPaidOn), model.PaidOnId) ? ((GoCardlessPaidOn)model.PaidOnId) : GoCardlessPaidOn.Instantly;
+        var currencies = ParseCurrencyCodes(model.Currencies);
+        var unsupported = currencies.FirstOrDefault(code => !GoCardlessCurrencyHelper.IsSupported(code));
+        if (unsupported != null)
         {
-            ShowWarning(string.Format(await GetResourceAsync("Config.Errors.UnsupportedCurrency"), firstOrDefault));
+            ShowWarning(string.Format(await GetResourceAsync("Config.Errors.UnsupportedCurrency"), unsupported));
         }
         else
         {
-            goCardlessPaymentSettings.Currencies = (source.Any() ? string.Join(",", source) : GoCardlessDefaults.DefaultCurrencies);
+            goCardlessPaymentSettings.Currencies = (currencies.Any() ? string.Join(",", currencies) : GoCardlessDefaults.DefaultCurrencies);
         }
-        var source2 = ParseCurrencyCodes(model.InstantCurrencies);
-        if (source2.Any((string code) => !GoCardlessCurrencyHelper.IsInstantSupported(code)))
+        var instantCurrencies = ParseCurrencyCodes(model.InstantCurrencies);
+        if (instantCurrencies.Any(code => !GoCardlessCurrencyHelper.IsInstantSupported(code)))
         {
             ShowWarning(await GetResourceAsync("Config.Errors.UnsupportedInstantCurrency"));
         }
         else
         {
-            goCardlessPaymentSettings.InstantCurrencies = string.Join(",", source2);
+            goCardlessPaymentSettings.InstantCurrencies = string.Join(",", instantCurrencies);
         }
         goCardlessPaymentSettings.SupportMultiCurrency = model.SupportMultiCurrency;
         goCardlessPaymentSettings.CancelPaymentWithOrder = model.CancelPaymentWithOrder;
-        string text = (model.TransactionPrefix ?? "").Trim();
-        if (GoCardlessTextHelper.IsValidPrefix(text))
+        string prefix = (model.TransactionPrefix ?? "").Trim();
+        if (GoCardlessTextHelper.IsValidPrefix(prefix))
         {
-            goCardlessPaymentSettings.TransactionPrefix = text;
+            goCardlessPaymentSettings.TransactionPrefix = prefix;
         }
         else
         {
@@ -270,52 +267,51 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
         goCardlessPaymentSettings.RedirectionTip = (model.RedirectionTip ?? "").Trim();
         goCardlessPaymentSettings.AdditionalFee = model.AdditionalFee;
         goCardlessPaymentSettings.AdditionalFeePercentage = model.AdditionalFeePercentage;
-        goCardlessPaymentSettings2.showDebugInfo = model.showDebugInfo;
-        goCardlessPaymentSettings2.SerialNumber = (string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim());
-        await _settingService.SaveSettingAsync(goCardlessPaymentSettings2, (GoCardlessPaymentSettings x) => x.showDebugInfo, 0, false);
-        await _settingService.SaveSettingAsync(goCardlessPaymentSettings2, (GoCardlessPaymentSettings x) => x.SerialNumber, 0, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.UseSandbox, model.UseSandbox_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.TestAccessToken, model.TestAccessToken_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.TestWebhookSecret, model.TestWebhookSecret_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.LiveAccessToken, model.LiveAccessToken_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.LiveWebhookSecret, model.LiveWebhookSecret_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.PaymentFlow, model.PaymentFlowId_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.InstantCurrencies, model.InstantCurrencies_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.EnableFallback, model.EnableFallback_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.PaidOn, model.PaidOnId_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.Currencies, model.Currencies_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.CancelPaymentWithOrder, model.CancelPaymentWithOrder_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.TransactionPrefix, model.TransactionPrefix_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.Description, model.Description_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.SendCustomerData, model.SendCustomerData_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.SkipSuccessScreen, model.SkipSuccessScreen_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.RedirectionTip, model.RedirectionTip_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.AdditionalFee, model.AdditionalFee_OverrideForStore, num, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, num, false);
+        globalSettings.showDebugInfo = model.showDebugInfo;
+        globalSettings.SerialNumber = (string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim());
+        await _settingService.SaveSettingAsync(globalSettings, x => x.showDebugInfo, 0, false);
+        await _settingService.SaveSettingAsync(globalSettings, x => x.SerialNumber, 0, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.UseSandbox, model.UseSandbox_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.TestAccessToken, model.TestAccessToken_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.TestWebhookSecret, model.TestWebhookSecret_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.LiveAccessToken, model.LiveAccessToken_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.LiveWebhookSecret, model.LiveWebhookSecret_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.PaymentFlow, model.PaymentFlowId_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.InstantCurrencies, model.InstantCurrencies_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.EnableFallback, model.EnableFallback_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.PaidOn, model.PaidOnId_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.Currencies, model.Currencies_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.CancelPaymentWithOrder, model.CancelPaymentWithOrder_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.TransactionPrefix, model.TransactionPrefix_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.Description, model.Description_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.SendCustomerData, model.SendCustomerData_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.SkipSuccessScreen, model.SkipSuccessScreen_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.RedirectionTip, model.RedirectionTip_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.AdditionalFee, model.AdditionalFee_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(goCardlessPaymentSettings, x => x.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, storeScope, false);
         await _settingService.ClearCacheAsync();
-        if (!await _settingService.SettingExistsAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.RedirectionTip, 0))
+        if (!await _settingService.SettingExistsAsync(goCardlessPaymentSettings, x => x.RedirectionTip, 0))
         {
-            await _settingService.SaveSettingAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.RedirectionTip, 0, clearCache: true);
+            await _settingService.SaveSettingAsync(goCardlessPaymentSettings, x => x.RedirectionTip, 0, clearCache: true);
         }
-        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey, Array.Empty<object>());
+        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
         foreach (ConfigurationModel.ConfigurationLocalizedModel locale in model.Locales)
         {
-            await _localizationService.SaveLocalizedSettingAsync(goCardlessPaymentSettings, (GoCardlessPaymentSettings x) => x.RedirectionTip, locale.LanguageId, (locale.RedirectionTip ?? "").Trim());
+            await _localizationService.SaveLocalizedSettingAsync(goCardlessPaymentSettings, x => x.RedirectionTip, locale.LanguageId, (locale.RedirectionTip ?? "").Trim());
         }
         await _testDataPlugin.RefreshRegisterAsync();
         if (_showDebugInfo || model.showDebugInfo)
         {
-            await _zendatraLogger.LogMessageAsync($"StoreScope: {num} | UseSandbox {goCardlessPaymentSettings.UseSandbox} | TestKey [{GoCardlessTextHelper.Mask(goCardlessPaymentSettings.TestAccessToken)}] | TestSecret [{(string.IsNullOrEmpty(goCardlessPaymentSettings.TestWebhookSecret) ? "none" : "***")}] | LiveKey [{GoCardlessTextHelper.Mask(goCardlessPaymentSettings.LiveAccessToken)}] | LiveSecret [{(string.IsNullOrEmpty(goCardlessPaymentSettings.LiveWebhookSecret) ? "none" : "***")}] | Flow {goCardlessPaymentSettings.PaymentFlow} | Instant {goCardlessPaymentSettings.InstantCurrencies} | Fallback {goCardlessPaymentSettings.EnableFallback} | PaidOn {goCardlessPaymentSettings.PaidOn} | Currencies {goCardlessPaymentSettings.Currencies} | Multi {goCardlessPaymentSettings.SupportMultiCurrency} | CancelOrder {goCardlessPaymentSettings.CancelPaymentWithOrder} | Prefix {goCardlessPaymentSettings.TransactionPrefix} | CustomerData {goCardlessPaymentSettings.SendCustomerData} | SkipSuccess {goCardlessPaymentSettings.SkipSuccessScreen}");
+            await _zendatraLogger.LogMessageAsync($"StoreScope: {storeScope} | UseSandbox {goCardlessPaymentSettings.UseSandbox} | TestKey [{GoCardlessTextHelper.Mask(goCardlessPaymentSettings.TestAccessToken)}] | TestSecret [{(string.IsNullOrEmpty(goCardlessPaymentSettings.TestWebhookSecret) ? "none" : "***")}] | LiveKey [{GoCardlessTextHelper.Mask(goCardlessPaymentSettings.LiveAccessToken)}] | LiveSecret [{(string.IsNullOrEmpty(goCardlessPaymentSettings.LiveWebhookSecret) ? "none" : "***")}] | Flow {goCardlessPaymentSettings.PaymentFlow} | Instant {goCardlessPaymentSettings.InstantCurrencies} | Fallback {goCardlessPaymentSettings.EnableFallback} | PaidOn {goCardlessPaymentSettings.PaidOn} | Currencies {goCardlessPaymentSettings.Currencies} | Multi {goCardlessPaymentSettings.SupportMultiCurrency} | CancelOrder {goCardlessPaymentSettings.CancelPaymentWithOrder} | Prefix {goCardlessPaymentSettings.TransactionPrefix} | CustomerData {goCardlessPaymentSettings.SendCustomerData} | SkipSuccess {goCardlessPaymentSettings.SkipSuccessScreen}");
         }
-        string resourceAsync = await _localizationService.GetResourceAsync("Admin.Configuration.Updated");
-        ShowSuccess(resourceAsync);
+        ShowSuccess(await _localizationService.GetResourceAsync("Admin.Configuration.Updated"));
         return await Configure();
     }
     [CheckPermission("Configuration.ManagePaymentMethods")]
     [HttpPost]
     [ActionName("Configure")]
-    [FormValueRequired(new string[] { "test" })]
+    [FormValueRequired("test")]
     public async Task<IActionResult> TestConnection()
     {
         int store = await _storeContext.GetActiveStoreScopeConfigurationAsync();
@@ -341,7 +337,7 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
         }
         catch (Exception exc)
         {
-            await _logger.ErrorAsync("GoCardless connection test error | " + exc.Message, exc, null);
+            await _logger.ErrorAsync("GoCardless connection test error | " + exc.Message, exc);
             ShowError(string.Format(await GetResourceAsync("Config.Errors.ConnectionTestFailed"), "GoCardless", exc.Message));
         }
         return RedirectToConfigure();
@@ -362,7 +358,7 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
             return RedirectToConfigure();
         }
     }
-    [CheckPermission("Orders.OrdersCreateEditDelete")]
+    [CheckPermission(GoCardlessPermissions.ACCESS_ADMIN_AREA)]
     [HttpPost]
     public async Task<IActionResult> RefreshOrder(int id)
     {
@@ -373,13 +369,11 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
         }
         try
         {
-            (bool Success, IList<string> Messages) val = await _goCardlessPaymentManager.RefreshOrderAsync(order);
-            bool item = val.Success;
-            IList<string> item2 = val.Messages;
-            string text = string.Join("", item2);
-            if (item)
+            var (success, messages) = await _goCardlessPaymentManager.RefreshOrderAsync(order);
+            string text = string.Join("", messages);
+            if (success)
             {
-                ShowSuccess((await GetResourceAsync("Config.Refresh.Success") + "" + text).Trim());
+                ShowSuccess((await GetResourceAsync("Config.Refresh.Success") + text).Trim());
             }
             else
             {
@@ -388,7 +382,7 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
         }
         catch (Exception exc)
         {
-            await _logger.ErrorAsync($"GoCardless refresh error for Order #{id} | {exc.Message}", exc, null);
+            await _logger.ErrorAsync($"GoCardless refresh error for Order #{id} | {exc.Message}", exc);
             ShowError(string.Format(await GetResourceAsync("Config.Refresh.Failed"), exc.Message));
         }
         return RedirectToAction("Edit", "Order", new { area = "Admin", id });
