@@ -146,8 +146,8 @@ public static class GoCardlessDefaults
     public static string OrderHistoryRoute => "CustomerOrders";
     public static string PendingRoute => "CheckoutCompleted";
     public static string PublicArea => "/";
-    public static string RefreshControllerName => "RefreshOrder";
-    public static string OrderDetailsViewComponentName => "GoCardlessPaymentSettings";
+    public static string RefreshOrderActionName => "RefreshOrder";
+    public static string SettingsControllerName => "GoCardlessPaymentSettings";
 
     public const string ResourceTypeBillingRequests = "billing_requests";
     public const string ResourceTypePayments = "payments";

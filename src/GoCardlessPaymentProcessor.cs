@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment
         private readonly IWebHelper _webHelper;
         private readonly ILogger _logger;
         private readonly GoCardlessPaymentSettings _goCardlessPaymentSettings;
-        private readonly bool _logLoggingEnabled;
+        private readonly bool _showDebugInfo;
         private readonly ZENDATRALogger _zendatraLogger;
 
         #endregion
@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment
             _webHelper = webHelper;
             _logger = logger;
             _goCardlessPaymentSettings = goCardlessPaymentSettings;
-            _logLoggingEnabled = goCardlessPaymentSettings.showDebugInfo;
+            _showDebugInfo = goCardlessPaymentSettings.showDebugInfo;
             _zendatraLogger = zendatraLogger;
         }
         #endregion
@@ -87,7 +87,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment
 
         private async Task LogAsync(string message)
         {
-            if (_logLoggingEnabled && _zendatraLogger != null)
+            if (_showDebugInfo && _zendatraLogger != null)
                 await _zendatraLogger.LogMessageAsync(message);
         }
 
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment
                 new { orderGuid = order.OrderGuid },
                 _webHelper.GetCurrentRequestProtocol());
 
-            if (_logLoggingEnabled)
+            if (_showDebugInfo)
                 await LogAsync($"POSTPROCESS order #{order.Id} — browser redirect to {redirectUrl}");
 
             _httpContextAccessor.HttpContext.Response.Redirect(redirectUrl);

@@ -97,8 +97,8 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Components
                         && transactions.Any(t => t.IsInFlight),
                     CanRefresh = transactions.Any()
                         && await _permissionService.AuthorizeAsync(GoCardlessPermissions.ACCESS_ADMIN_AREA),
-                    RefreshUrl = Url.Action(GoCardlessDefaults.RefreshControllerName,
-                        GoCardlessDefaults.OrderDetailsViewComponentName, new { area = AreaNames.ADMIN, id = order.Id }),
+                    RefreshUrl = Url.Action(GoCardlessDefaults.RefreshOrderActionName,
+                        GoCardlessDefaults.SettingsControllerName, new { area = AreaNames.ADMIN, id = order.Id }),
                     HideBlockAttributeName = HIDE_BLOCK_ATTRIBUTE_NAME,
                     HideBlock = await _genericAttributeService
                         .GetAttributeAsync<bool>(customer, HIDE_BLOCK_ATTRIBUTE_NAME)
@@ -155,7 +155,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Components
                     });
                 }
 
-                return await base.ViewAsync(PluginLog.Folder + Folders.Webhook + Files.Orders, model);
+                return await base.ViewAsync(PluginLog.Folder + Folders.Views + Files.AdminOrder, model);
             }
             catch (Exception exception)
             {

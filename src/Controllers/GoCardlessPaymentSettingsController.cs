@@ -66,7 +66,7 @@ public class GoCardlessPaymentSettingsController : BaseAdminController
         if (_showDebugInfo) await _zendatraLogger.LogMessageAsync(message);
     }
     private async Task<string> GetResourceAsync(string key) => await _localizationService.GetResourceAsync(ResourcePrefix + key);
-    private string GetViewPath(string viewName) => PluginLog.Folder + Folders.Webhook + viewName + ".cshtml";
+    private string GetViewPath(string viewName) => PluginLog.Folder + Folders.Views + viewName + ".cshtml";
     private async Task ShowLicenceMessageAsync()
     {
         string licenceAsync = await _testDataPlugin.GetMessageAboutLicenceAsync();

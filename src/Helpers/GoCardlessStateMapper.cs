@@ -120,8 +120,8 @@ public static class GoCardlessStateMapper
         if (payment == null)
             return new GoCardlessPaymentState { State = GoCardlessState.Unknown };
 
-        string kind = null;
-        payment.Metadata?.TryGetValue("kind", out kind);
+        string reference = null;
+        payment.Metadata?.TryGetValue(GoCardlessDefaults.MetadataReferenceKey, out reference);
 
         return new GoCardlessPaymentState
         {
@@ -134,7 +134,7 @@ public static class GoCardlessStateMapper
             CurrencyCode = GoCardlessCurrencyHelper.Normalize(payment.Currency),
             Scheme = payment.Scheme?.Trim(),
             ChargeDate = ParseDate(payment.ChargeDate),
-            Reference = kind?.Trim()
+            Reference = reference?.Trim()
         };
     }
 

@@ -11,7 +11,7 @@ public static class GoCardlessTextHelper
 {
     private static readonly Regex ValidPrefix = new Regex(@"^[A-Za-z0-9_+\-]*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    private static readonly Regex NullChar = new Regex(@"(?!\{order\}|\{store\})[\x00-\x1f]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex ControlChars = new Regex(@"(?!\{order\}|\{store\})[\x00-\x1f]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex NonReference = new Regex(@"[^A-Za-z0-9\-]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     public static bool IsValidPrefix(string prefix)
@@ -47,7 +47,7 @@ public static class GoCardlessTextHelper
             .Replace("{store}", storeName ?? "")
             .Replace("{customer}", "")
             .Replace("{description}", "");
-        description = NullChar.Replace(description, "").Trim();
+        description = ControlChars.Replace(description, "").Trim();
         if (description.Length > GoCardlessDefaults.DescriptionMaxLength)
             description = description.Substring(0, GoCardlessDefaults.DescriptionMaxLength).Trim();
 

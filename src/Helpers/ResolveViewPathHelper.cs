@@ -6,5 +6,5 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Helpers;
 public static class ResolveViewPathHelper
 {
     public static Task<string> GetViewPathAsync(string viewName)
-        => Task.FromResult(PluginLog.Folder + Folders.Webhook + viewName + ".cshtml");
+        => Task.FromResult(PluginLog.Folder + Folders.Views + viewName + ".cshtml");
 }

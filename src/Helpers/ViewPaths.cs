@@ -5,7 +5,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Helpers;
 /// </summary>
 public static class Folders
 {
-    public const string Webhook = "Plugins/MelveVo.Plugin.Payments.GoCardlessPayment/Views/";
+    public const string Views = "Plugins/MelveVo.Plugin.Payments.GoCardlessPayment/Views/";
 }
 
 /// <summary>
@@ -13,5 +13,5 @@ public static class Folders
 /// </summary>
 public static class Files
 {
-    public const string Orders = "AdminOrder.cshtml";
+    public const string AdminOrder = "AdminOrder.cshtml";
 }

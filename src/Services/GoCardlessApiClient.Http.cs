@@ -306,7 +306,7 @@ public partial class GoCardlessApiClient
     /// <summary>
     /// Performs a POST to a resource action path, e.g. <c>/actions/cancel</c>.
     /// </summary>
-    private async Task<T> CreateActionEnvelopeAsync<T>(GoCardlessCredentials credentials, string path, string id, string envelope, string operation, int timeoutSeconds) where T : class
+    private async Task<T> PostActionEnvelopeAsync<T>(GoCardlessCredentials credentials, string path, string id, string envelope, string operation, int timeoutSeconds) where T : class
     {
         EnsureComplete(credentials);
 
@@ -377,7 +377,7 @@ public partial class GoCardlessApiClient
     /// <param name="operation">Human-readable description, used in error messages.</param>
     /// <param name="timeoutSeconds">Request timeout in seconds.</param>
     /// <param name="select">Picks the element list out of the envelope.</param>
-    private async Task<IList<T>> ListAllAsync<T, TList>(GoCardlessCredentials credentials, string url, string operation, int timeoutSeconds, Func<TList, IList<T>> select) where TList : class
+    private async Task<IList<T>> ListPageAsync<T, TList>(GoCardlessCredentials credentials, string url, string operation, int timeoutSeconds, Func<TList, IList<T>> select) where TList : class
     {
         var answer = await GetWithRetryAsync(url, credentials, timeoutSeconds);
 

@@ -104,7 +104,7 @@ public partial class GoCardlessApiClient : IGoCardlessApiClient
     /// <returns>The cancelled billing request.</returns>
     public virtual async Task<GoCardlessApiBillingRequest> CancelBillingRequestAsync(GoCardlessCredentials credentials, string id, int timeoutSeconds = 15)
     {
-        return await CreateActionEnvelopeAsync<GoCardlessApiBillingRequest>(credentials, GoCardlessDefaults.BillingRequestCancelPath, id, BillingRequestEnvelope, "cancelling a billing request " + id, timeoutSeconds);
+        return await PostActionEnvelopeAsync<GoCardlessApiBillingRequest>(credentials, GoCardlessDefaults.BillingRequestCancelPath, id, BillingRequestEnvelope, "cancelling a billing request " + id, timeoutSeconds);
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ public partial class GoCardlessApiClient : IGoCardlessApiClient
     /// <returns>The cancelled payment.</returns>
     public virtual async Task<GoCardlessApiPayment> CancelPaymentAsync(GoCardlessCredentials credentials, string id, int timeoutSeconds = 15)
     {
-        return await CreateActionEnvelopeAsync<GoCardlessApiPayment>(credentials, GoCardlessDefaults.PaymentCancelPath, id, PaymentEnvelope, "cancelling a payment " + id, timeoutSeconds);
+        return await PostActionEnvelopeAsync<GoCardlessApiPayment>(credentials, GoCardlessDefaults.PaymentCancelPath, id, PaymentEnvelope, "cancelling a payment " + id, timeoutSeconds);
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ public partial class GoCardlessApiClient : IGoCardlessApiClient
     /// <returns>The cancelled mandate.</returns>
     public virtual async Task<GoCardlessApiMandate> CancelMandateAsync(GoCardlessCredentials credentials, string id, int timeoutSeconds = 15)
     {
-        return await CreateActionEnvelopeAsync<GoCardlessApiMandate>(credentials, GoCardlessDefaults.MandateCancelPath, id, MandateEnvelope, "cancelling a mandate " + id, timeoutSeconds);
+        return await PostActionEnvelopeAsync<GoCardlessApiMandate>(credentials, GoCardlessDefaults.MandateCancelPath, id, MandateEnvelope, "cancelling a mandate " + id, timeoutSeconds);
     }
 
     /// <summary>
@@ -226,7 +226,7 @@ public partial class GoCardlessApiClient : IGoCardlessApiClient
         EnsureComplete(credentials);
 
         var url = BuildUrl(credentials, GoCardlessDefaults.RefundsByPaymentPath, paymentId);
-        return await ListAllAsync(credentials, url, "listing refunds of a payment " + paymentId, timeoutSeconds, (GoCardlessApiRefundList list) => list.Refunds);
+        return await ListPageAsync(credentials, url, "listing refunds of a payment " + paymentId, timeoutSeconds, (GoCardlessApiRefundList list) => list.Refunds);
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ public partial class GoCardlessApiClient : IGoCardlessApiClient
         EnsureComplete(credentials);
 
         var url = BuildUrl(credentials, GoCardlessDefaults.EventsByPaymentPath, paymentId);
-        return await ListAllAsync(credentials, url, "listing the events of a payment " + paymentId, timeoutSeconds, (GoCardlessApiEventList list) => list.Events);
+        return await ListPageAsync(credentials, url, "listing the events of a payment " + paymentId, timeoutSeconds, (GoCardlessApiEventList list) => list.Events);
     }
 
     /// <summary>
@@ -258,7 +258,7 @@ public partial class GoCardlessApiClient : IGoCardlessApiClient
         EnsureComplete(credentials);
 
         var url = BuildUrl(credentials, GoCardlessDefaults.CreditorsPath);
-        return await ListAllAsync(credentials, url, "listing creditors", timeoutSeconds, (GoCardlessApiCreditorList list) => list.Creditors);
+        return await ListPageAsync(credentials, url, "listing creditors", timeoutSeconds, (GoCardlessApiCreditorList list) => list.Creditors);
     }
 
     #endregion

@@ -28,7 +28,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// - If the billing request is fulfilled and paymentId is not yet known, tries to discover it
     /// - API call is best-effort, local state is always updated and saved
     /// </summary>
-    public virtual async Task<(GoCardlessProcessOutcome Outcome, GoCardlessApiPayment? ApiPayment)> ProcessTransaction(
+    public virtual async Task<(GoCardlessProcessOutcome Outcome, GoCardlessApiPayment? ApiPayment)> ProcessBillingRequestAsync(
         int transactionId,
         GoCardlessApiBillingRequest billingRequest,
         string source,
@@ -178,7 +178,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 }
                 else
                 {
-                    var (paymentApiPayment, note) = await DiscoverAndApplyPaymentId(transaction, order, settings, credentials, timeoutSeconds);
+                    var (paymentApiPayment, note) = await CreateMandatePaymentAsync(transaction, order, settings, credentials, timeoutSeconds);
 
                     apiPayment = paymentApiPayment;
 
@@ -218,7 +218,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// Creates the Direct Debit payment against the mandate of a fulfilled billing request and links it to the transaction.
     /// The idempotency key makes a repeated call return the payment created before.
     /// </summary>
-    private async Task<(GoCardlessApiPayment? Payment, string Note)> DiscoverAndApplyPaymentId(GoCardlessTransaction transaction, Order order,
+    private async Task<(GoCardlessApiPayment? Payment, string Note)> CreateMandatePaymentAsync(GoCardlessTransaction transaction, Order order,
         GoCardlessPaymentSettings settings, GoCardlessCredentials credentials, int timeoutSeconds)
     {
         //the mandate comes with the billing request, until then the next check tries again

@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 {
     public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     {
-        public async Task<GoCardlessProcessOutcome> ProcessTransactionAsync(int transactionId)
+        public async Task<GoCardlessProcessOutcome> CancelOpenTransactionAsync(int transactionId)
         {
             var transaction = await _transactionService.GetTransactionByIdAsync(transactionId);
             var outcome = new GoCardlessProcessOutcome { Transaction = transaction };
@@ -20,12 +20,12 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
             var settings = await LoadSettingsAsync(transaction.StoreId);
             var credentials = GetCredentials(settings, transaction.IsTest);
-            var initialCode = transaction.Reference;
+            var reference = transaction.Reference;
             var startedAtUtc = DateTime.UtcNow;
 
             if (!credentials.IsComplete)
             {
-                await AddOrderNoteAsync(order, $"GoCardless checkout {initialCode}: the GoCardless credentials are incomplete, so no checkout status was checked.");
+                await AddOrderNoteAsync(order, $"GoCardless checkout {reference}: the GoCardless credentials are incomplete, so no checkout status was checked.");
                 return outcome;
             }
 
@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                             transaction.BillingRequestStatus = Cut(request?.Status ?? "cancel_requested", 30);
                             transaction.Status = GoCardlessTransactionStatus.Abandoned;
                             transaction.NextCheckOnUtc = null;
-                            await SaveOrderNoteAsync(order, $"GoCardless checkout {initialCode}: an expired checkout session was cancelled remotely. {transaction.BillingRequestId}", false, false);
+                            await SaveOrderNoteAsync(order, $"GoCardless checkout {reference}: an expired checkout session was cancelled remotely. {transaction.BillingRequestId}", false, false);
                             break;
                         }
 
@@ -50,11 +50,11 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                                 await _apiClient.CancelMandateAsync(credentials, transaction.MandateId, GoCardlessDefaults.ActionTimeoutSeconds);
                                 transaction.Status = GoCardlessTransactionStatus.Cancelled;
                                 transaction.NextCheckOnUtc = null;
-                                await SaveOrderNoteAsync(order, $"GoCardless remaining mandate {transaction.MandateId} of checkout {initialCode} was cancelled after the full purchase was recorded.", false, false);
+                                await SaveOrderNoteAsync(order, $"GoCardless remaining mandate {transaction.MandateId} of checkout {reference} was cancelled after the full purchase was recorded.", false, false);
                             }
                             else
                             {
-                                await AddOrderNoteAsync(order, $"GoCardless checkout {initialCode}: the Payment Element callback arrived after the purchase was already recorded, so no further remote action was necessary.");
+                                await AddOrderNoteAsync(order, $"GoCardless checkout {reference}: the Payment Element callback arrived after the purchase was already recorded, so no further remote action was necessary.");
                             }
 
                             break;
@@ -71,13 +71,13 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                                         transaction.PaymentStatus = Cut(payment?.Status ?? "cancel_requested", 40);
                                         transaction.Status = GoCardlessTransactionStatus.Cancelled;
                                         transaction.NextCheckOnUtc = null;
-                                        await SaveOrderNoteAsync(order, $"GoCardless authorised payment {transaction.PaymentId} of checkout {initialCode} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} was cancelled remotely after the order was rejected.", false, false);
+                                        await SaveOrderNoteAsync(order, $"GoCardless authorised payment {transaction.PaymentId} of checkout {reference} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} was cancelled remotely after the order was rejected.", false, false);
                                         break;
                                     }
 
                                 default:
                                     {
-                                        await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {initialCode} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} entered status {transaction.PaymentStatus}, so no automatic remote action was applied because settings changes in flight could affect settlement or reporting.");
+                                        await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {reference} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} entered status {transaction.PaymentStatus}, so no automatic remote action was applied because settings changes in flight could affect settlement or reporting.");
                                         break;
                                     }
                             }
@@ -87,14 +87,14 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
                     default:
                         {
-                            await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {initialCode} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} with payment status {transaction.PaymentStatus} is no longer actionable.");
+                            await AddOrderNoteAsync(order, $"GoCardless payment {transaction.PaymentId} of checkout {reference} for {FormatMinor(transaction.AmountMinor, transaction.CurrencyCode)} with payment status {transaction.PaymentStatus} is no longer actionable.");
                             break;
                         }
                 }
             }
             catch (GoCardlessException exception)
             {
-                await AddOrderNoteAsync(order, $"GoCardless checkout {initialCode} could not be checked remotely: {exception.Describe()}. It will be checked again.");
+                await AddOrderNoteAsync(order, $"GoCardless checkout {reference} could not be checked remotely: {exception.Describe()}. It will be checked again.");
             }
 
             await UpdateTransactionAsync(transaction, startedAtUtc);

@@ -93,5 +93,5 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         return (result, rateLimited);
     }
 
-    static readonly ConcurrentDictionary<string, bool> _ensureRefundSequence = new(StringComparer.OrdinalIgnoreCase);
+    static readonly ConcurrentDictionary<string, bool> _warnedCurrencies = new(StringComparer.OrdinalIgnoreCase);
 }

@@ -157,18 +157,18 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                         if (applied && !transaction.IsFinal)
                         {
-                            var outcome2 = GetEventGroupResult(await ProcessTransactionAsync(transaction, GoCardlessDefaults.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
-                            if (outcome2.Item1 == GoCardlessEventResult.Deferred)
-                                return outcome2;
+                            var groupResult = GetEventGroupResult(await ProcessTransactionAsync(transaction, GoCardlessDefaults.WebhookSource, timeoutSeconds, apiEvent, lockWaitMs), prefix);
+                            if (groupResult.result == GoCardlessEventResult.Deferred)
+                                return groupResult;
 
-                            result = outcome2;
+                            result = groupResult;
                         }
                     }
                     return result;
                 }
 
             case GoCardlessDefaults.ResourceTypeRefunds:
-                return await ProcessEvent(newest, prefix, storeIds, resourceId, timeoutSeconds, lockWaitMs);
+                return await ProcessRefundEventAsync(newest, prefix, storeIds, resourceId, timeoutSeconds, lockWaitMs);
 
             default:
                 return (GoCardlessEventResult.Ignored, $"{prefix}: resource type ignored", false);

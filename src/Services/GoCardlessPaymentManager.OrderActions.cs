@@ -197,7 +197,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
             if (exception.IsForbidden)
             {
-                var capabilityNote = await HandleFailurePaymentAsync(exception, original.PaymentStatus, currencyIsoCode);
+                var capabilityNote = await GetRefundFailureMessageAsync(exception, original.PaymentStatus, currencyIsoCode);
 
                 row.Status = GoCardlessRefundStatus.Failed;
                 row.Message = Cut(capabilityNote, 500);
@@ -274,7 +274,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                 var outcome = await ProcessTransactionAsync(transaction,
                     "CancelOrder", 2000,
-                    () => ProcessTransactionAsync(transaction.Id));
+                    () => CancelOpenTransactionAsync(transaction.Id));
                 if (outcome.Busy)
                     await SaveOrderNoteAsync(order,
                         await _localizationService.GetResourceAsync("Plugins.MelveVo.GoCardless.Cancel.AlreadyInProgress")
@@ -294,7 +294,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <summary>
     /// Tests whether the provider accepts a candidate configuration without saving or replacing it.
     /// </summary>
-    public virtual async Task<IList<(string Name, string Detail)>> TestConnectionAsync(GoCardlessPaymentSettings settings)
+    public virtual async Task<IList<(string Type, string Message)>> TestConnectionAsync(GoCardlessPaymentSettings settings)
     {
         var messages = new List<(string Type, string Message)>();
 

@@ -81,7 +81,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (!string.IsNullOrWhiteSpace(state.MandateId) && string.IsNullOrWhiteSpace(transaction.MandateId))
             transaction.MandateId = Cut(state.MandateId, 40);
 
-        var linkedPaymentInfo = GetOrderSkipReason(order, transaction);
+        var skipReason = GetOrderSkipReason(order, transaction);
         var amountText = FormatMinor(transaction.AmountMinor, transaction.CurrencyCode);
         var transactionNotePrefix = $"GoCardless payment {transaction.PaymentId} for order reference {orderReference}, amount {amountText}, type {DescribeFlow(transaction)}";
 
@@ -90,13 +90,13 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             case GoCardlessState.InProgress:
                 transaction.Status = GoCardlessTransactionStatus.PaymentPending;
                 if (previousStatus == GoCardlessTransactionStatus.PaymentPending
-                    || (linkedPaymentInfo != null && previousStatus != GoCardlessTransactionStatus.Created
+                    || (skipReason != null && previousStatus != GoCardlessTransactionStatus.Created
                         && previousStatus != GoCardlessTransactionStatus.Fulfilled))
                     break;
 
-                if (linkedPaymentInfo != null)
+                if (skipReason != null)
                 {
-                    await AddOrderNoteAsync(order, $"{transactionNotePrefix} has been updated with status: {linkedPaymentInfo}.");
+                    await AddOrderNoteAsync(order, $"{transactionNotePrefix} has been updated with status: {skipReason}.");
                     break;
                 }
 
@@ -142,10 +142,10 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 transaction.Status = newStatus;
                 var confirmationLabel = state.State == GoCardlessState.PaidOut ? "paid out" : "confirmed";
 
-                if (linkedPaymentInfo != null)
+                if (skipReason != null)
                 {
                     if (statusChanged && previousStatus != GoCardlessTransactionStatus.Confirmed)
-                        await AddOrderNoteAsync(order, $"{transactionNotePrefix} has been updated with {confirmationLabel} status: {linkedPaymentInfo}.");
+                        await AddOrderNoteAsync(order, $"{transactionNotePrefix} has been updated with {confirmationLabel} status: {skipReason}.");
                     break;
                 }
 
@@ -253,12 +253,12 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 }
 
                 var stoppedNote = $"{transactionNotePrefix} {(isFailed ? "failed" : "was cancelled")}{errorSuffix}.";
-                if (order != null && linkedPaymentInfo == null && order.PaymentStatus == PaymentStatus.Pending)
+                if (order != null && skipReason == null && order.PaymentStatus == PaymentStatus.Pending)
                     stoppedNote += " The customer has been informed that the payment failed.";
 
                 await AddOrderNoteAsync(order, stoppedNote);
 
-                if (order != null && linkedPaymentInfo == null && order.PaymentStatus == PaymentStatus.Pending)
+                if (order != null && skipReason == null && order.PaymentStatus == PaymentStatus.Pending)
                     await AddPaymentFailedNoteAsync(order);
                 break;
 

@@ -50,7 +50,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 lockWaitMs,
                 async () =>
                 {
-                    var reconciled = await ProcessTransaction(transaction.Id, billingRequest, source, settings, credentials, timeoutSeconds);
+                    var reconciled = await ProcessBillingRequestAsync(transaction.Id, billingRequest, source, settings, credentials, timeoutSeconds);
                     payment = reconciled.ApiPayment;
                     return reconciled.Outcome;
                 });

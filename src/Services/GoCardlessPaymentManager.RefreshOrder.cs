@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services;
 
 public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 {
-    public virtual async Task<(bool Success, IList<string> ReturnCodes)> RefreshOrderAsync(Order order)
+    public virtual async Task<(bool Success, IList<string> Messages)> RefreshOrderAsync(Order order)
     {
         ArgumentNullException.ThrowIfNull(order);
 

@@ -17,7 +17,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 	/// Processes a refund webhook event, confirming the refund with GoCardless before applying it under the transaction lock
 	/// The outcome comprises the webhook processing result, a log message and whether the result suggests a possible retry
 	/// </summary>
-	async Task<(GoCardlessEventResult Result, string Message, bool Retry)> ProcessEvent(GoCardlessEvent newest, string what, IList<int> storeIds, string refundId, int timeoutSeconds, int lockWaitMs)
+	async Task<(GoCardlessEventResult Result, string Message, bool Retry)> ProcessRefundEventAsync(GoCardlessEvent newest, string what, IList<int> storeIds, string refundId, int timeoutSeconds, int lockWaitMs)
 	{
 		//re-find the refund so its own store's credentials can be used
 		var refund = await _transactionService.GetRefundByRefundIdAsync(refundId);
@@ -100,7 +100,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 	/// </summary>
 	async Task WarnCurrencyOnceAsync(string currencyCode)
 	{
-		if (string.IsNullOrWhiteSpace(currencyCode) || !_ensureRefundSequence.TryAdd(currencyCode.Trim(), true))
+		if (string.IsNullOrWhiteSpace(currencyCode) || !_warnedCurrencies.TryAdd(currencyCode.Trim(), true))
 			return;
 
 		await _logger.WarningAsync("" + currencyCode + "");

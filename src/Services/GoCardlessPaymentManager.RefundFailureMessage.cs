@@ -14,7 +14,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services;
 
 public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 {
-    private async Task<string> HandleFailurePaymentAsync(GoCardlessException exc, string paymentStatus, string currencyCode)
+    private async Task<string> GetRefundFailureMessageAsync(GoCardlessException exc, string paymentStatus, string currencyCode)
     {
         var description = exc.Describe();
 
@@ -32,12 +32,12 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         if (exc.HasReason(GoCardlessDefaults.ReasonAvailableRefundAmountInsufficient))
         {
-            var minimumAmount = exc.GetMetadata(GoCardlessDefaults.ReasonAvailableRefundAmountInsufficient, GoCardlessDefaults.MetadataAvailableRefundAmount);
-            var lowValueMessage = long.TryParse(minimumAmount, NumberStyles.Integer, CultureInfo.InvariantCulture, out var minimumAmountValue)
-                ? FormatMinor(minimumAmountValue, currencyCode)
-                : minimumAmount ?? "n/a";
+            var availableAmount = exc.GetMetadata(GoCardlessDefaults.ReasonAvailableRefundAmountInsufficient, GoCardlessDefaults.MetadataAvailableRefundAmount);
+            var availableAmountText = long.TryParse(availableAmount, NumberStyles.Integer, CultureInfo.InvariantCulture, out var availableAmountMinor)
+                ? FormatMinor(availableAmountMinor, currencyCode)
+                : availableAmount ?? "n/a";
 
-            return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.LowValue"), lowValueMessage, description);
+            return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.GoCardless.LowValue"), availableAmountText, description);
         }
 
         if (exc.HasReason(GoCardlessDefaults.ReasonNumberOfRefundsExceeded))

@@ -163,7 +163,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <summary>
     /// Returns a value whether the currency is enabled for this store
     /// </summary>
-    private static bool IsPlanCurrency(string currencyCode, GoCardlessPaymentSettings settings)
+    private static bool IsEnabledCurrency(string currencyCode, GoCardlessPaymentSettings settings)
     {
         var supported = string.IsNullOrWhiteSpace(settings.Currencies) ? GoCardlessDefaults.DefaultCurrencies : settings.Currencies;
         return GoCardlessCurrencyHelper.IsSupported(currencyCode) && GoCardlessCurrencyHelper.IsInList(currencyCode, supported);
@@ -309,14 +309,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         if (settings.SupportMultiCurrency)
         {
             var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
-            if (workingCurrency != null && IsPlanCurrency(workingCurrency.CurrencyCode, settings))
+            if (workingCurrency != null && IsEnabledCurrency(workingCurrency.CurrencyCode, settings))
                 currencyCode = workingCurrency.CurrencyCode;
         }
 
         if (currencyCode == null)
         {
             var primaryCurrency = await GetPrimaryStoreCurrencyAsync();
-            if (primaryCurrency != null && IsPlanCurrency(primaryCurrency.CurrencyCode, settings))
+            if (primaryCurrency != null && IsEnabledCurrency(primaryCurrency.CurrencyCode, settings))
             {
                 currencyCode = primaryCurrency.CurrencyCode;
             }
@@ -347,7 +347,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         var amount = order.OrderTotal;
         var primary = await GetPrimaryStoreCurrencyAsync();
         Currency currency = null;
-        if (settings.SupportMultiCurrency && IsPlanCurrency(order.CustomerCurrencyCode, settings))
+        if (settings.SupportMultiCurrency && IsEnabledCurrency(order.CustomerCurrencyCode, settings))
         {
             if (string.Equals(order.CustomerCurrencyCode, primary?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
                 currency = primary;
@@ -364,7 +364,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         }
 
         //fall back to the primary store currency, but only when it is supported
-        if (currency == null && primary != null && IsPlanCurrency(primary.CurrencyCode, settings))
+        if (currency == null && primary != null && IsEnabledCurrency(primary.CurrencyCode, settings))
             currency = primary;
 
         if (currency == null)

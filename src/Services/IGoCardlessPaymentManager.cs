@@ -64,9 +64,9 @@ public interface IGoCardlessPaymentManager
 
     Task CancelOpenPaymentsAsync(Order order);
 
-    Task<IList<(string Name, string Detail)>> TestConnectionAsync(GoCardlessPaymentSettings settings);
+    Task<IList<(string Type, string Message)>> TestConnectionAsync(GoCardlessPaymentSettings settings);
 
-    Task<(bool Success, IList<string> ReturnCodes)> RefreshOrderAsync(Order order);
+    Task<(bool Success, IList<string> Messages)> RefreshOrderAsync(Order order);
 
     Task SaveOrderNoteAsync(Order order, string note, bool error = false, bool displayToCustomer = false);
 
