@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace MelveVo.Plugin.Payments.GoCardlessPayment;
 
 public static class GoCardlessDefaults
@@ -10,7 +8,7 @@ public static class GoCardlessDefaults
     public static string ApiVersionHeader => "GoCardless-Version";
     public static string IdempotencyKeyHeader => "Idempotency-Key";
     public static string RequestIdHeader => "X-Request-Id";
-    public static string UserAgent => $"nopCommerce-MelveVo.GoCardless/{1m.ToString("0.0", CultureInfo.InvariantCulture)}";
+    public static string UserAgent => "nopCommerce-MelveVo.GoCardless/1.0";
 
     public static string BillingRequestsPath => "/billing_requests";
     public static string BillingRequestPath => "/billing_requests/{0}";

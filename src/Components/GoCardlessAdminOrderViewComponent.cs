@@ -129,7 +129,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Components
                         GcStatus = string.IsNullOrWhiteSpace(transaction.PaymentStatus)
                             ? transaction.BillingRequestStatus
                             : transaction.PaymentStatus,
-                        ChargeDate = transaction.ChargeDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                        ChargeDate = transaction.ChargeDate?.ToString(GoCardlessDefaults.InvariantDateFormat, CultureInfo.InvariantCulture),
                         Failure = failure,
                         Note = transaction.Note,
                         IsOrderPayment = string.Equals(order.AuthorizationTransactionId,

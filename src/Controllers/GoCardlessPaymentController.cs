@@ -565,13 +565,13 @@ public class GoCardlessPaymentController : BasePaymentController
     {
         switch (incoming.ResourceType)
         {
-            case "payments":
+            case GoCardlessDefaults.ResourceTypePayments:
                 return incoming.Links?.Payment;
-            case "mandates":
+            case GoCardlessDefaults.ResourceTypeMandates:
                 return incoming.Links?.Mandate;
-            case "billing_requests":
+            case GoCardlessDefaults.ResourceTypeBillingRequests:
                 return incoming.Links?.BillingRequest;
-            case "refunds":
+            case GoCardlessDefaults.ResourceTypeRefunds:
                 return incoming.Links?.Refund;
             default:
                 return null;

@@ -102,9 +102,9 @@ public static class GoCardlessStateMapper
         {
             case GoCardlessState.Failed:
                 return string.Equals(paymentStatus, "failed", StringComparison.OrdinalIgnoreCase)
-                    ? "failed"
+                    ? GoCardlessDefaults.ActionFailed
                     : "payment_failed";
-            case GoCardlessState.Cancelled:  return "cancelled";
+            case GoCardlessState.Cancelled:  return GoCardlessDefaults.ActionCancelled;
             case GoCardlessState.ChargedBack: return "charged_back";
             default:                         return null;
         }
@@ -143,7 +143,7 @@ public static class GoCardlessStateMapper
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
 
-        if (DateTime.TryParseExact(value.Trim(), "yyyy-MM-dd",
+        if (DateTime.TryParseExact(value.Trim(), GoCardlessDefaults.InvariantDateFormat,
                 CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var dt))
             return DateTime.SpecifyKind(dt, DateTimeKind.Utc);
 

@@ -68,7 +68,7 @@ public partial class GoCardlessApiClient : IGoCardlessApiClient
 
     #endregion
 
-    #region Payment POINT: 001.
+    #region Methods
 
     /// <summary>
     /// Creates a new billing request and returns the created resource.

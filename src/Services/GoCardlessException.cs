@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
         }
 
         public bool IsValidation => StatusCode == 422 || IsType("validation_failed");
-        public bool IsInvalidState => IsType("invalid_state");
+        public bool IsInvalidState => IsType(GoCardlessDefaults.ErrorTypeInvalidState);
 
         public bool IsNotFound => StatusCode == 404;
 

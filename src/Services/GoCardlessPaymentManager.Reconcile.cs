@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
 
                 try
                 {
-                    rateLimited = (await RefreshTransactionAsync(row, GoCardlessDefaults.TaskName, 15, null)).RateLimited;
+                    rateLimited = (await RefreshTransactionAsync(row, GoCardlessDefaults.TaskName, GoCardlessDefaults.QueryTimeoutSeconds, null)).RateLimited;
                 }
                 catch (Exception exc)
                 {

@@ -26,7 +26,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         {
             if (!row.IsFinal)
             {
-                GoCardlessProcessOutcome outcome = await RefreshTransactionAsync(row, "RefreshOrder", 15, null);
+                GoCardlessProcessOutcome outcome = await RefreshTransactionAsync(row, "RefreshOrder", GoCardlessDefaults.QueryTimeoutSeconds, null);
 
                 if (outcome.Busy)
                 {

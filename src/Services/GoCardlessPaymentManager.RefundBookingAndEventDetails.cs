@@ -110,7 +110,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         if (action != null)
         {       
-            var @event = trigger == null || !string.Equals(trigger.ResourceType, "payments", StringComparison.Ordinal) || !string.Equals(trigger.Links?.Payment, state.PaymentId, StringComparison.Ordinal) || !string.Equals(trigger.Action, action, StringComparison.Ordinal)
+            var @event = trigger == null || !string.Equals(trigger.ResourceType, GoCardlessDefaults.ResourceTypePayments, StringComparison.Ordinal) || !string.Equals(trigger.Links?.Payment, state.PaymentId, StringComparison.Ordinal) || !string.Equals(trigger.Action, action, StringComparison.Ordinal)
                 ? null : trigger;
 
             if (@event == null)
@@ -126,7 +126,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                     try
                     {
                         @event = (await _apiClient.ListPaymentEventsAsync(credentials, state.PaymentId,timeoutSeconds))?
-                            .Where(e => string.Equals(e.ResourceType, "payments", StringComparison.Ordinal) && string.Equals(e.Links?.Payment, state.PaymentId, StringComparison.Ordinal) && string.Equals(e.Action, action, StringComparison.Ordinal))
+                            .Where(e => string.Equals(e.ResourceType, GoCardlessDefaults.ResourceTypePayments, StringComparison.Ordinal) && string.Equals(e.Links?.Payment, state.PaymentId, StringComparison.Ordinal) && string.Equals(e.Action, action, StringComparison.Ordinal))
                             .OrderByDescending(e => e.CreatedAt ?? "", StringComparer.Ordinal).FirstOrDefault();
                     }
 

@@ -48,7 +48,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             return;
 
         values.Remove(tokenName);
-        values.Add(new CustomValue(tokenName, token, (CustomValueDisplayLocation)2, true, null));
+        values.Add(new CustomValue(tokenName, token, CustomValueDisplayLocation.Payment, true, null));
         order.CustomValuesXml = values.SerializeToXml();
 
         await _orderService.UpdateOrderAsync(order);

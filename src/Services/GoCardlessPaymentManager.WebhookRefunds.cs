@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services
                 {
                     if (status == GoCardlessRefundStatus.Paid)
                         row.Status = GoCardlessRefundStatus.Paid;
-                    else if (row.Status == 0)
+                    else if (row.Status == GoCardlessRefundStatus.Requested)
                         row.Status = GoCardlessRefundStatus.Accepted;
 
                     if (!row.Booked && row.Status != GoCardlessRefundStatus.Failed && order != null)

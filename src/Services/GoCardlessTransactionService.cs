@@ -34,7 +34,7 @@ public class GoCardlessTransactionService : IGoCardlessTransactionService
 
     private static void PrepareTransaction(GoCardlessTransaction transaction)
     {
-        transaction.Reference = Truncate(transaction.Reference ?? "", 64)!;
+        transaction.Reference = Truncate(transaction.Reference ?? "", GoCardlessDefaults.ReferenceMaxLength)!;
         transaction.CurrencyCode = Truncate(transaction.CurrencyCode ?? "", 3)!;
         transaction.Scheme = Truncate(transaction.Scheme, 40);
         transaction.BillingRequestId = Truncate(transaction.BillingRequestId, 40);
@@ -54,7 +54,7 @@ public class GoCardlessTransactionService : IGoCardlessTransactionService
     private static void PrepareRefund(GoCardlessRefund refund)
     {
         refund.RefundId = Truncate(refund.RefundId, 40);
-        refund.IdempotencyKey = Truncate(refund.IdempotencyKey, 128);
+        refund.IdempotencyKey = Truncate(refund.IdempotencyKey, GoCardlessDefaults.IdempotencyKeyMaxLength);
         refund.CurrencyCode = Truncate(refund.CurrencyCode, 3);
         refund.GcStatus = Truncate(refund.GcStatus, 30);
         refund.Message = Truncate(refund.Message, 500);
@@ -211,7 +211,7 @@ public class GoCardlessTransactionService : IGoCardlessTransactionService
                     || transaction.StatusId == confirmed))
             .OrderBy(transaction => transaction.NextCheckOnUtc)
             .ThenBy(transaction => transaction.Id)
-            .Take(maxCount > 0 ? maxCount : 30)
+            .Take(maxCount > 0 ? maxCount : GoCardlessDefaults.TaskTransactionBatch)
             .ToListAsync();
     }
 
@@ -309,7 +309,7 @@ public class GoCardlessTransactionService : IGoCardlessTransactionService
                     && refund.UpdatedOnUtc <= acceptedUpdatedBefore))
             .OrderBy(refund => refund.UpdatedOnUtc)
             .ThenBy(refund => refund.Id)
-            .Take(maxCount > 0 ? maxCount : 20)
+            .Take(maxCount > 0 ? maxCount : GoCardlessDefaults.TaskRefundBatch)
             .ToListAsync();
     }
 
@@ -379,7 +379,7 @@ public class GoCardlessTransactionService : IGoCardlessTransactionService
                     && (gcEvent.NextAttemptOnUtc == null || gcEvent.NextAttemptOnUtc <= nowUtc)))
             .OrderBy(gcEvent => gcEvent.CreatedOnUtc)
             .ThenBy(gcEvent => gcEvent.Id)
-            .Take(maxCount > 0 ? maxCount : 50)
+            .Take(maxCount > 0 ? maxCount : GoCardlessDefaults.TaskEventBatch)
             .ToListAsync();
     }
 
@@ -389,7 +389,7 @@ public class GoCardlessTransactionService : IGoCardlessTransactionService
             .Where(gcEvent => gcEvent.CreatedOnUtc < createdBeforeUtc)
             .OrderBy(gcEvent => gcEvent.Id)
             .Select(gcEvent => gcEvent.Id)
-            .Take(maxCount > 0 ? maxCount : 500)
+            .Take(maxCount > 0 ? maxCount : GoCardlessDefaults.TaskEventDeleteBatch)
             .ToListAsync();
 
         if (!ids.Any())
