@@ -103,23 +103,23 @@ public class GoCardlessPaymentController : BasePaymentController
 
     private string BackUrl(int orderId)
     {
-        return Url.RouteUrl((GoCardlessDefaults.OrderDetailsRoute), new { orderId });
+        return Url.RouteUrl(GoCardlessDefaults.OrderDetailsRoute, new { orderId });
     }
 
     private string RetryUrl(Guid orderGuid)
     {
-        return Url.RouteUrl((
-            GoCardlessDefaults.RedirectHandlerRoute),
+        return Url.RouteUrl(
+            GoCardlessDefaults.RedirectHandlerRoute,
             new { orderGuid },
-            this.Protocol());
+            Protocol());
     }
 
     private Func<string, string, string> ReturnFactory(Guid orderGuid)
     {
         return (reference, result) => Url.RouteUrl(
-            (GoCardlessDefaults.ReturnHandlerRoute),
+            GoCardlessDefaults.ReturnHandlerRoute,
             new { orderGuid, reference, result },
-            this.Protocol());
+            Protocol());
     }
 
     private async Task<IActionResult> ErrorAsync(string warning, string returnUrl = null, string returnText = null,
@@ -140,7 +140,7 @@ public class GoCardlessPaymentController : BasePaymentController
 
         model.Warnings.Add(warning);
 
-        var view = await Helpers.ResolveViewPathHelper.GetViewPathAsync("Error");
+        var view = await ResolveViewPathHelper.GetViewPathAsync("Error");
         return View(view, model);
     }
 
@@ -148,7 +148,7 @@ public class GoCardlessPaymentController : BasePaymentController
     {
         if (differentCustomer)
         {
-            var homeUrl = Url.RouteUrl((GoCardlessDefaults.OrderDetailsGuestRoute));
+            var homeUrl = Url.RouteUrl(GoCardlessDefaults.OrderDetailsGuestRoute);
             var homeText = await _localizationService.GetResourceAsync(
                 GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.GoHome");
             return await ErrorAsync(message, homeUrl, homeText);
@@ -180,8 +180,8 @@ public class GoCardlessPaymentController : BasePaymentController
         var model = new PendingModel
         {
             RefreshSeconds = GoCardlessDefaults.PendingRefreshSeconds,
-            RefreshUrl = Url.RouteUrl((
-                    GoCardlessDefaults.ReturnHandlerRoute),
+            RefreshUrl = Url.RouteUrl(
+                    GoCardlessDefaults.ReturnHandlerRoute,
                 new
                 {
                     orderGuid = order.OrderGuid,
@@ -189,14 +189,14 @@ public class GoCardlessPaymentController : BasePaymentController
                     result = string.IsNullOrWhiteSpace(result) ? GoCardlessDefaults.ResultSuccess : result,
                     attempt = attempt + 1
                 },
-                this.Protocol()),
+                Protocol()),
             Finished = attempt >= GoCardlessDefaults.PendingMaxAttempts
         };
 
         if (differentCustomer)
         {
             model.BackUrl =
-                Url.RouteUrl((GoCardlessDefaults.OrderDetailsGuestRoute));
+                Url.RouteUrl(GoCardlessDefaults.OrderDetailsGuestRoute);
             model.BackText = await _localizationService.GetResourceAsync(
                 GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.GoHome");
         }
@@ -207,7 +207,7 @@ public class GoCardlessPaymentController : BasePaymentController
                 GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.BackToOrders");
         }
 
-        var view = await Helpers.ResolveViewPathHelper.GetViewPathAsync("Pending");
+        var view = await ResolveViewPathHelper.GetViewPathAsync("Pending");
         return View(view, model);
     }
 
@@ -434,7 +434,7 @@ public class GoCardlessPaymentController : BasePaymentController
         {
             var missing = await _localizationService.GetResourceAsync(
                 GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.MissingData");
-            var returnUrl = Url.RouteUrl((GoCardlessDefaults.OrderHistoryRoute));
+            var returnUrl = Url.RouteUrl(GoCardlessDefaults.OrderHistoryRoute);
             var returnText = await _localizationService.GetResourceAsync(
                 GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.BackToOrders");
             return await ErrorAsync(missing, returnUrl, returnText);
@@ -507,7 +507,7 @@ public class GoCardlessPaymentController : BasePaymentController
                             {
                                 return await ErrorAsync(await _localizationService.GetResourceAsync(
                                         GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.MandateAccount"),
-                                    Url.RouteUrl((GoCardlessDefaults.OrderHistoryRoute)),
+                                    Url.RouteUrl(GoCardlessDefaults.OrderHistoryRoute),
                                     await _localizationService.GetResourceAsync(GoCardlessDefaults.ResourcePrefix +
                                         "Plugins.Payments.GoCardless.BackToOrders"));
                             }

@@ -53,7 +53,7 @@ public static class GoCardlessLogSanitizer
 
         Walk(token);
 
-        return token.ToString(Newtonsoft.Json.Formatting.None);
+        return token.ToString(Formatting.None);
     }
 
     private static void Walk(JToken token)

@@ -32,7 +32,7 @@ public class OrderStatusChangedEventConsumer : IConsumer<OrderStatusChangedEvent
             if (!string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
                 return;
 
-            var descriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<Nop.Services.Plugins.IPlugin>(
+            var descriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(
                 PluginLog.SystemName);
             if (descriptor == null || !descriptor.Installed)
                 return;

@@ -22,10 +22,10 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <summary>
     /// Create the GoCardless billing request and the hosted-flow URL for an order
     /// </summary>
-    public virtual async System.Threading.Tasks.Task<GoCardlessTransaction> CreateAttemptAsync(Order order, System.Func<string, string, string> buildReturnUrl)
+    public virtual async Task<GoCardlessTransaction> CreateAttemptAsync(Order order, Func<string, string, string> buildReturnUrl)
     {
-        System.ArgumentNullException.ThrowIfNull(order, nameof(order));
-        System.ArgumentNullException.ThrowIfNull(buildReturnUrl, nameof(buildReturnUrl));
+        ArgumentNullException.ThrowIfNull(order, nameof(order));
+        ArgumentNullException.ThrowIfNull(buildReturnUrl, nameof(buildReturnUrl));
 
         var settings = await LoadSettingsAsync(order.StoreId);
         if (!IsConfigured(settings))
@@ -110,14 +110,14 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
                 }
             }
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             // Don't leave an orphan billing request behind when we can't take the customer to checkout
             try
             {
                 await _apiClient.CancelBillingRequestAsync(credentials, billingRequest.Id, GoCardlessDefaults.ActionTimeoutSeconds);
             }
-            catch (System.Exception cancelException)
+            catch (Exception cancelException)
             {
                 if (_showDebugInfo)
                     await LogDebugAsync($"GoCardless: failed to cancel orphan billing request for order #{order.Id}, billing request {billingRequest.Id}: {cancelException.Message}");
@@ -128,7 +128,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             throw;
         }
 
-        var now = System.DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         var transaction = new GoCardlessTransaction
         {
             StoreId = order.StoreId,
@@ -172,7 +172,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     #region Retry
 
     /// <inheritdoc />
-    public virtual async System.Threading.Tasks.Task<bool> CanRetryAsync(Order order)
+    public virtual async Task<bool> CanRetryAsync(Order order)
     {
         if (order is null || order.Deleted || order.OrderStatus == OrderStatus.Cancelled || order.PaymentStatus != PaymentStatus.Pending)
             return false;
@@ -188,7 +188,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <summary>
     /// Save an order note
     /// </summary>
-    public virtual async System.Threading.Tasks.Task SaveOrderNoteAsync(Order order, string note, bool error = false, bool displayToCustomer = false)
+    public virtual async Task SaveOrderNoteAsync(Order order, string note, bool error = false, bool displayToCustomer = false)
     {
         if (order is null || string.IsNullOrWhiteSpace(note))
             return;
@@ -201,7 +201,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             OrderId = order.Id,
             Note = note,
             DisplayToCustomer = displayToCustomer,
-            CreatedOnUtc = System.DateTime.UtcNow
+            CreatedOnUtc = DateTime.UtcNow
         });
     }
 
@@ -212,7 +212,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <summary>
     /// Add customer notes for the order in the customer's language
     /// </summary>
-    public virtual async System.Threading.Tasks.Task AddCustomerNoteAsync(Order order, string resourceKey, params object[] args)
+    public virtual async Task AddCustomerNoteAsync(Order order, string resourceKey, params object[] args)
     {
         if (order is null || string.IsNullOrWhiteSpace(resourceKey))
             return;
@@ -224,7 +224,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             {
                 template = string.Format(template, args);
             }
-            catch (System.FormatException)
+            catch (FormatException)
             {
                 // Keep the raw note if the translation has unexpected placeholders
             }
@@ -236,7 +236,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
     /// <summary>
     /// Add a customer note about a failed payment
     /// </summary>
-    public virtual async System.Threading.Tasks.Task AddPaymentFailedNoteAsync(Order order)
+    public virtual async Task AddPaymentFailedNoteAsync(Order order)
     {
         await AddCustomerNoteAsync(order, "PaymentFailed");
     }

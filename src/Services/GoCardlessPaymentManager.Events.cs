@@ -59,13 +59,11 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
                     if (transaction is null)
                     {
-                        GoCardlessCredentials credentials = null;
-                        var credentialsResult = await GetCredentialsAsync(newest.IsTest, storeIds);
-                        if (credentialsResult == null)
+                        var credentials = await GetCredentialsAsync(newest.IsTest, storeIds);
+                        if (credentials == null)
                         {
                             return (GoCardlessEventResult.Ignored, $"{prefix}: no " + (newest.IsTest ? "test" : "live") + " credentials configured", false);
                         }
-                        credentials = credentialsResult;
 
                         try
                         {

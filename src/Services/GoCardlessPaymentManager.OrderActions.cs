@@ -154,11 +154,11 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
         var settings = await LoadSettingsAsync(original.StoreId);
         var credentials = GetCredentials(settings, original.IsTest);
 
-        var amount = System.Math.Abs(refundPaymentRequest.AmountToRefund);
+        var amount = Math.Abs(refundPaymentRequest.AmountToRefund);
         var amountMinor = await ConvertTargetToMinorUnit(original, order, amount);
         // the refund that completes the order's total takes no more than is left of the payment, as each refund is converted and rounded on its own
         if (order.RefundedAmount + amount >= order.OrderTotal)
-            amountMinor = System.Math.Min(amountMinor, original.AmountMinor - (await _transactionService.GetRefundsByTransactionIdAsync(original.Id)).Where(r => r.IsCounted).Sum(r => r.AmountMinor));
+            amountMinor = Math.Min(amountMinor, original.AmountMinor - (await _transactionService.GetRefundsByTransactionIdAsync(original.Id)).Where(r => r.IsCounted).Sum(r => r.AmountMinor));
         var currencyIsoCode = original.CurrencyCode;
 
         // nopCommerce books the refunded amount itself when this call succeeds, so the row is booked from the start
@@ -222,7 +222,7 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
             }
             await _transactionService.UpdateRefundAsync(row);
 
-            throw new NopException(string.Format(await _localizationService.GetResourceAsync("Payment.Refund.Failed"), (int)exception.StatusCode) + ": " + exception.Describe(), exception);
+            throw new NopException(string.Format(await _localizationService.GetResourceAsync("Payment.Refund.Failed"), exception.StatusCode) + ": " + exception.Describe(), exception);
             #endregion
         }
 

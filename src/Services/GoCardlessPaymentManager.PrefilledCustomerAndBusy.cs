@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain;
 using MelveVo.Plugin.Payments.GoCardlessPayment.Domain.Api;
+using Nop.Core.Domain.Orders;
 
 namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services;
 
@@ -9,16 +10,16 @@ namespace MelveVo.Plugin.Payments.GoCardlessPayment.Services;
 /// </summary>
 public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 {
-    private async Task<GoCardlessApiPrefilledCustomer> PreparePrefilledCustomerAsync(Nop.Core.Domain.Orders.Order order)
+    private async Task<GoCardlessApiPrefilledCustomer> PreparePrefilledCustomerAsync(Order order)
     {
-        Nop.Core.Domain.Common.Address address = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
+        var address = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
         if (address == null)
         {
             return null;
         }
-        Nop.Core.Domain.Customers.Customer customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-        Nop.Core.Domain.Directory.Country country = await _countryService.GetCountryByAddressAsync(address);
-        Nop.Core.Domain.Directory.StateProvince stateProvince = await _stateProvinceService.GetStateProvinceByAddressAsync(address);
+        var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
+        var country = await _countryService.GetCountryByAddressAsync(address);
+        var stateProvince = await _stateProvinceService.GetStateProvinceByAddressAsync(address);
         GoCardlessApiPrefilledCustomer prefilledCustomer = new GoCardlessApiPrefilledCustomer
         {
             GivenName = Cut(address.FirstName, 100),

@@ -284,14 +284,6 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
         if (_showDebugInfo)
         {
-            var logSource = source;
-            var logReference = orderReference;
-            var logOrderId = transaction.OrderId;
-            var logPaymentId = transaction.PaymentId;
-            var logPaymentStatus = state.Status;
-            var logPreviousStatus = previousStatus;
-            var logNewStatus = transaction.Status;
-
             string orderPaymentStatus;
             if (order != null)
                 orderPaymentStatus = (await _orderService.GetOrderByIdAsync(order.Id))?.PaymentStatus.ToString();
@@ -300,13 +292,13 @@ public partial class GoCardlessPaymentManager : IGoCardlessPaymentManager
 
             await LogDebugAsync(string.Format(
                 "GoCardless {0} update. Order reference: {1}, OrderId: {2}, Payment: {3}, Payment status: {4}, previous transaction status: {5}, new transaction status: {6}, order payment status: {7}.",
-                logSource,
-                logReference,
-                logOrderId,
-                logPaymentId,
-                logPaymentStatus,
-                logPreviousStatus,
-                logNewStatus,
+                source,
+                orderReference,
+                transaction.OrderId,
+                transaction.PaymentId,
+                state.Status,
+                previousStatus,
+                transaction.Status,
                 orderPaymentStatus));
         }
 
