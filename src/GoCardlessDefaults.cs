@@ -140,9 +140,9 @@ public static class GoCardlessDefaults
     ];
 
     public static string OrderDetailsRoute => "OrderDetails";
-    public static string OrderDetailsGuestRoute => "Homepage";
+    public static string HomepageRoute => "Homepage";
     public static string OrderHistoryRoute => "CustomerOrders";
-    public static string PendingRoute => "CheckoutCompleted";
+    public static string CheckoutCompletedRoute => "CheckoutCompleted";
     public static string PublicArea => "/";
     public static string RefreshOrderActionName => "RefreshOrder";
     public static string SettingsControllerName => "GoCardlessPaymentSettings";

@@ -148,7 +148,7 @@ public class GoCardlessPaymentController : BasePaymentController
     {
         if (differentCustomer)
         {
-            var homeUrl = Url.RouteUrl(GoCardlessDefaults.OrderDetailsGuestRoute);
+            var homeUrl = Url.RouteUrl(GoCardlessDefaults.HomepageRoute);
             var homeText = await _localizationService.GetResourceAsync(
                 GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.GoHome");
             return await ErrorAsync(message, homeUrl, homeText);
@@ -170,7 +170,7 @@ public class GoCardlessPaymentController : BasePaymentController
             return await ErrorAsync(string.Format(paid, H(order.CustomOrderNumber)));
         }
 
-        return RedirectToRoute("CheckoutCompleted", new { orderId = order.Id });
+        return RedirectToRoute(GoCardlessDefaults.CheckoutCompletedRoute, new { orderId = order.Id });
     }
 
     private async Task<IActionResult> PendingAsync(Order order, string reference, string result, int attempt,
@@ -196,7 +196,7 @@ public class GoCardlessPaymentController : BasePaymentController
         if (differentCustomer)
         {
             model.BackUrl =
-                Url.RouteUrl(GoCardlessDefaults.OrderDetailsGuestRoute);
+                Url.RouteUrl(GoCardlessDefaults.HomepageRoute);
             model.BackText = await _localizationService.GetResourceAsync(
                 GoCardlessDefaults.ResourcePrefix + "Plugins.Payments.GoCardless.GoHome");
         }
@@ -297,7 +297,7 @@ public class GoCardlessPaymentController : BasePaymentController
                 order = await _orderService.GetOrderByIdAsync(order.Id);
                 if (IsPaid(order.PaymentStatus))
                 {
-                    return RedirectToRoute("CheckoutCompleted", new { orderId = order.Id });
+                    return RedirectToRoute(GoCardlessDefaults.CheckoutCompletedRoute, new { orderId = order.Id });
                 }
 
                 stored = await _transactions.GetTransactionsByOrderIdAsync(order.Id);
@@ -512,7 +512,7 @@ public class GoCardlessPaymentController : BasePaymentController
                                         "Plugins.Payments.GoCardless.BackToOrders"));
                             }
 
-                            return RedirectToRoute(GoCardlessDefaults.PendingRoute, new { orderId = order.Id });
+                            return RedirectToRoute(GoCardlessDefaults.CheckoutCompletedRoute, new { orderId = order.Id });
                         }
 
                         return await PendingAsync(order, transaction.Reference, GoCardlessDefaults.ResultSuccess, attempt,
